@@ -223,6 +223,12 @@ namespace DorteVel
         #region Misc
 
         [DebuggerStepThrough]
+        public static string FormatWith(this string format, params object[] args)
+        {
+            return string.Format(format, args);
+        }
+
+        [DebuggerStepThrough]
         public static bool ContainsHTML(this string s)
         {
             if (s == null)

@@ -66,6 +66,7 @@ namespace GarsaRel {
 
     public enum ErrorType {
       Info,
+      Informational = Info,
       Warning,
       Error,
       Fatal
@@ -284,7 +285,7 @@ namespace GarsaRel {
       case ErrorType.Fatal:
         message = "Fatal Error!!";
         break;
-      case ErrorType.Info:
+      case ErrorType.Informational:
         message = "Details:";
         break;
       }

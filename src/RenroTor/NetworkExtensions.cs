@@ -9,7 +9,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using DorteVel;
 using DorteVel.Collections.Generic;
-using HTTP;
+using static RenroTor.HTTP;
 using NLog;
 
 namespace RenroTor

@@ -1,0 +1,8 @@
+namespace DorteVel
+{
+  internal enum Endianness
+  {
+    Little,
+    Big
+  }
+}

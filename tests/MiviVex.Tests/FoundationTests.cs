@@ -1,0 +1,255 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using GALVITEC;
+using GMThreading;
+using RenroTor;
+using Xunit;
+
+namespace MiviVex.Tests
+{
+    /// <summary>
+    /// The foundation layers' network clients against loopback peers written here, and the
+    /// thread pool batch wait.
+    /// </summary>
+    public class FoundationTests
+    {
+        private static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
+
+        private static int FreeTcpPort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Serves each request with handler(request, body) until disposed; the body is read as
+        /// Latin-1 so that binary data keeps one char per byte.
+        /// </summary>
+        private sealed class LoopbackHttp : IDisposable
+        {
+            private readonly HttpListener _listener = new HttpListener();
+            public readonly NetworkLocation Location;
+
+            public LoopbackHttp(Func<HttpListenerRequest, string, Tuple<int, string>> handler)
+            {
+                int port = FreeTcpPort();
+                Location = new NetworkLocation("127.0.0.1", port);
+                _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                _listener.Start();
+                new Thread(() =>
+                {
+                    while (true)
+                    {
+                        HttpListenerContext ctx;
+                        try { ctx = _listener.GetContext(); }
+                        catch { return; }
+                        string body = new StreamReader(ctx.Request.InputStream, Latin1).ReadToEnd();
+                        var reply = handler(ctx.Request, body);
+                        ctx.Response.StatusCode = reply.Item1;
+                        byte[] bytes = Encoding.ASCII.GetBytes(reply.Item2);
+                        ctx.Response.ContentLength64 = bytes.Length;
+                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        ctx.Response.Close();
+                    }
+                }) { IsBackground = true }.Start();
+            }
+
+            public void Dispose()
+            {
+                _listener.Close();
+            }
+        }
+
+        [Fact]
+        public void HttpGetTriesEachCredentialAndSendsVariables()
+        {
+            string right = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("admin:right"));
+            using (var server = new LoopbackHttp((req, body) =>
+                req.Headers["Authorization"] == right ? Tuple.Create(200, req.RawUrl) : Tuple.Create(401, "no")))
+            {
+                var credentials = new List<NetworkCredential> { new NetworkCredential("admin", "wrong"), new NetworkCredential("admin", "right") };
+                int index;
+                var result = HTTP.SendGet(server.Location, "/status.xml", 5, credentials, out index, null,
+                                          new List<HTTP.PostVariable> { new HTTP.PostVariable("a", "b c") });
+
+                Assert.Equal(HttpStatusCode.OK, result.Code);
+                Assert.Equal(1, index);
+                Assert.Equal("/status.xml?a=b%20c", result.Response);
+
+                // With only the refused credential the status comes back in the block, not thrown.
+                result = HTTP.SendGet(server.Location, "/status.xml", 5, credentials.Take(1).ToList());
+                Assert.Equal(HttpStatusCode.Unauthorized, result.Code);
+            }
+        }
+
+        [Fact]
+        public void HttpPostSendsFormEncodedVariables()
+        {
+            using (var server = new LoopbackHttp((req, body) =>
+                req.Url.AbsolutePath == "/cfg" && req.ContentType == HTTP.FormDataContentType
+                    ? Tuple.Create(200, "got " + body) : Tuple.Create(500, "bad")))
+            {
+                var result = HTTP.SendPost(server.Location, "/cfg",
+                                           new List<HTTP.PostVariable> { new HTTP.PostVariable("n", "1"), new HTTP.PostVariable("s", "a&b") }, 5);
+                Assert.Equal(HttpStatusCode.OK, result.Code);
+                Assert.Equal("got n=1&s=a%26b", result.Response);
+
+                result = HTTP.SendPost(server.Location, "/other", "x", 5, HTTP.FormDataContentType);
+                Assert.Equal(HttpStatusCode.InternalServerError, result.Code);
+            }
+        }
+
+        [Fact]
+        public void HttpUploadVisitsPageThenSendsMultipartBody()
+        {
+            var data = new byte[5000];
+            new Random(1).NextBytes(data);
+            var paths = new List<string>();
+            string contentType = null, uploaded = null;
+            using (var server = new LoopbackHttp((req, body) =>
+            {
+                lock (paths)
+                    paths.Add(req.Url.AbsolutePath);
+                if (req.Url.AbsolutePath == "/upload")
+                {
+                    contentType = req.ContentType;
+                    uploaded = body;
+                }
+                return Tuple.Create(200, "ok");
+            }))
+            {
+                var result = HTTP.UploadFile(data, "fw.bin", server.Location, "/upload",
+                                             variables: new List<HTTP.PostVariable> { new HTTP.PostVariable("v", "1") },
+                                             uploadPages: new List<string> { "/login" });
+
+                Assert.Equal("ok", result.Response);
+                Assert.Equal(new[] { "/login", "/upload" }, paths);
+                string boundary = contentType.Substring(contentType.IndexOf("boundary=", StringComparison.Ordinal) + 9);
+                Assert.Equal("--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"fw.bin\"\r\n" +
+                             "Content-Type: application/octet-stream\r\n\r\n" + Latin1.GetString(data) +
+                             "\r\n--" + boundary + "\r\nContent-Disposition: form-data; name=\"v\"\r\n\r\n1" +
+                             "\r\n--" + boundary + "--\r\n", uploaded);
+            }
+        }
+
+        /// <summary>
+        /// A TFTP server for one write request: answers from a port of its own, drops the first
+        /// copy of block 1 so that the client must send it again, and collects the data.
+        /// </summary>
+        private static Task<Tuple<string, byte[]>> TftpPeer(UdpClient listen, byte[] errorReply)
+        {
+            return Task.Run(() =>
+            {
+                var client = new IPEndPoint(IPAddress.Any, 0);
+                byte[] request = listen.Receive(ref client);
+                Assert.Equal(2, request[0] << 8 | request[1]);
+                string[] fields = Encoding.ASCII.GetString(request, 2, request.Length - 2).Split('\0');
+                Assert.Equal("octet", fields[1]);
+                using (var transfer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                {
+                    transfer.Client.ReceiveTimeout = 10000;
+                    if (errorReply != null)
+                    {
+                        transfer.Send(errorReply, errorReply.Length, client);
+                        return null;
+                    }
+                    var received = new MemoryStream();
+                    transfer.Send(new byte[] { 0, 4, 0, 0 }, 4, client);
+                    bool dropped = false;
+                    int expected = 1;
+                    while (true)
+                    {
+                        var from = new IPEndPoint(IPAddress.Any, 0);
+                        byte[] packet = transfer.Receive(ref from);
+                        int block = packet[2] << 8 | packet[3];
+                        if (block == 1 && !dropped)
+                        {
+                            dropped = true;
+                            continue;
+                        }
+                        if (block == expected)
+                        {
+                            received.Write(packet, 4, packet.Length - 4);
+                            expected++;
+                        }
+                        transfer.Send(new byte[] { 0, 4, packet[2], packet[3] }, 4, from);
+                        if (packet.Length < 4 + 512)
+                            return Tuple.Create(fields[0], received.ToArray());
+                    }
+                }
+            });
+        }
+
+        [Fact]
+        public void TftpWriteSendsBlocksAgainAfterLoss()
+        {
+            using (var listen = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                TFTP.ServerPort = ((IPEndPoint)listen.Client.LocalEndPoint).Port;
+                var peer = TftpPeer(listen, null);
+                // 1024 bytes are two full blocks, so an empty third block must end the transfer.
+                var data = new byte[1024];
+                new Random(2).NextBytes(data);
+
+                TFTP.UploadFile(new NetworkLocation("127.0.0.1"), "firmware.img", data, 3, GuiUpdater.DummyPrinter);
+
+                Assert.True(peer.Wait(10000));
+                Assert.Equal("firmware.img", peer.Result.Item1);
+                Assert.Equal(data, peer.Result.Item2);
+            }
+        }
+
+        [Fact]
+        public void TftpErrorPacketEndsUpload()
+        {
+            using (var listen = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                TFTP.ServerPort = ((IPEndPoint)listen.Client.LocalEndPoint).Port;
+                var error = new byte[] { 0, 5, 0, 2 }.Concat(Encoding.ASCII.GetBytes("Access violation\0")).ToArray();
+                var peer = TftpPeer(listen, error);
+
+                var ex = Assert.Throws<TFTP.TFTPException>(() =>
+                    TFTP.UploadFile(new NetworkLocation("127.0.0.1"), "firmware.img", new byte[10], 3, GuiUpdater.DummyPrinter));
+
+                Assert.Equal(2, ex.ErrorCode);
+                Assert.Equal("Access violation", ex.Message);
+                peer.Wait(10000);
+            }
+        }
+
+        [Fact]
+        public void ThreadPoolWaitBlocksUntilBatchDoneAndServesNextBatch()
+        {
+            var pool = new ThreadPoolWait();
+            int finished = 0;
+            for (int batch = 1; batch <= 2; batch++)
+            {
+                using (var gate = new ManualResetEvent(false))
+                {
+                    for (int i = 0; i < 3; i++)
+                        pool.QueueUserWorkItem(o =>
+                        {
+                            gate.WaitOne();
+                            Interlocked.Increment(ref finished);
+                        });
+                    var wait = Task.Run(() => pool.WaitOne());
+
+                    Assert.False(wait.Wait(200));
+                    gate.Set();
+                    Assert.True(wait.Wait(5000));
+                    Assert.Equal(3 * batch, finished);
+                }
+            }
+        }
+    }
+}
