@@ -94,16 +94,15 @@ namespace DorteVel {
       /// </summary>
       public VersionNumber(string version, bool betaLower = false) {
          // Unanchored, so leading text such as "v" is skipped. After three numbers, "-rc" puts its
-         // number in group 5; any other suffix lands in group 6.
-         Match revStringMatch = Regex.Match(version, @"(\d+)\.(\d+)\.(\d+)(?(?=-rc)(-rc(\d+))|([\w-~]*))");
+         // number in group "rc"; any other suffix lands in group "beta".
+         Match revStringMatch = Regex.Match(version, @"(\d+)\.(\d+)\.(\d+)(?(?=-rc)-rc(?<rc>\d+)|(?<beta>[\w-~]*))");
          BetaLower = betaLower;
          if(revStringMatch.Success) {
             Major = Convert.ToInt32(revStringMatch.Groups[1].Value);
             Minor = Convert.ToInt32(revStringMatch.Groups[2].Value);
             Rev = Convert.ToInt32(revStringMatch.Groups[3].Value);
-            // Group 5 is empty when no "-rc" suffix was matched.
-            ReleaseCandidate = revStringMatch.Groups[5].Length == 0 ? NotReleaseCandidate : Convert.ToInt32(revStringMatch.Groups[5].Value);
-            BetaRev = revStringMatch.Groups[6].Value;
+            ReleaseCandidate = revStringMatch.Groups["rc"].Length == 0 ? NotReleaseCandidate : Convert.ToInt32(revStringMatch.Groups["rc"].Value);
+            BetaRev = revStringMatch.Groups["beta"].Value;
             // Records a leading zero so ToString can print it back: "2.05.1" gives Minor 5 with a
             // two-digit group, and prints as "v2.05.01".
             ZeroPad = ((Minor < 10 && revStringMatch.Groups[2].Length > 1) || (Rev < 10 && revStringMatch.Groups[3].Length > 1));

@@ -251,5 +251,17 @@ namespace MiviVex.Tests
                 }
             }
         }
+
+        [Fact]
+        public void VersionNumberReadsReleaseCandidateAndBetaSuffixes()
+        {
+            var rc = new DorteVel.VersionNumber("v4.3.0-rc2");
+            var beta = new DorteVel.VersionNumber("4.3.0-pre1");
+
+            Assert.Equal(2, rc.ReleaseCandidate);
+            Assert.Equal("-pre1", beta.BetaRev);
+            Assert.Equal(0, beta.ReleaseCandidate);
+            Assert.True(new DorteVel.VersionNumber("4.3.1") > rc);
+        }
     }
 }
