@@ -10,11 +10,10 @@ using System.Threading;
 using FenvaRex.Devices;
 using FenvaRex.Devices.Xml;
 using FenvaRex.Firmware;
-using FenvaRex.Measurement;
 using FenvaRex.Network;
 using GALVITEC;
 using RenroTor;
-using RenroTor.HTTP;
+using static RenroTor.HTTP;
 using DorteVel;
 using DorteVel.Exceptions;
 using Newtonsoft.Json;
@@ -226,7 +225,7 @@ namespace FenvaRex.Devices {
                     // For firmware of major version 2 or higher, ApiToken must start returning the
                     // base token while the unit still reports a v1 version. The flag is set right
                     // after the upload so the reboot and presence checks can use the API.
-                    HttpResponseBlock response = HTTPWrapper.UploadFile(this, image, fw.FirmwareFileName, "fwupload.htm", fileFormName: "fw_image");
+                    HttpResponseBlock response = HTTPWrapper.UploadFile(this, image, fw.FirmwareFileName, "fwupload.htm", formInputName: "fw_image");
                     if (fw.Version.Major >= 2) {
                         _v1ToAPIUpdateInProgress = true;
                     }
@@ -488,7 +487,7 @@ namespace FenvaRex.Devices {
                 // The webdata image is passed through DecodeFirmware with key 59 before upload,
                 // and the upload posts it as form field "i".
                 byte[] encodedFile = PicFirmware.DecodeFirmware(fw.GetWebdataImage(), 59);
-                HttpResponseBlock response = HTTPWrapper.UploadFile(this, encodedFile, fw.FirmwareFileName, "mpfsupload", fileFormName: "i");
+                HttpResponseBlock response = HTTPWrapper.UploadFile(this, encodedFile, fw.FirmwareFileName, "mpfsupload", formInputName: "i");
                 if (!response.Response.Contains(MpfsUploadSuccess)) {
                     string error = Regex.Match(response.Response, "<b>MPFS (.*)</b>").Groups[1].Value;
                     webdataResult = string.Format("Failed: {0}.", error);

@@ -71,7 +71,7 @@ namespace FenvaRex.Devices
                 };
             // One instance is registered under two keys, so both codes share the same branding
             // object.
-            dict.Add("VALRABEX", zalbezo);
+            dict.Add("GM", zalbezo);
             // The key comes from FirmwareList.DmOem; if that constant ever equals another key
             // here, the type initializer throws.
             dict.Add(FirmwareList.DmOem, zalbezo);

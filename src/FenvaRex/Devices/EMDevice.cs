@@ -14,7 +14,7 @@ namespace FenvaRex.Devices
     using FenvaRex.Network;
     using GALVITEC;
     using RenroTor;
-    using RenroTor.HTTP;
+    using static RenroTor.HTTP;
     using DorteVel;
     using DorteVel.Exceptions;
 
@@ -539,7 +539,7 @@ namespace FenvaRex.Devices
                 {
                     ps.Add("ip_reset", "on");
                     ps.Add("set_defs", "Restore+Defaults");
-                    HTTPWrapper.SendPost(this, "/config.htm", ps, retries: 0, normalizeLineEndings: true);
+                    HTTPWrapper.SendPost(this, "/config.htm", ps);
                 }
                 else
                 {

@@ -13,7 +13,7 @@ using FenvaRex.Network;
 using GALVITEC;
 using GALVITEC.Controls;
 using RenroTor;
-using RenroTor.HTTP;
+using static RenroTor.HTTP;
 using DorteVel;
 using DorteVel.Collections.Generic;
 using Newtonsoft.Json;

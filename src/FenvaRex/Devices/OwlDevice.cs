@@ -25,7 +25,7 @@ namespace FenvaRex.Devices
 		#region Fields and properties
 
 		private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-		private static readonly IList<string> MerlinUploadPages = InitUploadPages();
+		internal static readonly IList<string> MerlinUploadPages = InitUploadPages();
 
 		/// <summary>
 		/// Written over the first bytes of the main image when an OEM conversion is forced; the

@@ -11,7 +11,7 @@ using FenvaRex.Firmware;
 using FenvaRex.Network;
 using GALVITEC;
 using RenroTor;
-using RenroTor.HTTP;
+using static RenroTor.HTTP;
 using DorteVel;
 using NLog;
 using JsonRestoreRequest = FenvaRex.Devices.JSON.JsonCommand;
@@ -427,7 +427,7 @@ namespace FenvaRex.Devices
                     UploadRootFirmware(cancel, firmware);
                 }
                 else
-                    PerformFirmwareUpdate(cancel, firmware);
+                    PerformFirmwareUpdate(cancel, firmware, true);
 
                 int numTries = 1;
                 // Equals is expected to compare this device against the release-signed clone, so

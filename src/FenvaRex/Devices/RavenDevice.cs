@@ -3,7 +3,7 @@ using FenvaRex.Devices.JSON;
 using FenvaRex.Devices.Xml;
 using GALVITEC;
 using RenroTor;
-using RenroTor.HTTP;
+using static RenroTor.HTTP;
 using DorteVel;
 using System.Net;
 

@@ -9,7 +9,7 @@ using FenvaRex.Firmware;
 using FenvaRex.Network;
 using GALVITEC;
 using RenroTor;
-using RenroTor.HTTP;
+using static RenroTor.HTTP;
 using DorteVel;
 using DorteVel.Exceptions;
 using System.Net;

@@ -17,7 +17,7 @@ using System.Threading;
 using FenvaRex.Devices;
 using DorteVel;
 using DorteVel.Collections.Generic;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace FenvaRex.Firmware
@@ -683,9 +683,9 @@ namespace FenvaRex.Firmware
           // Checksum
           var checksum = br.ReadUInt32();
           //  Recalculate checksum
-          var adlerSum = new Adler32(0);
+          var adlerSum = new Adler32();
           //  Update the Adler32 sum, starting after the checksum.
-          adlerSum.Update(picData, 4, picData.Length - 4);
+          adlerSum.Update(new ArraySegment<byte>(picData, 4, picData.Length - 4));
           var newSum = ((uint) (adlerSum.Value));
           if (checksum != newSum)
           {

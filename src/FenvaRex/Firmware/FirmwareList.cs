@@ -303,7 +303,7 @@ namespace FenvaRex.Firmware
         /// <param name="minVersion">Minimum version (inclusive) required.</param>
         /// <param name="maxVersion">Maximum version (inclusive) required.</param>
         /// <returns></returns>
-        public static IFirmware GetNewestFirmware(IList<IFirmware> fws, VersionNumber minVersion, VersionNumber maxVersion)
+        public static IFirmware GetNewestFirmware(IList<IFirmware> fws, VersionNumber minVersion = null, VersionNumber maxVersion = null)
         {
             if (fws == null)
             {

@@ -573,7 +573,7 @@ namespace FenvaRex.Firmware
 			{
 				throw new IOException(String.Format("Failed to read header from webdata file \"{0}\"", ze.Name));
 			}
-			if (DorteVel.UtilExtensions.VerifyHeader(hdrBuf, checkData))
+			if (DorteVel.UtilExtensions.VerifyHeader(hdrBuf, checkData, 0))
 			{
 				buildDate = Encoding.ASCII.GetString(hdrBuf, FactoryDateStringOffset, DateStringLength).Trim(TrimChars);
 				return ze;
@@ -602,7 +602,7 @@ namespace FenvaRex.Firmware
 			{
 				throw new IOException(String.Format("Failed to read header from firmware.pkg file \"{0}\"", ze.Name));
 			}
-			if (DorteVel.UtilExtensions.VerifyHeader(hdrBuf, checkData))
+			if (DorteVel.UtilExtensions.VerifyHeader(hdrBuf, checkData, 0))
 			{
 				return ze;
 			}

@@ -339,7 +339,7 @@ namespace FenvaRex.Firmware
         /// per-line checksum of every ':' record, and that the number of records equals that count.
         /// Reading stops at a ';P' line. A one-character ';' line throws IndexOutOfRange.
         /// </summary>
-        internal static byte[] VerifyAndDecode(byte[] firmwareData, out string header, out int fileLineCount, IList<string> foundHeaders)
+        internal static byte[] VerifyAndDecode(byte[] firmwareData, out string header, out int fileLineCount, IList<string> foundHeaders = null)
         {
             byte[] firmwareBytes = DecodeFirmware(firmwareData, (byte)';');
             // After decoding, the first byte must be ';'. This guards against data that was

@@ -10,6 +10,7 @@ using DorteVel;
 using DorteVel.Collections.Generic;
 using ICSharpCode.SharpZipLib.Tar;
 using ICSharpCode.SharpZipLib.Zip;
+using ZipFile = ICSharpCode.SharpZipLib.Zip.ZipFile;
 
 namespace FenvaRex.Firmware
 {

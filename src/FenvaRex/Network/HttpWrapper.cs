@@ -4,7 +4,7 @@ using System.Net;
 using FenvaRex.Devices;
 using GALVITEC;
 using RenroTor;
-using RenroTor.HTTP;
+using static RenroTor.HTTP;
 using DorteVel;
 using ICSharpCode.SharpZipLib.Zip;
 

@@ -21,9 +21,9 @@ namespace GMDevGUI.Forms {
 		public FirmwareTreeForm( FirmwareList firmwareList ) {
 			InitializeComponent();
 			this._firmwareList = firmwareList;
-			// Slashes are trimmed so the prefix length matches package paths when it is cut off in
-			// InsertFirmware; a null path becomes empty, which leaves file names whole.
-			this._rootPath = _firmwareList.Path != null ? _firmwareList.Path.Trim( PathTrimChars ) : "";
+			// Trailing slashes are trimmed so the prefix length matches package paths when it is cut
+			// off in InsertFirmware; a null path becomes empty, which leaves file names whole.
+			this._rootPath = _firmwareList.Path != null ? _firmwareList.Path.TrimEnd( PathTrimChars ) : "";
 			FillTreeView();
 		}
 		#endregion Construction

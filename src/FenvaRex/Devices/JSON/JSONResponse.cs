@@ -94,7 +94,7 @@ namespace FenvaRex.Devices.JSON
         /// <param name="response">The container object at the root of the Json data packet.</param>
         /// <param name="filter">(Optional) The filter object.</param>
         /// <returns>A new response object.</returns>
-        public static JsonResponse<Dictionary<String, String>> BuildJsonResponse(this JObject response, Parse.FilterDelegate filter = null)
+        public static JsonResponse<Dictionary<String, String>> BuildJsonResponse(this JObject response, Parse.JsonDataParse.FilterDelegate filter = null)
         {
             JToken data = response["data"];
             Dictionary<String, String> payload;

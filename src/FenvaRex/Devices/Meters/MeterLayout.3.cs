@@ -107,7 +107,7 @@ namespace FenvaRex.Devices.Meters
         /// Each map is built on its own, so a code may appear in more than one brand's map without
         /// a clash. Several of these codes reuse layouts defined for the GT codes above.
         /// </summary>
-        private static IDictionary<string, EMLayout> GenerateSolrotiaEMDeviceMappings()
+        private static IDictionary<string, EMLayout> GenerateSraEMDeviceMappings()
         {
             var solrotiaEMDevice = new Dictionary<string, EMLayout>();
             solrotiaEMDevice.Add("EM8/SOLROTIA1", EMLayout.Layout_1);
@@ -150,7 +150,7 @@ namespace FenvaRex.Devices.Meters
         /// Holds a single entry. Adding more codes follows the same rule that each key must be
         /// unique.
         /// </summary>
-        private static IDictionary<string, EMLayout> GenerateCynezaEMDeviceMappings()
+        private static IDictionary<string, EMLayout> GenerateItwEMDeviceMappings()
         {
             var cynezaEmDevice = new Dictionary<string, EMLayout>();
             cynezaEmDevice.Add("EM8/IT8", EMLayout.Layout_8G);
@@ -222,7 +222,7 @@ namespace FenvaRex.Devices.Meters
         /// <summary>
         /// As in the SOLROTIA map, the plain "2" model maps to Layout_2_14.
         /// </summary>
-        private static IDictionary<string, EMLayout> GenerateElmeraEMDeviceMappings()
+        private static IDictionary<string, EMLayout> GenerateDpsEMDeviceMappings()
         {
             var elmeraEMDevice = new Dictionary<string, EMLayout>();
             elmeraEMDevice.Add("EM8/ELMERA2", EMLayout.Layout_2_14);

@@ -18,7 +18,54 @@ namespace FenvaRex.Devices.Meters
     {
         #region Fields
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+
+        // Every member starts blank (zeros, empty strings, blank LED codes) at the widths that
+        // GetEMBinary and GetDMBinary write, so a new MeterLayout gives a well-formed binary.
+        public int MainCount;
+        public int AuxCount;
+        public int GroupCount;
+        public byte[] CTPrintOrder = new byte[40];
+        public byte[] CTtoChannelMap = new byte[40];
+        public byte[] ChannelGroupNameIndex = new byte[40];
+        public byte[] CTType = new byte[5];
+        public CTTypeEnum[] NewCTType = new CTTypeEnum[40];
+        public byte[] GroupBreaks = new byte[16];
+        public System.Drawing.Color[] GroupBgColors = new System.Drawing.Color[16];
+        public System.Drawing.Color[] GroupTitleColors = new System.Drawing.Color[16];
+        public System.Drawing.Color[] ChannelBgColors = new System.Drawing.Color[40];
+        public string[] GroupNames = Blanks(16);
+        public string[] MainChannelNames = Blanks(8);
+        public byte[] XmlMaxAmps = new byte[40];
+        public string[] XmlFieldName = Blanks(40);
+        public string[] ChannelFriendlies = Blanks(40);
+        public string[] OutletWebNames = Blanks(32);
+        public LEDDisplayCode[] LEDDisplayCodes = Array.ConvertAll(new int[48], i => new LEDDisplayCode());
+        public string FirmwareName = "";
+        public string FirmwareType = "";
+        public string DefDevFriendly = "";
+        public string IndexPageNameTitle = "";
+        public string DisplayPageMainsTitle = "";
+        public CompanySpecificInfo CompanyInfo;
+        private EMFlags1 Flags1;
+        private EMFlags2 Flags2;
+
+        public byte[] DMCTType = new byte[12];
+        public byte[] DMCTPrintOrder = new byte[48];
+        public byte[] DMChannelGroupNameIndex = new byte[48];
+        public string[] DMXmlFieldName = Blanks(48);
+        public string[] DMChannelFriendlies = Blanks(48);
+        public string[] DMOutletWebNames = Blanks(48);
+        public string[] DMCSVOutletWebNames = Blanks(48);
+        public string DMFirmwareName = "";
+        public string DMFirmwareType = "";
+        public string DMDefDevFriendly = "";
+        public byte DMFlags;
         #endregion // Fields
+
+        private static string[] Blanks(int count)
+        {
+            return Array.ConvertAll(new int[count], i => "");
+        }
 
         #region Layout Maps
 
@@ -152,6 +199,7 @@ namespace FenvaRex.Devices.Meters
             OwlFactory,
             PICConfig,
             SerialData,
+            File,
         }
         #endregion // Format Versions
 

@@ -95,6 +95,15 @@ namespace FenvaRex.Devices.Meters
 			return EMLayouts[swType];
 		}
 
+		/// <summary>
+		/// The product codes of an OEM's mapping table, none for an OEM without one.
+		/// </summary>
+		/// <param name="oem">The specific 2-3 letter OEM code</param>
+		public static IEnumerable<string> GetAvailableOEMFirmware(string oem)
+		{
+			return EMDeviceMappings.ContainsKey(oem) ? EMDeviceMappings[oem].Keys : (IEnumerable<string>)new string[0];
+		}
+
 		internal static MeterLayout GetEMOEMData(EMFirmware firmware)
 		{
 			return GetEMOEMData(firmware.SwType, firmware.OEM);
@@ -749,6 +758,93 @@ namespace FenvaRex.Devices.Meters
 				#endregion
 			}
 		}
+
+		// The tree holds no per-product layout data, so every layout is a blank placeholder: the
+		// field initialisers give empty members of the widths the binaries write.
+		private static MeterLayout GenerateLayout1() => new MeterLayout();
+		private static MeterLayout GenerateLayout1_120() => new MeterLayout();
+		private static MeterLayout GenerateLayout1R() => new MeterLayout();
+		private static MeterLayout GenerateLayout2() => new MeterLayout();
+		private static MeterLayout GenerateLayout2_14() => new MeterLayout();
+		private static MeterLayout GenerateLayout2P() => new MeterLayout();
+		private static MeterLayout GenerateLayout2R() => new MeterLayout();
+		private static MeterLayout GenerateLayout3() => new MeterLayout();
+		private static MeterLayout GenerateLayout3_AB() => new MeterLayout();
+		private static MeterLayout GenerateLayout3NE() => new MeterLayout();
+		private static MeterLayout GenerateLayout3P() => new MeterLayout();
+		private static MeterLayout GenerateLayout3PN() => new MeterLayout();
+		private static MeterLayout GenerateLayout3P_120() => new MeterLayout();
+		private static MeterLayout GenerateLayout4() => new MeterLayout();
+		private static MeterLayout GenerateLayout4O() => new MeterLayout();
+		private static MeterLayout GenerateLayout4_120() => new MeterLayout();
+		private static MeterLayout GenerateLayout4_3CT() => new MeterLayout();
+		private static MeterLayout GenerateLayout4P() => new MeterLayout();
+		private static MeterLayout GenerateLayout4P_120() => new MeterLayout();
+		private static MeterLayout GenerateLayout4PR() => new MeterLayout();
+		private static MeterLayout GenerateLayout5() => new MeterLayout();
+		private static MeterLayout GenerateLayout5_AB() => new MeterLayout();
+		private static MeterLayout GenerateLayout5_120() => new MeterLayout();
+		private static MeterLayout GenerateLayout5T() => new MeterLayout();
+		private static MeterLayout GenerateLayout6() => new MeterLayout();
+		private static MeterLayout GenerateLayout6_2F() => new MeterLayout();
+		private static MeterLayout GenerateLayout6_3CP() => new MeterLayout();
+		private static MeterLayout GenerateLayout7D() => new MeterLayout();
+		private static MeterLayout GenerateLayout7_4B() => new MeterLayout();
+		private static MeterLayout GenerateLayout7_15() => new MeterLayout();
+		private static MeterLayout GenerateLayout7_3P4C() => new MeterLayout();
+		private static MeterLayout GenerateLayout8D() => new MeterLayout();
+		private static MeterLayout GenerateLayout8G() => new MeterLayout();
+		private static MeterLayout GenerateLayout8O() => new MeterLayout();
+		private static MeterLayout GenerateLayout9() => new MeterLayout();
+		private static MeterLayout GenerateLayout9_6CP_120() => new MeterLayout();
+		private static MeterLayout GenerateLayout9_120() => new MeterLayout();
+		private static MeterLayout GenerateLayout11() => new MeterLayout();
+		private static MeterLayout GenerateLayout11J() => new MeterLayout();
+		private static MeterLayout GenerateLayout13D() => new MeterLayout();
+		private static MeterLayout GenerateLayout15_80() => new MeterLayout();
+		private static MeterLayout GenerateLayout15_80W() => new MeterLayout();
+		private static MeterLayout GenerateLayout15_120() => new MeterLayout();
+		private static MeterLayout GenerateLayout16() => new MeterLayout();
+		private static MeterLayout GenerateLayout17D() => new MeterLayout();
+		private static MeterLayout GenerateLayout18D() => new MeterLayout();
+		private static MeterLayout GenerateLayout18G() => new MeterLayout();
+		private static MeterLayout GenerateLayout18_100() => new MeterLayout();
+		private static MeterLayout GenerateLayout19_32() => new MeterLayout();
+		private static MeterLayout GenerateLayout21D() => new MeterLayout();
+		private static MeterLayout GenerateLayout21G() => new MeterLayout();
+		private static MeterLayout GenerateLayout21_32() => new MeterLayout();
+		private static MeterLayout GenerateLayout22() => new MeterLayout();
+		private static MeterLayout GenerateLayout22T() => new MeterLayout();
+		private static MeterLayout GenerateLayout22_30() => new MeterLayout();
+		private static MeterLayout GenerateLayout23_32() => new MeterLayout();
+		private static MeterLayout GenerateLayout23_80() => new MeterLayout();
+		private static MeterLayout GenerateLayout24() => new MeterLayout();
+		private static MeterLayout GenerateLayout24_60() => new MeterLayout();
+		private static MeterLayout GenerateLayout25D() => new MeterLayout();
+		private static MeterLayout GenerateLayout27_32() => new MeterLayout();
+		private static MeterLayout GenerateLayout27_3C() => new MeterLayout();
+		private static MeterLayout GenerateLayout27_3CP() => new MeterLayout();
+		private static MeterLayout GenerateLayout27_3P() => new MeterLayout();
+		private static MeterLayout GenerateLayout27_3PY() => new MeterLayout();
+		private static MeterLayout GenerateLayout27_3P_80() => new MeterLayout();
+		private static MeterLayout GenerateLayout27_6CM() => new MeterLayout();
+		private static MeterLayout GenerateLayout27_60() => new MeterLayout();
+		private static MeterLayout GenerateLayout28() => new MeterLayout();
+		private static MeterLayout GenerateLayout29_32() => new MeterLayout();
+		private static MeterLayout GenerateLayout30_3C() => new MeterLayout();
+		private static MeterLayout GenerateLayout30_3P() => new MeterLayout();
+		private static MeterLayout GenerateLayout30_3P_120() => new MeterLayout();
+		private static MeterLayout GenerateLayout31() => new MeterLayout();
+		private static MeterLayout GenerateLayout31_32() => new MeterLayout();
+		private static MeterLayout GenerateLayout33() => new MeterLayout();
+		private static MeterLayout GenerateLayout33_3C() => new MeterLayout();
+		private static MeterLayout GenerateLayout33_3C_2() => new MeterLayout();
+		private static MeterLayout GenerateLayout33_3PY() => new MeterLayout();
+		private static MeterLayout GenerateLayout33_3PY_6A() => new MeterLayout();
+		private static MeterLayout GenerateLayout33_60S() => new MeterLayout();
+		private static MeterLayout GenerateLayout36_3CP() => new MeterLayout();
+		private static MeterLayout GenerateLayout40() => new MeterLayout();
+		private static MeterLayout GenerateLayout48() => new MeterLayout();
 
 		/// <summary>
 		/// Generates a listing of which OEM devices are mapped to which EM Layout.

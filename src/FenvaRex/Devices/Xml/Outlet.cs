@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FenvaRex.Metrics;
 using DorteVel;
 
 namespace FenvaRex.Devices.Xml {

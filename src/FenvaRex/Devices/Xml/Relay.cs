@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DorteVel;
-using FenvaRex.Metrics;
 
 namespace FenvaRex.Devices.Xml {
 	/// <summary>

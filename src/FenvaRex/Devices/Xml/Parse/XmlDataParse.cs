@@ -570,8 +570,8 @@ namespace FenvaRex.Devices.Xml.Parse
                             break;
 
                         case "status":
-                            // A status of "1" maps to Off, and every other value maps to On.
-                            relay.Status = (reader.Value == "1")? Relay.RelayState.Off : Relay.RelayState.On;
+                            // A status of "1" maps to Deenergized, and every other value maps to Energized.
+                            relay.Status = (reader.Value == "1")? Relay.RelayState.Deenergized : Relay.RelayState.Energized;
                             break;
 
                         case "mode":

@@ -1,0 +1,244 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using DorteVel;
+using FenvaRex;
+using FenvaRex.Devices;
+using FenvaRex.Firmware;
+using GALVITEC;
+using ICSharpCode.SharpZipLib.GZip;
+using ICSharpCode.SharpZipLib.Tar;
+using ICSharpCode.SharpZipLib.Zip;
+using Xunit;
+
+namespace MiviVex.Tests
+{
+    /// <summary>
+    /// Firmware packages are made by the tests in a temp folder and read back through FirmwareList
+    /// as the program does on Firmware > Reload.
+    /// </summary>
+    public class FirmwareTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "fwtest-" + Guid.NewGuid().ToString("N"));
+
+        public FirmwareTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+        }
+
+        #region Package builders
+
+        private string Zip(string name, params (string Entry, byte[] Data)[] entries)
+        {
+            string path = Path.Combine(_dir, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var zos = new ZipOutputStream(File.Create(path)))
+            {
+                foreach (var e in entries)
+                {
+                    zos.PutNextEntry(new ZipEntry(e.Entry) { Size = e.Data.Length });
+                    zos.Write(e.Data, 0, e.Data.Length);
+                    zos.CloseEntry();
+                }
+            }
+            return path;
+        }
+
+        private static byte[] Ascii(string s)
+        {
+            return Encoding.ASCII.GetBytes(s);
+        }
+
+        /// <summary>An image holding the "@@@version@@@type@@@" build tag among other bytes.</summary>
+        private static byte[] Tagged(string version, string swType)
+        {
+            return new byte[] { 0, 1, 2 }.Concat(Ascii("@@@" + version + "@@@" + swType + "@@@")).Concat(new byte[] { 0, 0xFF }).ToArray();
+        }
+
+        private string EmV1(string name, string version, string swType)
+        {
+            return Zip(name, ("firmware.img", Tagged(version, swType)), ("webdata.bin", new byte[] { 1, 2, 3 }));
+        }
+
+        private string EmV2(string name, string version, string swType)
+        {
+            return Zip(name, ("firmware.em2", Tagged(version, swType)), ("webdata.bn2", new byte[] { 1, 2, 3 }));
+        }
+
+        private string Digi(string name, string version, string swType)
+        {
+            return Zip(name, ("image.bin", Tagged(version, swType)));
+        }
+
+        /// <summary>Public Owl package: 66-byte firmware.pkg header (tag, marker at 3, date at 35) and a readme.</summary>
+        private string Owl(string name, string tag, string version)
+        {
+            var header = new byte[66];
+            Ascii(tag).CopyTo(header, 0);
+            new byte[] { 0xde, 0xad, 0xfa, 0xce }.CopyTo(header, 3);
+            Ascii("2020-01-02").CopyTo(header, 35);
+            return Zip(name, ("firmware.pkg", header), ("readme.txt", Ascii("Owl firmware\r\nVersion " + version + "\r\n")));
+        }
+
+        /// <summary>Pre-production BlackBird package: a plain PIC-coded image whose header names the OEM.</summary>
+        private string BlackBird(string name, string entry, string oem, string version)
+        {
+            return Zip(name, (entry, Ascii(";" + oem + " 1\r\n:00000001FF\r\n")), ("readme.txt", Ascii("Version " + version + "\r\n")));
+        }
+
+        /// <summary>Quetzal package: gzip-compressed tar with the info file, both signatures and the image.</summary>
+        private string Quetzal(string name, string oemTag, string version)
+        {
+            string path = Path.Combine(_dir, name);
+            var entries = new[]
+            {
+                ("fw.rc", Ascii("OEM_TAG='" + oemTag + "'\nOEM_VER='" + version + "'\nFW_SEC='Release'\nFW_TYPE='App'\n")),
+                ("fw.rc.sig", new byte[] { 1 }),
+                ("hash.sig", new byte[] { 2 }),
+                ("blob.enc", new byte[] { 3, 4 })
+            };
+            using (var tar = new TarOutputStream(new GZipOutputStream(File.Create(path)), Encoding.ASCII))
+            {
+                foreach (var (entry, data) in entries)
+                {
+                    var te = TarEntry.CreateTarEntry(entry);
+                    te.Size = data.Length;
+                    tar.PutNextEntry(te);
+                    tar.Write(data, 0, data.Length);
+                    tar.CloseEntry();
+                }
+            }
+            return path;
+        }
+
+        /// <summary>QRaven override file: one JSON header line, then the image.</summary>
+        private string QRaven(string name, string oem, string version)
+        {
+            string path = Path.Combine(_dir, name);
+            File.WriteAllBytes(path, Ascii("{\"platform\":\"quetzal\",\"type\":\"qr\",\"oem\":\"" + oem + "\",\"version\":\"" + version + "\"}\r\n").Concat(new byte[] { 9, 9 }).ToArray());
+            return path;
+        }
+
+        private FirmwareList Scan(int depth = 0)
+        {
+            return FirmwareList.FindFirmware(GuiUpdater.DummyPrinter, new DirectoryInfo(_dir), depth, new Mutex());
+        }
+
+        #endregion
+
+        [Fact]
+        public void ReloadSortsOnePackageOfEachFamilyAndSkipsBadFiles()
+        {
+            QRaven("raven-qr-override-ovm.firmware", "zalbezo", "5.1.0");
+            Quetzal("r04-app.firmware", "zalbezo", "1.2.3");
+            BlackBird("bb.zip", "bb15-main.firmware", "BBX", "1.02.3");
+            Owl("owl.zip", "BEL", "3.4.5");
+            EmV1("em.zip", "1.48", "EM8/GT1");
+            Digi("digi.zip", "1.23", "IRDX");
+            File.WriteAllText(Path.Combine(_dir, "notes.firmware"), "not a package this scan reads");
+            File.WriteAllText(Path.Combine(_dir, "broken.zip"), "not a zip");
+
+            FirmwareList fwl = Scan();
+
+            Assert.Equal("qr", fwl.RavenFirmware["GEI"].Keys.Single());
+            Assert.Equal(HardwareType.QRaven, fwl.RavenFirmware["GEI"]["qr"].Single().HwType);
+            Assert.Equal(new VersionNumber("1.2.3", true), fwl.QuetzalFirmware["ZAL"].Values.Single().Single().Version);
+            Assert.Equal(new VersionNumber("1.02.3", true), fwl.BlackBirdFirmware["BBX"].Values.Single().Single().Version);
+            Assert.Equal(new VersionNumber("3.4.5"), fwl.OwlFirmware["BLD"].Single().Version);
+            Assert.Equal(new VersionNumber("1.48"), fwl.EMFirmware["GT"]["EM8/GT1"].Single().Version);
+            Assert.Equal(new VersionNumber("1.23"), fwl.DigiFirmware["IRDX"].Single().Version);
+            Assert.Empty(fwl.PartnerFirmware);
+            Assert.Equal("broken.zip", fwl.SkippedFiles.Single().Key.Name);
+        }
+
+        [Fact]
+        public void HeadersGiveVersionOemAndType()
+        {
+            var raven = new RavenFirmware(QRaven("raven-a-override-ovm.firmware", "fentavo", "5.2.1"));
+            var quetzal = new QuetzalFirmware(Quetzal("r04-b.firmware", "abcd", "2.0.1"));
+            var owl = new OwlFirmware(Owl("owl.zip", "SPO", "3.1.0"));
+            var bb = new BBFirmware(BlackBird("bb.zip", "firmware.bb", "ZZQ", "1.00.7"));
+            var em = new EMFirmware(EmV2("em.zip", "2.15b", "EM40/SC9"));
+            var digi = new DigiFirmware(Digi("digi.zip", "1.05", "WXG"));
+
+            Assert.Equal(("BEL", new VersionNumber("5.2.1", true)), (raven.OEM, raven.Version));
+            Assert.Equal("ABC", quetzal.OEM);
+            Assert.Equal(("SPK", "SPK"), (owl.SwType, owl.OEM));
+            Assert.Equal(("ZZQ", new VersionNumber("1.00.7", true)), (bb.OEM, bb.Version));
+            Assert.Equal(("SC", "EM40/SC9", new VersionNumber("2.15b")), (em.OEM, em.SwType, em.Version));
+            Assert.Equal(("firmware.em2", "webdata.bn2"), (em.FirmwareFileName, em.WebdataFileName));
+            Assert.Equal(("WXG", "WXG", "image.bin"), (digi.SwType, digi.OEM, digi.FirmwareFileName));
+            Assert.Equal(Tagged("1.05", "WXG"), digi.GetFirmwareImage());
+        }
+
+        [Fact]
+        public void EntryNamesDecideTheFamily()
+        {
+            // A ".firmware" entry with a BlackBird marker is BlackBird even when it also holds "r04".
+            BlackBird("a.zip", "bb15-r04.firmware", "BBA", "1.00.1");
+            // Webdata first: the first recognised entry decides, here EM.
+            Zip("b.zip", ("webdata.bin", new byte[] { 1 }), ("firmware.img", Tagged("1.50", "EM8/CPI2")));
+            // Nothing recognised: ignored, not skipped.
+            Zip("c.zip", ("readme.txt", Ascii("hello")));
+
+            FirmwareList fwl = Scan();
+
+            Assert.True(fwl.BlackBirdFirmware.ContainsKey("BBA"));
+            Assert.True(fwl.EMFirmware["CPI"].ContainsKey("EM8/CPI2"));
+            Assert.Empty(fwl.SkippedFiles);
+        }
+
+        [Fact]
+        public void SamePackageFoundTwiceIsKeptOnce()
+        {
+            Digi("digi.zip", "1.23", "IRDX");
+            Digi("copy/digi.zip", "1.23", "IRDX");
+            Digi("copy/older.zip", "1.10", "IRDX");
+
+            List<IFirmware> list = Scan(-1).DigiFirmware["IRDX"];
+
+            Assert.Equal(new[] { new VersionNumber("1.10"), new VersionNumber("1.23") }, list.Select(f => f.Version));
+        }
+
+        [Fact]
+        public void GetNewestFirmwareKeepsInsideInclusiveBounds()
+        {
+            IList<IFirmware> fws = new[] { "1.10", "1.20", "1.30" }
+                .Select(v => (IFirmware)new DigiFirmware(Digi("d" + v + ".zip", v, "IRDX"))).ToList();
+
+            Assert.Same(fws[2], FirmwareList.GetNewestFirmware(fws));
+            Assert.Same(fws[2], FirmwareList.GetNewestFirmware(fws, new VersionNumber("1.20")));
+            Assert.Same(fws[1], FirmwareList.GetNewestFirmware(fws, new VersionNumber("1.15"), new VersionNumber("1.20")));
+            Assert.Null(FirmwareList.GetNewestFirmware(fws, new VersionNumber("1.40"), null));
+            Assert.Throws<FenvaRexException>(() => FirmwareList.GetNewestFirmware(fws, new VersionNumber("1.30"), new VersionNumber("1.10")));
+        }
+
+        [Fact]
+        public void GetAllFirmwareFindsTheDevicesFirmware()
+        {
+            // A 2.x EM base image (OEM == type) is listed once for every layout of its OEM.
+            EmV2("em-base.zip", "2.15", "GT");
+            Quetzal("r04-old.firmware", "zalbezo", "1.0.0");
+            Quetzal("r04-new.firmware", "zalbezo", "1.2.0");
+            FirmwareList fwl = Scan();
+
+            List<IFirmware> em = fwl.GetAllFirmware("GT", "EM8/GT1", HardwareType.EM, new VersionNumber("2.10"));
+            Assert.Equal(("GT", "EM8/GT1", new VersionNumber("2.15")), (em.Single().OEM, em.Single().SwType, em.Single().Version));
+            Assert.False(fwl.EMFirmware["GT"].ContainsKey("GT"));
+            Assert.Empty(fwl.GetAllFirmware("GT", "EM8/NOPE1", HardwareType.EM, null));
+
+            // Quetzal units are offered only their own version or newer.
+            string swType = fwl.QuetzalFirmware["ZAL"].Keys.Single();
+            Assert.Equal(2, fwl.GetAllFirmware("ZAL", swType, HardwareType.Quetzal, null).Count);
+            Assert.Equal(new VersionNumber("1.2.0", true), fwl.GetAllFirmware("ZAL", swType, HardwareType.Quetzal, new VersionNumber("1.1.0", true)).Single().Version);
+        }
+    }
+}

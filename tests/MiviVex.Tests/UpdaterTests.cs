@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using DorteVel;
+using DorteVel.Collections.Generic;
+using FenvaRex.Devices;
+using RenroTor;
+using Updater;
+using Xunit;
+
+namespace MiviVex.Tests
+{
+    public class UpdaterTests
+    {
+        private static readonly ManualResetEvent NotCancelled = new ManualResetEvent(false);
+
+        private static SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>> Ip(string host, params string[] userPasswords)
+        {
+            var credentials = new List<NetworkCredential>();
+            for(int i = 0; i < userPasswords.Length; i += 2)
+                credentials.Add(new NetworkCredential(userPasswords[i], userPasswords[i + 1]));
+            return new SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>(new NetworkLocation(host), credentials);
+        }
+
+        private static IList<SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>> Read(string text)
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(path, text);
+                return IPFile.ProcessIPsFile(path, null, NotCancelled);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        private static UpdaterMainWindow NewWindow()
+        {
+            return new UpdaterMainWindow(new UpdaterConfig("MiviVex", "MiviVex", null, null));
+        }
+
+        private static void Invoke(UpdaterMainWindow window, string handler)
+        {
+            typeof(UpdaterMainWindow).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
+                                     .Invoke(window, new object[] {null, EventArgs.Empty});
+        }
+
+        [Fact]
+        public void SavedIPsFileReadsBackTheSameUnitsAndCredentials()
+        {
+            var units = new List<GDevice>
+            {
+                new GDevice(new NetworkLocation("10.0.0.1"), null, new[] {new NetworkCredential("admin", "pw 1"), new NetworkCredential("user", "")}),
+                new GDevice(new NetworkLocation("unit-a", 443, true), null, null),
+                new GDevice(new NetworkLocation("unit-b", 8443, true), null, null),
+                new GDevice(new NetworkLocation("unit-c", 8080, false), null, null),
+            };
+            var stream = new MemoryStream();
+            IPFile.WriteIPsFile(stream, units, "<ASU v1.0>");
+
+            var read = Read(System.Text.Encoding.UTF8.GetString(stream.ToArray()));
+
+            Assert.Equal(units.Select(u => u.Address.ToString()), read.Select(r => r.Key.ToString()));
+            Assert.Equal(new[] {"admin:pw 1", "user:"}, read[0].Value.Select(c => c.UserName + ":" + c.Password));
+            Assert.True(read[2].Key.UseHTTPS);
+            Assert.Equal(8443, read[2].Key.Port);
+            Assert.Empty(read[3].Value);
+        }
+
+        [Fact]
+        public void PlainListIsReadAndBadLineIsNamed()
+        {
+            var read = Read("10.0.0.5\r\n\r\n  unit-a:8080  \r\n(s) unit-b\r\n");
+            Assert.Equal(new[] {"10.0.0.5", "unit-a:8080", "(s) unit-b"}, read.Select(r => r.Key.ToString()));
+            Assert.Equal(443, read[2].Key.Port);
+
+            var ex = Assert.Throws<FormatException>(() => Read("10.0.0.5\nnot a host!\n"));
+            Assert.Contains("line 2", ex.Message);
+            Assert.Throws<FormatException>(() => Read("unit-a:port\n"));
+
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "10.0.0.5\n");
+            Assert.Empty(IPFile.ProcessIPsFile(path, null, new ManualResetEvent(true)));
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void AddMultipleIPsMergesDuplicatesIntoExistingUnits()
+        {
+            using(var window = NewWindow())
+            {
+                window.AddMultipleIPs(new List<SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>>
+                                          {Ip("10.0.0.1", "admin", "a"), Ip("10.0.0.2")}, new ProgressBar(), NotCancelled);
+
+                int added = window.AddMultipleIPs(new List<SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>>
+                                                      {Ip("10.0.0.3"), Ip("10.0.0.1", "admin", "b"), Ip("10.0.0.3", "root", "c"), Ip("10.0.0.1", "admin", "a")},
+                                                  new ProgressBar(), NotCancelled);
+
+                Assert.Equal(1, added);
+                Assert.Equal(new[] {"10.0.0.1", "10.0.0.2", "10.0.0.3"}, window.Units.Select(u => u.Key.Address.ToString()));
+                Assert.Equal(new[] {"a", "b"}, window.Units[0].Key.Credentials.Select(c => c.Password));
+                Assert.Equal(new[] {"root"}, window.Units[2].Key.Credentials.Select(c => c.UserName));
+                Assert.Equal(3, window.sw.Items.Count);
+            }
+        }
+
+        [Fact]
+        public void RemoveSuccessfulShiftsLaterIndexes()
+        {
+            using(var window = NewWindow())
+            {
+                var ips = Enumerable.Range(1, 5).Select(i => Ip("10.0.0." + i)).ToList();
+                window.AddMultipleIPs(ips, new ProgressBar(), NotCancelled);
+                window.Units[1].Value = true;
+                window.Units[3].Value = true;
+
+                Invoke(window, "RemoveSuccessfulToolStripMenuItem_Click");
+
+                Assert.Equal(new[] {"10.0.0.1", "10.0.0.3", "10.0.0.5"}, window.Units.Select(u => u.Key.Address.ToString()));
+                Assert.Equal(new[] {"10.0.0.1", "10.0.0.3", "10.0.0.5"}, window.sw.Items.Cast<ListViewItem>().Select(r => r.SubItems[1].Text));
+
+                Invoke(window, "RemoveFailedToolStripMenuItem_Click");
+                Assert.Empty(window.Units);
+                Assert.Empty(window.sw.Items);
+            }
+        }
+
+        [Fact]
+        public void SetButtonStateEnablesTheButtonsOfEachState()
+        {
+            // start, clear, load, add, save
+            var expected = new Dictionary<UpdaterMainWindow.ButtonState, bool[]>
+            {
+                {UpdaterMainWindow.ButtonState.Hidden, new[] {false, false, false, false, false}},
+                {UpdaterMainWindow.ButtonState.NoIPs, new[] {false, false, true, true, false}},
+                {UpdaterMainWindow.ButtonState.IpPresent, new[] {true, true, true, true, true}},
+                {UpdaterMainWindow.ButtonState.UpdatingList, new[] {false, false, false, false, false}},
+                {UpdaterMainWindow.ButtonState.PerformingUpdate, new[] {true, false, false, false, false}},
+                {UpdaterMainWindow.ButtonState.UpdateComplete, new[] {true, true, true, true, true}},
+                {UpdaterMainWindow.ButtonState.LoadingFirmware, new[] {false, false, false, false, false}},
+                {UpdaterMainWindow.ButtonState.NoFirmware, new[] {false, true, true, true, true}},
+            };
+            string[] buttons = {"startButton", "clearIPsButton", "loadIPFromsTxtButton", "addIPsButton", "saveIPstoTxtButton"};
+
+            using(var window = NewWindow())
+            {
+                foreach(var state in expected)
+                {
+                    // NoFirmware leaves clear and save as the previous state (IpPresent) had them.
+                    window.SetButtonState(UpdaterMainWindow.ButtonState.IpPresent);
+                    window.SetButtonState(state.Key);
+
+                    Assert.Equal(state.Value, buttons.Select(b => window.Controls[b].Enabled).ToArray());
+                    Assert.Equal(state.Key, window.CurrWindowState);
+                    Assert.Equal(UpdaterMainWindow.ButtonState.IpPresent, window.PrevWindowState);
+                }
+                Assert.Equal("Start", window.Controls["startButton"].Text);
+                window.SetButtonState(UpdaterMainWindow.ButtonState.PerformingUpdate);
+                Assert.Equal("Cancel", window.Controls["startButton"].Text);
+            }
+        }
+    }
+}
