@@ -285,7 +285,7 @@ namespace GarsaRel {
       case ErrorType.Fatal:
         message = "Fatal Error!!";
         break;
-      case ErrorType.Informational:
+      case ErrorType.Info:
         message = "Details:";
         break;
       }
