@@ -25,7 +25,7 @@ namespace MiviVex.Tests
             form.Controls.Add(sw);
             for (var i = 0; i < rows; i++)
             {
-                sw.InsertIp("10.0.0." + i);
+                sw.InsertIp("127.0.0." + i);
             }
             return sw;
         }

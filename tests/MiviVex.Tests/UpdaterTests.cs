@@ -57,7 +57,7 @@ namespace MiviVex.Tests
         {
             var units = new List<GDevice>
             {
-                new GDevice(new NetworkLocation("10.0.0.1"), null, new[] {new NetworkCredential("admin", "pw 1"), new NetworkCredential("user", "")}),
+                new GDevice(new NetworkLocation("127.0.0.1"), null, new[] {new NetworkCredential("admin", "pw 1"), new NetworkCredential("user", "")}),
                 new GDevice(new NetworkLocation("unit-a", 443, true), null, null),
                 new GDevice(new NetworkLocation("unit-b", 8443, true), null, null),
                 new GDevice(new NetworkLocation("unit-c", 8080, false), null, null),
@@ -77,16 +77,16 @@ namespace MiviVex.Tests
         [Fact]
         public void PlainListIsReadAndBadLineIsNamed()
         {
-            var read = Read("10.0.0.5\r\n\r\n  unit-a:8080  \r\n(s) unit-b\r\n");
-            Assert.Equal(new[] {"10.0.0.5", "unit-a:8080", "(s) unit-b"}, read.Select(r => r.Key.ToString()));
+            var read = Read("127.0.0.5\r\n\r\n  unit-a:8080  \r\n(s) unit-b\r\n");
+            Assert.Equal(new[] {"127.0.0.5", "unit-a:8080", "(s) unit-b"}, read.Select(r => r.Key.ToString()));
             Assert.Equal(443, read[2].Key.Port);
 
-            var ex = Assert.Throws<FormatException>(() => Read("10.0.0.5\nnot a host!\n"));
+            var ex = Assert.Throws<FormatException>(() => Read("127.0.0.5\nnot a host!\n"));
             Assert.Contains("line 2", ex.Message);
             Assert.Throws<FormatException>(() => Read("unit-a:port\n"));
 
             string path = Path.GetTempFileName();
-            File.WriteAllText(path, "10.0.0.5\n");
+            File.WriteAllText(path, "127.0.0.5\n");
             Assert.Empty(IPFile.ProcessIPsFile(path, null, new ManualResetEvent(true)));
             File.Delete(path);
         }
@@ -97,14 +97,14 @@ namespace MiviVex.Tests
             using(var window = NewWindow())
             {
                 window.AddMultipleIPs(new List<SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>>
-                                          {Ip("10.0.0.1", "admin", "a"), Ip("10.0.0.2")}, new ProgressBar(), NotCancelled);
+                                          {Ip("127.0.0.1", "admin", "a"), Ip("127.0.0.2")}, new ProgressBar(), NotCancelled);
 
                 int added = window.AddMultipleIPs(new List<SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>>
-                                                      {Ip("10.0.0.3"), Ip("10.0.0.1", "admin", "b"), Ip("10.0.0.3", "root", "c"), Ip("10.0.0.1", "admin", "a")},
+                                                      {Ip("127.0.0.3"), Ip("127.0.0.1", "admin", "b"), Ip("127.0.0.3", "root", "c"), Ip("127.0.0.1", "admin", "a")},
                                                   new ProgressBar(), NotCancelled);
 
                 Assert.Equal(1, added);
-                Assert.Equal(new[] {"10.0.0.1", "10.0.0.2", "10.0.0.3"}, window.Units.Select(u => u.Key.Address.ToString()));
+                Assert.Equal(new[] {"127.0.0.1", "127.0.0.2", "127.0.0.3"}, window.Units.Select(u => u.Key.Address.ToString()));
                 Assert.Equal(new[] {"a", "b"}, window.Units[0].Key.Credentials.Select(c => c.Password));
                 Assert.Equal(new[] {"root"}, window.Units[2].Key.Credentials.Select(c => c.UserName));
                 Assert.Equal(3, window.sw.Items.Count);
@@ -116,15 +116,15 @@ namespace MiviVex.Tests
         {
             using(var window = NewWindow())
             {
-                var ips = Enumerable.Range(1, 5).Select(i => Ip("10.0.0." + i)).ToList();
+                var ips = Enumerable.Range(1, 5).Select(i => Ip("127.0.0." + i)).ToList();
                 window.AddMultipleIPs(ips, new ProgressBar(), NotCancelled);
                 window.Units[1].Value = true;
                 window.Units[3].Value = true;
 
                 Invoke(window, "RemoveSuccessfulToolStripMenuItem_Click");
 
-                Assert.Equal(new[] {"10.0.0.1", "10.0.0.3", "10.0.0.5"}, window.Units.Select(u => u.Key.Address.ToString()));
-                Assert.Equal(new[] {"10.0.0.1", "10.0.0.3", "10.0.0.5"}, window.sw.Items.Cast<ListViewItem>().Select(r => r.SubItems[1].Text));
+                Assert.Equal(new[] {"127.0.0.1", "127.0.0.3", "127.0.0.5"}, window.Units.Select(u => u.Key.Address.ToString()));
+                Assert.Equal(new[] {"127.0.0.1", "127.0.0.3", "127.0.0.5"}, window.sw.Items.Cast<ListViewItem>().Select(r => r.SubItems[1].Text));
 
                 Invoke(window, "RemoveFailedToolStripMenuItem_Click");
                 Assert.Empty(window.Units);

@@ -54,11 +54,11 @@ namespace GALVITEC.Forms
             }
             if (newer != null)
             {
-                MessageBox.Show(string.Format("Version {0} is available. This is version {1}.", newer, running), title,
+                MessageBox.Show(string.Format("{0} is available. This is {1}.", newer, running), title,
                                 MessageBoxButtons.OK, MessageBoxIcon.Information);
             } else
             {
-                MessageBox.Show(string.Format("Version {0} is the newest version.", running), title,
+                MessageBox.Show(string.Format("{0} is the newest version.", running), title,
                                 MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         }
