@@ -923,8 +923,12 @@ namespace Updater
                         "Updater Alert", MessageBoxButtons.OKCancel,
                         MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2);
 
+                    // A declined close leaves the run going, and a later Cancel keeps the window.
                     if(result == DialogResult.Cancel)
+                    {
+                        _closing = false;
                         return;
+                    }
                     SetupCancel();
                 }
             }
