@@ -168,19 +168,24 @@ namespace GarsaRel
         /// </summary>
         private void CloseButton_Click(object sender, EventArgs e)
         {
-            // The close button only hides the window, so the instance can be shown again from the
-            // error list.
-            this.Hide();
+            // A form shown as a dialog is closed, which ends the dialog and gives its owner back.
+            // Otherwise the close button only hides the window, so the instance can be shown again
+            // from the error list.
+            if (Modal)
+                Close();
+            else
+                this.Hide();
         }
 
         /// <summary>
-        /// Hide the form if it is closed by the user and not by the ExceptionManager.
+        /// Hide the form if it is closed by the user and not by the ExceptionManager, unless it is a dialog.
         /// </summary>
         private void ExceptionForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // A user close is turned into a hide so the form survives for reuse. Other close
-            // reasons, such as the list form closing it, still dispose of it.
-            if (e.CloseReason == CloseReason.UserClosing)
+            // A user close of a form not shown as a dialog is turned into a hide so the form
+            // survives for reuse. A dialog closes, and other close reasons, such as the list form
+            // closing it, still dispose of it.
+            if (e.CloseReason == CloseReason.UserClosing && !Modal)
             {
                 e.Cancel = true;
                 this.Hide();

@@ -30,8 +30,8 @@ namespace RenroTor
         private const int AckTimeout = 2000;
 
         /// <summary>
-        /// The port the unit takes requests on; TFTP's well-known port unless a setting points it
-        /// elsewhere.
+        /// The port the unit takes requests on: TFTP's well-known port. Only the tests set it, to
+        /// the port of a loopback server of their own.
         /// </summary>
         internal static int ServerPort = 69;
 

@@ -1,8 +1,8 @@
 // Stand-in for a networked unit. No unit is rebuilt here: this is a small loopback HTTP server that
 // answers the pages the program's device code reads, the way that code reads them, so the program can
 // be run and tested without hardware. The family it plays is given by its console-id:
-//   "rq"  the JSON family: GET /data.xml is 404; POST /api/sys and /api answer
-//         {"retCode":0,"data":{"sys":{"platform":"rq","oem":..,"name":..,"version":..,"build":..}}};
+//   "rq", "r"  the JSON family: GET /data.xml is 404; POST /api/sys and /api answer
+//         {"retCode":0,"data":{"sys":{"platform":<console-id>,"oem":..,"name":..,"version":..,"build":..}}};
 //         POST /api/auth/<user> gives a token; POST /transfer/firmware takes the multipart firmware
 //         upload, after which the unit reports the version from the package's header line.
 //   other a data.xml family: GET /data.xml answers <server console-id=.. oem=.. name=.. version=..>,
@@ -24,7 +24,7 @@ namespace StandIn
     /// </summary>
     public class StandInUnit : IDisposable
     {
-        private const string JsonConsoleId = "rq";
+        private static readonly string[] JsonConsoleIds = { "rq", "r" };
         private readonly HttpListener _listener = new HttpListener();
         private readonly object _lock = new object();
         private string _token;
@@ -47,7 +47,7 @@ namespace StandIn
 
         private bool IsJson
         {
-            get { return ConsoleId == JsonConsoleId; }
+            get { return Array.IndexOf(JsonConsoleIds, ConsoleId) >= 0; }
         }
 
         public void Dispose()

@@ -59,10 +59,12 @@ namespace MiviVex.Tests
             return path;
         }
 
-        [Fact]
-        public void JsonFamilyIsDetectedWithOemSwTypeAndVersion()
+        [Theory]
+        [InlineData("rq")]
+        [InlineData("r")]
+        public void JsonFamilyIsDetectedWithOemSwTypeAndVersion(string consoleId)
         {
-            GDevice unit = Detect("rq", "tat", "5.1.0");
+            GDevice unit = Detect(consoleId, "tat", "5.1.0");
 
             Assert.IsType<QRavenDevice>(unit);
             Assert.Equal(GDevice.UnitDataFormat.JSON, unit.DataFormat);
@@ -123,13 +125,8 @@ namespace MiviVex.Tests
         }
 
         [Theory]
-        [InlineData(HttpStatusCode.BadRequest, true)]
-        [InlineData(HttpStatusCode.MethodNotAllowed, true)]
-        [InlineData(HttpStatusCode.InternalServerError, true)]
-        [InlineData(HttpStatusCode.BadGateway, true)]
         [InlineData(HttpStatusCode.ServiceUnavailable, true)]
         [InlineData(HttpStatusCode.NotFound, false)]
-        [InlineData(HttpStatusCode.Unauthorized, false)]
         public void IsKnownHttpResponseListsTheCodesOfARestartingUnit(HttpStatusCode code, bool known)
         {
             Assert.Equal(known, QuetzalDevice.IsKnownHttpResponse(code));

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using DorteVel;
 using FenvaRex;
 using FenvaRex.Devices;
@@ -12,6 +14,7 @@ using GALVITEC;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Tar;
 using ICSharpCode.SharpZipLib.Zip;
+using Updater;
 using Xunit;
 
 namespace MiviVex.Tests
@@ -160,6 +163,32 @@ namespace MiviVex.Tests
         }
 
         [Fact]
+        public void ViewAvailableListsThePackagesByGenerationAndTheSkippedFile()
+        {
+            QRaven("raven-qr-override-ovm.firmware", "zalbezo", "5.1.0");
+            EmV1("em.zip", "1.48", "EM8/GT1");
+            File.WriteAllText(Path.Combine(_dir, "broken.zip"), "not a zip");
+            string[] generations = null, em = null, skipped = null;
+            using (var window = new UpdaterMainWindow(new UpdaterConfig("MiviVex", "MiviVex", null, null)))
+            {
+                typeof(UpdaterMainWindow).GetProperty("Firmware", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, Scan());
+                UpdaterTests.WhenShown<GMDevGUI.Forms.FirmwareTreeForm>(f =>
+                {
+                    TreeNode root = UpdaterTests.Find<TreeView>(f, "firmwareTree").Nodes[0];
+                    generations = root.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
+                    em = root.Nodes["Current-Only"].Nodes["GT"].Nodes["EM8/GT1"].Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
+                    skipped = root.Nodes["Skipped"].Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
+                    f.Close();
+                });
+                typeof(UpdaterMainWindow).GetMethod("viewAvailableToolStripMenuItem_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(window, new object[] { null, EventArgs.Empty });
+            }
+
+            Assert.Equal(new[] { "v5 (1)", "Current-Only (1)", "Skipped Files (1)" }, generations);
+            Assert.Equal("em.zip", em[0]);
+            Assert.Equal(new[] { Path.Combine(_dir, "broken.zip") }, skipped);
+        }
+
+        [Fact]
         public void HeadersGiveVersionOemAndType()
         {
             var raven = new RavenFirmware(QRaven("raven-a-override-ovm.firmware", "fentavo", "5.2.1"));
@@ -226,6 +255,9 @@ namespace MiviVex.Tests
         {
             // A 2.x EM base image (OEM == type) is listed once for every layout of its OEM.
             EmV2("em-base.zip", "2.15", "GT");
+            // Types whose letters are not their OEM's code are filed under the OEM whose table holds them.
+            EmV1("sra.zip", "1.40", "EM8/SOLROTIA1");
+            EmV1("dps.zip", "1.40", "EM8/ELMERA2");
             Quetzal("r04-old.firmware", "zalbezo", "1.0.0");
             Quetzal("r04-new.firmware", "zalbezo", "1.2.0");
             FirmwareList fwl = Scan();
@@ -233,6 +265,10 @@ namespace MiviVex.Tests
             List<IFirmware> em = fwl.GetAllFirmware("GT", "EM8/GT1", HardwareType.EM, new VersionNumber("2.10"));
             Assert.Equal(("GT", "EM8/GT1", new VersionNumber("2.15")), (em.Single().OEM, em.Single().SwType, em.Single().Version));
             Assert.False(fwl.EMFirmware["GT"].ContainsKey("GT"));
+            Assert.Equal(new[] { "DPS", "GT", "SRA" }, fwl.EMFirmware.Keys.OrderBy(k => k));
+            Assert.Single(fwl.GetAllFirmware("GT", "EM8/GT3P-80", HardwareType.EM, new VersionNumber("2.10")));
+            Assert.Single(fwl.GetAllFirmware("SRA", "EM8/SOLROTIA1", HardwareType.EM, new VersionNumber("1.30")));
+            Assert.Single(fwl.GetAllFirmware("DPS", "EM8/ELMERA2", HardwareType.EM, new VersionNumber("1.30")));
             Assert.Empty(fwl.GetAllFirmware("GT", "EM8/NOPE1", HardwareType.EM, null));
 
             // Quetzal units are offered only their own version or newer.

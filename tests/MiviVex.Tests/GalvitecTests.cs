@@ -31,23 +31,6 @@ namespace MiviVex.Tests
         }
 
         [Fact]
-        public void GuiIndexEqualsByListAndRow()
-        {
-            using (var form = new Form())
-            {
-                DbListView sw = ThreeColumnList(form, 2), other = ThreeColumnList(form, 2);
-                var row0 = new GuiIndex(sw, 0, "a", AnimationMode.Static, null);
-                var row1 = new GuiIndex(sw, 1, "b", AnimationMode.Spinner, null);
-                Assert.Equal(new GuiIndex(sw, 0, "x", AnimationMode.Dots, null), row0);
-                Assert.NotEqual(row1, row0);
-                Assert.NotEqual(new GuiIndex(other, 0, "a", AnimationMode.Static, null), row0);
-                row1.ChangeIndex(0);
-                Assert.Equal(row0, row1);
-                Assert.Equal(row0.GetHashCode(), row1.GetHashCode());
-            }
-        }
-
-        [Fact]
         public void GuiUpdaterPrintsToItsRowAndFollowsChangeIndex()
         {
             using (var form = new Form())

@@ -9,8 +9,12 @@ using System.Windows.Forms;
 using DorteVel;
 using DorteVel.Collections.Generic;
 using FenvaRex.Devices;
+using GALVITEC.Controls;
+using GALVITEC.Forms;
+using GarsaRel;
 using RenroTor;
 using Updater;
+using Updater.Properties;
 using Xunit;
 
 namespace MiviVex.Tests
@@ -50,6 +54,41 @@ namespace MiviVex.Tests
         {
             typeof(UpdaterMainWindow).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
                                      .Invoke(window, new object[] {null, EventArgs.Empty});
+        }
+
+        /// <summary>Acts on the dialog of type T once it shows, as a user would.</summary>
+        internal static void WhenShown<T>(Action<T> act) where T : Form
+        {
+            var timer = new System.Windows.Forms.Timer {Interval = 50};
+            timer.Tick += (s, e) =>
+            {
+                T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if(form == null)
+                    return;
+                timer.Dispose();
+                act(form);
+            };
+            timer.Start();
+        }
+
+        internal static T Find<T>(Form form, string name) where T : Control
+        {
+            return (T)form.Controls.Find(name, true).Single();
+        }
+
+        [Fact]
+        public void ClosedErrorDialogLeavesItsOwnerEnabled()
+        {
+            using(var owner = new Form())
+            {
+                owner.Show();
+                ExceptionManager.Init(owner);
+                WhenShown<ExceptionForm>(ef => Find<Button>(ef, "_closeButton").PerformClick());
+
+                ExceptionManager.ShowNonFatalException(new IOException("The specified path is not of a legal form (empty)."), ExceptionManager.ErrorType.Error);
+
+                Assert.True(owner.Enabled);
+            }
         }
 
         [Fact]
@@ -130,6 +169,91 @@ namespace MiviVex.Tests
                 Assert.Empty(window.Units);
                 Assert.Empty(window.sw.Items);
             }
+        }
+
+        [Fact]
+        public void CredentialsGivenApplyToTheSelectedUnitsOnly()
+        {
+            using(var window = NewWindow())
+            {
+                window.AddMultipleIPs(new List<SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>>
+                                          {Ip("127.0.0.1", "admin", "a"), Ip("127.0.0.2", "admin", "a"), Ip("127.0.0.3")}, new ProgressBar(), NotCancelled);
+                window.sw.Items[0].Selected = true;
+                window.sw.Items[2].Selected = true;
+                WhenShown<MultiCredentialsForm>(f =>
+                {
+                    foreach(ListViewItem item in Find<DbListView>(f, "unitList").Items)
+                        item.Selected = true;
+                    Find<ComboBox>(f, "credentialBox").Text = "root";
+                    Find<TextBox>(f, "passwordTextBox").Text = "secret";
+                    Find<Button>(f, "applyButton").PerformClick();
+                    Find<Button>(f, "closeButton").PerformClick();
+                });
+
+                Invoke(window, "AddChangeCredentialsToolStripMenuItem_Click");
+
+                Assert.Equal(new[] {"root:secret", "admin:a", "root:secret"},
+                             window.Units.Select(u => string.Join(",", u.Key.Credentials.Select(c => c.UserName + ":" + c.Password))));
+            }
+        }
+
+        [Fact]
+        public void SettingsOkSavesTheValuesAndReloadsAChangedFolder()
+        {
+            Settings settings = Settings.Default;
+            var (local, folder, threads) = (settings.UseLocalDirectory, settings.UserFirmwareDirectory, settings.MaxUserUpdateThreads);
+            string dir = Path.Combine(Path.GetTempPath(), "settingstest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "raven-5.1.0-override-ovm.firmware"),
+                              "{\"platform\":\"quetzal\",\"type\":\"release\",\"oem\":\"zalbezo\",\"version\":\"5.1.0\"}\r\nIMAGE");
+            try
+            {
+                using(var window = NewWindow())
+                {
+                    WhenShown<SettingsPanel>(f =>
+                    {
+                        Find<CheckBox>(f, "useLocalDirectoryCheckBox").Checked = false;
+                        Find<TextBox>(f, "firmwareDirectoryTextBox").Text = dir;
+                        Find<NumericUpDown>(f, "threadsUpDown").Value = 3;
+                        Find<Button>(f, "okButton").PerformClick();
+                    });
+
+                    Invoke(window, "SettingsToolStripMenuItem_Click");
+                    for(int i = 0; i < 200 && window.Firmware.RavenFirmware.Count == 0; i++)
+                    {
+                        Application.DoEvents();
+                        Thread.Sleep(50);
+                    }
+
+                    Assert.Equal("GEI", window.Firmware.RavenFirmware.Keys.Single());
+                }
+                settings.Reload();
+                Assert.Equal((false, dir, 3m), (settings.UseLocalDirectory, settings.UserFirmwareDirectory, settings.MaxUserUpdateThreads));
+            }
+            finally
+            {
+                (settings.UseLocalDirectory, settings.UserFirmwareDirectory, settings.MaxUserUpdateThreads) = (local, folder, threads);
+                settings.Save();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void AboutShowsTheProgramsTitleAndVersion()
+        {
+            string[] shown = null;
+            using(var window = NewWindow())
+            {
+                WhenShown<StandardAboutBox>(f =>
+                {
+                    shown = new[] {f.Text, Find<Label>(f, "titleLabel").Text, Find<Label>(f, "versionLabel").Text};
+                    Find<Button>(f, "okButton").PerformClick();
+                });
+
+                Invoke(window, "AboutToolStripMenuItem_Click");
+            }
+
+            Assert.Equal(new[] {"About MiviVex", "MiviVex", "Version " + typeof(UpdaterMainWindow).Assembly.GetName().Version}, shown);
         }
 
         [Fact]

@@ -105,7 +105,7 @@ namespace FenvaRex.Devices
                 case HardwareType.BlackBirdName: return new BBDevice(a, d, p, true, c, f);
                 case HardwareType.QuetzalName: return new QuetzalDevice(a, d, p, true, c, f);
                 case HardwareType.QRavenName: return new QRavenDevice(a, d, p, true, c, f);
-                case HardwareType.RavenName: return new RavenDevice(a, d, p, true, c, f);
+                case HardwareType.RavenName: return new QRavenDevice(a, d, p, true, c, f);
                 default: return null;
             }
         }

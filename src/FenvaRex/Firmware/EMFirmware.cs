@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using FenvaRex.Devices;
@@ -33,7 +34,8 @@ namespace FenvaRex.Firmware
 		private static readonly Regex BuildTag = new Regex(@"@@@(\d\.\d\d+?\S{0,})@@@(\S.+?)@@@");
 
 		/// <summary>
-		/// A software type such as "EM8/GT3P-80" names its OEM by the letters after the slash.
+		/// A software type that no OEM's meter table holds, such as "EM40/SC9", names its OEM by
+		/// the letters after the slash.
 		/// </summary>
 		private static readonly Regex SwTypeOEM = new Regex(@"^[^/]+/([A-Za-z]+)");
 
@@ -165,12 +167,14 @@ namespace FenvaRex.Firmware
 		/// </summary>
 		internal static OEMandSWType ParseOEMandSWType(string swType)
 		{
+			// The OEM whose meter table holds the type, as SRA holds "EM8/SOLROTIA1".
+			string oem = MeterLayout.EMDeviceMappings.Where(t => t.Value.ContainsKey(swType ?? "")).Select(t => t.Key).FirstOrDefault();
 			Match m = SwTypeOEM.Match(swType ?? "");
-			if (!m.Success)
+			if (oem == null && !m.Success)
 			{
 				throw new FormatException(String.Format("Cannot determine OEM of software type \"{0}\".", swType));
 			}
-			return new OEMandSWType { OEM = m.Groups[1].Value.ToUpperInvariant(), FirmwareName = swType };
+			return new OEMandSWType { OEM = oem ?? m.Groups[1].Value.ToUpperInvariant(), FirmwareName = swType };
 		}
 
 		public int CompareTo(EMFirmware other)

@@ -1,7 +1,7 @@
 using System.Drawing;
-using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using GarsaRel;
 
 namespace GALVITEC.Forms
 {
@@ -20,11 +20,8 @@ namespace GALVITEC.Forms
             // The entry assembly is the program; a host without one (such as a test runner) falls
             // back to this assembly.
             Assembly assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-            var titleAttribute = (AssemblyTitleAttribute) assembly.GetCustomAttribute(typeof(AssemblyTitleAttribute));
             var copyrightAttribute = (AssemblyCopyrightAttribute) assembly.GetCustomAttribute(typeof(AssemblyCopyrightAttribute));
-            string title = titleAttribute != null && titleAttribute.Title != string.Empty
-                               ? titleAttribute.Title
-                               : Path.GetFileNameWithoutExtension(assembly.Location);
+            string title = AssemblyInfo.AssemblyTitle;
 
             Text = "About " + title;
             Icon = icon;

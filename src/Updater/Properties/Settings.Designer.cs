@@ -30,7 +30,7 @@ namespace Updater.Properties {
                 return ((decimal)(this["MaxUserUpdateThreads"]));
             }
             set {
-                this["MaxUserUpdateThreads"] = value < 1 ? 1 : value;
+                this["MaxUserUpdateThreads"] = value;
             }
         }
 

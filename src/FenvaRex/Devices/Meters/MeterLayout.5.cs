@@ -77,7 +77,7 @@ namespace FenvaRex.Devices.Meters
         /// <summary>
         /// Meter layouts for each product code, grouped into sets of device mappings.
         /// </summary>
-        private static readonly IDictionary<string, IDictionary<string, EMLayout>> EMDeviceMappings =
+        internal static readonly IDictionary<string, IDictionary<string, EMLayout>> EMDeviceMappings =
             GenerateEMDeviceMappings();
 
         private static IDictionary<string, EMLayout> GenerateSyreliaEMDeviceMappings()
@@ -232,7 +232,7 @@ namespace FenvaRex.Devices.Meters
         /// <summary>
         /// The known Energy Monitor layouts.
         /// </summary>
-        private enum EMLayout
+        internal enum EMLayout
         {
             Layout_1,
             Layout_1_120,
