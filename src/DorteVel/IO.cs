@@ -77,7 +77,12 @@ namespace DorteVel
         if (zipEntry == null)
           throw new FileNotFoundException(string.Format("{0} not found Zip Stream.", targetFile.Name));
 
-        var buffer = ReadData(zipInputStream, byteLimit, startPosition);
+        // The entry is copied out first: the zip stream's Length is the size in the entry's local
+        // header, which a streamed zip leaves unknown.
+        var entryStream = new MemoryStream();
+        zipInputStream.CopyTo(entryStream);
+        entryStream.Position = 0;
+        var buffer = ReadData(entryStream, byteLimit, startPosition);
         return buffer;
       }
       finally
@@ -179,13 +184,13 @@ namespace DorteVel
     private static byte[] ReadData(this Stream fs, long byteLimit=-1, long startPosition=0)
     {
       // startPosition is clamped to the range 0 to Length; a byteLimit of zero or less means the
-      // stream's full Length.
+      // rest of the stream from startPosition.
       if (startPosition < 0)
         startPosition = 0;
       else if (startPosition > fs.Length)
         startPosition = fs.Length;
       if (byteLimit <= 0)
-        byteLimit = fs.Length;
+        byteLimit = fs.Length - startPosition;
 
       var skippedBytes = fs.SkipForward(startPosition);
       // A short skip raises IOException instead of returning data from the wrong offset.
@@ -246,9 +251,9 @@ namespace DorteVel
       {
         try
         {
+          using (var completed = new ManualResetEvent(false))
           using (var pump = new WebPagePump())
           {
-            var completed = new ManualResetEvent(false);
             pump.Completed += wb =>
             {
               wb.Print();

@@ -61,7 +61,7 @@ namespace DorteVel
 
       // Each Entry holds the key as text and the value's assembly-qualified type name, which must
       // resolve and be assignable to TValue.
-      while (reader.ReadToFollowing(entryelem))
+      while (reader.IsStartElement(entryelem))
       {
         reader.MoveToAttribute(keyatt);
         TKey key = (TKey)Convert.ChangeType(reader.GetAttribute(keyatt), typeof(TKey));
@@ -71,11 +71,10 @@ namespace DorteVel
           throw new InvalidOperationException(string.Format(
             "Entry type \"{0}\" is not compatible with {1}.",
             reader.GetAttribute(typatt), typeof(TValue).FullName));
-        // These two reads step from the Entry start tag onto the value's own element, where the
-        // type-specific serializer must begin.
-        reader.Read();
+        // Steps from the Entry start tag onto the value's own element, where the type-specific
+        // serializer must begin.
+        reader.ReadStartElement(entryelem);
         //at value
-        reader.Read();
         var valueSerializer = new XmlSerializer(valtype);
         var value = (TValue)valueSerializer.Deserialize(reader);
         // A key repeated in the XML replaces the earlier value instead of throwing.
@@ -83,7 +82,10 @@ namespace DorteVel
           Add(key, value);
         else
           this[key] = value;
+        reader.ReadEndElement();
       }
+      // The Dictionary end tag is read too, so the caller goes on after it.
+      reader.ReadEndElement();
     }
 
     /// <summary>
@@ -94,8 +96,7 @@ namespace DorteVel
     /// </param>
     public void WriteXml(XmlWriter writer)
     {
-      writer.WriteStartDocument();
-      writer.WriteStartElement(dictelem);
+      // The caller has written the Dictionary start tag and writes its end tag.
       // Each entry records its value's runtime type so derived types round-trip; every value must
       // be non-null because GetType is called on it.
       foreach (var key in this.Keys)
@@ -115,9 +116,6 @@ namespace DorteVel
         valueSerializer.Serialize(writer, value);
         writer.WriteEndElement();
       }
-      writer.WriteEndElement();
-
-      writer.WriteEndDocument();
     }
 
     #endregion

@@ -280,8 +280,7 @@ namespace DorteVel
         }
 
         /// <summary>
-        /// Writes data from index, then pads with the padding byte so the output totals count bytes
-        /// when index is 0.
+        /// Writes data from index, then pads with the padding byte so the output totals count bytes.
         /// </summary>
         [DebuggerStepThrough]
         public static void Write(this BinaryWriter bw, byte[] data, int index, int count, byte padding)
@@ -290,7 +289,7 @@ namespace DorteVel
                 throw new NullReferenceException("Null BinaryWriter passed to Write.");
 
             bw.Write(data, index, data.Length - index);
-            bw.Write(padding, count - data.Length - index);
+            bw.Write(padding, count - (data.Length - index));
         }
 
         [DebuggerStepThrough]

@@ -8,7 +8,7 @@ namespace DorteVel
     {
         /// <summary>
         /// Requires a bit count that is a multiple of 8, so 24 bits give 3 bytes; bit j of each
-        /// group lands in bit j of its byte.
+        /// group lands in bit j of its byte. Big endian puts the last group's byte first.
         /// </summary>
         [DebuggerStepThrough]
         public static byte[] GetBytes(this BitArray bits, Endianness e)
@@ -27,7 +27,7 @@ namespace DorteVel
             {
                 for (int i = ret.Length - 1; i >= 0; --i)
                     for (int j = 0; j < 8; ++j)
-                        ret[i] = Convert.ToByte(ret[i] | (Convert.ToInt32(bits.Get(i * 8 + j)) << j));
+                        ret[i] = Convert.ToByte(ret[i] | (Convert.ToInt32(bits.Get((ret.Length - 1 - i) * 8 + j)) << j));
             }
             return ret;
         }

@@ -303,8 +303,17 @@ namespace DorteVel {
          }
       }
 
+      /// <summary>
+      /// Hashes only the fields that Equals(x, y) always compares: ZeroPad, BetaLower and the case of
+      /// BetaRev are left out, and so is Rev, since a Rev of -1 on x matches any revision.
+      /// </summary>
       public int GetHashCode(VersionNumber versionNumber) {
-         return versionNumber.GetHashCode();
+         unchecked {
+            int v = versionNumber.Major;
+            v = (v * 397) ^ versionNumber.Minor;
+            v = (v * 397) ^ (versionNumber.BetaRev != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(versionNumber.BetaRev) : 0);
+            return (v * 397) ^ versionNumber.ReleaseCandidate;
+         }
       }
 
       private sealed class VersionNumberEqualityComparer : IEqualityComparer<VersionNumber> {

@@ -52,6 +52,8 @@ namespace DorteVel {
          // A missing directory is not rejected here; the reader then reports the path as not
          // found.
          if(directory != "" && Directory.Exists(directory)) {
+            // Made full first, since the path combined below would otherwise resolve from inside it.
+            directory = Path.GetFullPath(directory);
             Directory.SetCurrentDirectory(directory);
          }
          try {
@@ -83,9 +85,9 @@ namespace DorteVel {
       }
 
       public static XmlReader CreateXmlValidatingReader(string fileName) {
-         // fileName becomes the base URI, which relative locations in the document resolve
-         // against.
-         var context = new XmlParserContext(null, null, "", "", "", "", fileName, "", XmlSpace.Default);
+         // The context names no base URI, so the one XmlReader.Create makes of fileName is used, and
+         // relative locations in the document resolve against it.
+         var context = new XmlParserContext(null, null, "", "", "", "", "", "", XmlSpace.Default);
          try {
             return XmlReader.Create(fileName, ValidatorSettings, context);
          }

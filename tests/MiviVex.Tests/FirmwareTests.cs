@@ -225,6 +225,32 @@ namespace MiviVex.Tests
             Assert.Empty(fwl.SkippedFiles);
         }
 
+        /// <summary>Stands in for a pipe: a zip streamed into it keeps each entry's sizes after its data.</summary>
+        private sealed class Unseekable : MemoryStream
+        {
+            public override bool CanSeek => false;
+        }
+
+        [Fact]
+        public void StreamedPackageIsListed()
+        {
+            var zip = new Unseekable();
+            using (var zos = new ZipOutputStream(zip) { IsStreamOwner = false })
+            {
+                foreach (var (entry, data) in new[] { ("firmware.em2", Tagged("2.15b", "EM40/SC9")), ("webdata.bn2", new byte[] { 1, 2, 3 }) })
+                {
+                    zos.PutNextEntry(new ZipEntry(entry));
+                    zos.Write(data, 0, data.Length);
+                }
+            }
+            File.WriteAllBytes(Path.Combine(_dir, "em.zip"), zip.ToArray());
+
+            FirmwareList fwl = Scan();
+
+            Assert.Empty(fwl.SkippedFiles);
+            Assert.True(fwl.EMFirmware["SC"].ContainsKey("EM40/SC9"));
+        }
+
         [Fact]
         public void SamePackageFoundTwiceIsKeptOnce()
         {

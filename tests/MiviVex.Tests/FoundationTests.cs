@@ -15,8 +15,8 @@ using Xunit;
 namespace MiviVex.Tests
 {
     /// <summary>
-    /// The foundation layers' network clients against loopback peers written here, and the
-    /// thread pool batch wait.
+    /// The foundation layers' network clients against loopback peers written here, the thread
+    /// pool batch wait, and the file, XML, bit and version helpers.
     /// </summary>
     public class FoundationTests
     {
@@ -262,6 +262,77 @@ namespace MiviVex.Tests
             Assert.Equal("-pre1", beta.BetaRev);
             Assert.Equal(0, beta.ReleaseCandidate);
             Assert.True(new DorteVel.VersionNumber("4.3.1") > rc);
+        }
+
+        [Fact]
+        public void FileReadFromAStartPositionHoldsTheRestOfTheFile()
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(path, Encoding.ASCII.GetBytes("firmware"));
+                Assert.Equal(Encoding.ASCII.GetBytes("mware"), DorteVel.IO.ReadFileFromDisk(path, -1, 3));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void BitArrayBytesInEitherByteOrder()
+        {
+            var bits = new System.Collections.BitArray(new byte[] { 1, 2, 3 });
+
+            Assert.Equal(new byte[] { 1, 2, 3 }, DorteVel.UtilExtensions.GetBytes(bits, DorteVel.Endianness.Little));
+            Assert.Equal(new byte[] { 3, 2, 1 }, DorteVel.UtilExtensions.GetBytes(bits, DorteVel.Endianness.Big));
+        }
+
+        [Fact]
+        public void XmlFileLoadsFromARelativeFolder()
+        {
+            string cwd = Directory.GetCurrentDirectory();
+            string folder = "xmltest-" + Guid.NewGuid().ToString("N");
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            try
+            {
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "a.xsd"), "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\"><xs:element name=\"string\" type=\"xs:string\"/></xs:schema>");
+                File.WriteAllText(Path.Combine(folder, "a.xml"), "<string xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:noNamespaceSchemaLocation=\"a.xsd\">hello</string>");
+
+                Assert.Equal("hello", DorteVel.Xml.DeserializeXmlFile<string>("a.xml", folder));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+                Directory.SetCurrentDirectory(cwd);
+            }
+        }
+
+        [Fact]
+        public void SerializableDictionaryRoundTripsInsideAnotherElement()
+        {
+            var dictionary = new DorteVel.SerializableDictionary<string, int> { { "a", 1 }, { "b", 2 } };
+            var text = new StringWriter();
+            using (var writer = System.Xml.XmlWriter.Create(text))
+            {
+                // As XmlSerializer does: the member's element is written around WriteXml.
+                writer.WriteStartElement("Settings");
+                writer.WriteStartElement("Map");
+                dictionary.WriteXml(writer);
+                writer.WriteEndElement();
+                writer.WriteElementString("After", "x");
+                writer.WriteEndElement();
+            }
+
+            var read = new DorteVel.SerializableDictionary<string, int>();
+            using (var reader = System.Xml.XmlReader.Create(new StringReader(text.ToString())))
+            {
+                reader.ReadStartElement("Settings");
+                read.ReadXml(reader);
+                Assert.Equal("x", reader.ReadElementString("After"));
+            }
+            Assert.Equal(dictionary, read);
         }
     }
 }
