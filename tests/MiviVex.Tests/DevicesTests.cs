@@ -2,10 +2,12 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using DorteVel.Exceptions;
 using FenvaRex;
 using FenvaRex.Devices;
+using FenvaRex.Devices.Xml.Parse;
 using FenvaRex.Firmware;
 using RenroTor;
 using StandIn;
@@ -122,6 +124,21 @@ namespace MiviVex.Tests
             unit.AddFirmware(new IFirmware[] { newer, newer });
             Assert.Single(unit.AvailableFirmware);
             Assert.Throws<FormatException>(() => unit.AddFirmware(new IFirmware[] { new RavenFirmware(Package("tate", "5.2.0", "raven")) }));
+        }
+
+        /// <summary>
+        /// data.xml as UpdateUnitData parses it: a self-closing devices, outlets or device element
+        /// leaves the element after it to be read in its turn.
+        /// </summary>
+        [Theory]
+        [InlineData("<devices/><outlets><outlet num=\"1\"/></outlets>", 1, 1, 0)]
+        [InlineData("<outlets/><relays><relay num=\"1\"/></relays>", 1, 0, 1)]
+        [InlineData("<devices><device index=\"0\" available=\"1\"/><device index=\"1\" available=\"1\"><field key=\"t\" value=\"1\"/></device></devices>", 3, 0, 0)]
+        public void SelfClosingElementsInDataXmlLoseNothingAfterThem(string body, int sensors, int outlets, int relays)
+        {
+            var data = XmlDataParse.Parse(new MemoryStream(Encoding.UTF8.GetBytes("<server console-id=\"chh\">" + body + "</server>")));
+
+            Assert.Equal((sensors, outlets, relays), (data.Count, data[-1].Outlets.Count, data[-1].Relays.Count));
         }
 
         [Theory]

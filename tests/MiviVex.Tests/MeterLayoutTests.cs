@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using FenvaRex;
@@ -44,6 +45,15 @@ namespace MiviVex.Tests
                 Assert.Equal(0xFF, bin[end]);
                 Assert.NotEqual(0xFF, bin[end - 1]);
             }
+        }
+
+        [Fact]
+        public void LEDCodesArePaddedWithBlanks()
+        {
+            var ms = new MemoryStream();
+            new BinaryWriter(ms).Write(new[] { new MeterLayout.LEDDisplayCode("12") }, 3, true);
+
+            Assert.Equal(new byte[] { 0xBB, 0x68 }.Concat(Enumerable.Repeat((byte)0xFF, 10)), ms.ToArray());
         }
 
         [Fact]

@@ -50,11 +50,13 @@ namespace FenvaRex.Devices {
                         // padded to two digits, so format 3 of type "X" becomes oem_X.03.bin.
                         foreach (MeterLayout.EMBinaryFormat format in Enum.GetValues(typeof(MeterLayout.EMBinaryFormat))) {
                             String fileName = String.Format("oem_{0}.{1:D2}.bin", data.FirmwareType, (int)format);
+                            // The binary is built before its file is opened, so a build that throws
+                            // leaves no open file behind.
                             // FileMode.Create overwrites a file of the same name, so files from an
                             // earlier run are replaced rather than appended.
+                            Byte[] output = data.GetEMBinary(format);
                             BinaryWriter writer =
                                 new BinaryWriter(new FileStream(Path.Combine(outputDirectory, fileName), FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
-                            Byte[] output = data.GetEMBinary(format);
                             writer.Write(output);
                             writer.Close();
                         }
@@ -62,29 +64,30 @@ namespace FenvaRex.Devices {
                     else {
                         // The data-manager files always carry version 01 and differ only by
                         // suffix; four binaries are written per firmware, one for each
-                        // DMBinaryFormat used.
+                        // DMBinaryFormat used. As above, each binary is built before its file is
+                        // opened.
                         String fileName = String.Format("oem_{0}.{1:D2}_web.bin", data.DMFirmwareType, (ushort)1);
+                        Byte[] output = data.GetDMBinary(MeterLayout.DMBinaryFormat.Web, null);
                         BinaryWriter writer =
                             new BinaryWriter(new FileStream(Path.Combine(outputDirectory, fileName), FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
-                        Byte[] output = data.GetDMBinary(MeterLayout.DMBinaryFormat.Web, null);
                         writer.Write(output);
                         writer.Close();
 
                         fileName = String.Format("oem_{0}.{1:D2}_owl.bin", data.DMFirmwareType, (ushort)1);
-                        writer = new BinaryWriter(new FileStream(Path.Combine(outputDirectory, fileName), FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
                         output = data.GetDMBinary(MeterLayout.DMBinaryFormat.OwlData, null);
+                        writer = new BinaryWriter(new FileStream(Path.Combine(outputDirectory, fileName), FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
                         writer.Write(output);
                         writer.Close();
 
                         fileName = String.Format("oem_{0}.{1:D2}_pic.bin", data.DMFirmwareType, (ushort)1);
-                        writer = new BinaryWriter(new FileStream(Path.Combine(outputDirectory, fileName), FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
                         output = data.GetDMBinary(MeterLayout.DMBinaryFormat.PICConfig, null);
+                        writer = new BinaryWriter(new FileStream(Path.Combine(outputDirectory, fileName), FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
                         writer.Write(output);
                         writer.Close();
 
                         fileName = String.Format("oem_{0}.{1:D2}_serial.bin", data.DMFirmwareType, (ushort)1);
-                        writer = new BinaryWriter(new FileStream(Path.Combine(outputDirectory, fileName), FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
                         output = data.GetDMBinary(MeterLayout.DMBinaryFormat.SerialData, null);
+                        writer = new BinaryWriter(new FileStream(Path.Combine(outputDirectory, fileName), FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
                         writer.Write(output);
                         writer.Close();
                     }

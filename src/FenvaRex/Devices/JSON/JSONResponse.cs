@@ -115,7 +115,7 @@ namespace FenvaRex.Devices.JSON
                     // so the message still shows something. A JSON null here becomes an empty
                     // string.
                     payload.Add(JsonResponse<Dictionary<String, String>>.OriginalStringKey, 
-                        data.HasValues ? data.Value<String>() :
+                        data.HasValues ? data.ToString() :
                         data.Type != JTokenType.Null ? data.ToString() : String.Empty
                         );
                 }

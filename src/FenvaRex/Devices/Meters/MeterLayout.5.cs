@@ -346,7 +346,7 @@ namespace FenvaRex.Devices.Meters
             /// <summary>
             /// These are single-bit masks for the segments inside an LEDChars byte.
             /// </summary>
-            A_SEG = 0x01, E_SEG = 0x02, B_SEG = 0x04, F_SEG = 0x08, D_SEG = 0x10, C_SEG = 0x40, G_SEG = 0x80, DP_SEG = 0xDF
+            A_SEG = 0x01, E_SEG = 0x02, B_SEG = 0x04, F_SEG = 0x08, D_SEG = 0x10, C_SEG = 0x40, G_SEG = 0x80, DP_SEG = 0x20
         }
 
         /// <summary>
@@ -570,10 +570,9 @@ namespace FenvaRex.Devices.Meters
                 // written in all.
                 for (; i < maxLength; ++i)
                 {
-                    // The padding bytes are zero, not NO_DIG (0xFF), so padded slots differ from
-                    // the blanks the string constructor produces. This call uses a Write(byte,
-                    // int) overload that is not shown here.
-                    bw.Write((byte)0, 4);
+                    // Each padded slot is four NO_DIG (0xFF) bytes, the same blanks the string
+                    // constructor produces.
+                    bw.Write((byte)MeterLayout.LEDChars.NO_DIG, 4);
                 }
             }
         }

@@ -89,6 +89,7 @@ namespace FenvaRex.Devices.Meters
 				catch (NullReferenceException e)
 				{
 					Logger.Error(e);
+					throw;
 				}
 			}
 

@@ -219,39 +219,39 @@ namespace FenvaRex.Devices.Xml {
 			av = new Sensor.AttributeValue();
 			av.KeyValue = "Volts-RMS-Gain";
 			av.NiceName = String.Format("{0} Volts RMS Gain", ownName);
-			// The gains are formatted to four decimals with the current culture, so 1.5 becomes
-			// "1.5000" and the decimal separator depends on the locale.
-			av.Value = VoltsRmsGain.ToString("F4");
+			// The gains are formatted to four decimals with the invariant culture, like the other
+			// values, so 1.5 becomes "1.5000" on every machine.
+			av.Value = VoltsRmsGain.ToString("F4", CultureSettings.Culture);
 			retValue.Add(av.KeyValue, av);
 
 			av = new Sensor.AttributeValue();
 			av.KeyValue = "Volts-Inst-Gain";
 			av.NiceName = String.Format("{0} Volts Instantaneous Gain", ownName);
-			av.Value = this.VoltsInstGain.ToString("F4");
+			av.Value = this.VoltsInstGain.ToString("F4", CultureSettings.Culture);
 			retValue.Add(av.KeyValue, av);
 
 			av = new Sensor.AttributeValue();
 			av.KeyValue = "Amps-60Hz-Gain";
 			av.NiceName = String.Format("{0} Amps 60Hz Gain", ownName);
-			av.Value = this.Amps60HzGain.ToString("F4");
+			av.Value = this.Amps60HzGain.ToString("F4", CultureSettings.Culture);
 			retValue.Add(av.KeyValue, av);
 
 			av = new Sensor.AttributeValue();
 			av.KeyValue = "Amps-50Hz-Gain";
 			av.NiceName = String.Format("{0} Amps 50Hz Gain", ownName);
-			av.Value = this.Amps50HzGain.ToString("F4");
+			av.Value = this.Amps50HzGain.ToString("F4", CultureSettings.Culture);
 			retValue.Add(av.KeyValue, av);
 
 			av = new Sensor.AttributeValue();
 			av.KeyValue = "Pwr-60Hz-Gain";
 			av.NiceName = String.Format("{0} Power 60Hz Gain", ownName);
-			av.Value = this.Power60HzGain.ToString("F4");
+			av.Value = this.Power60HzGain.ToString("F4", CultureSettings.Culture);
 			retValue.Add(av.KeyValue, av);
 
 			av = new Sensor.AttributeValue();
 			av.KeyValue = "Pwr-50Hz-Gain";
 			av.NiceName = String.Format("{0} Power 50Hz Gain", ownName);
-			av.Value = this.Power50HzGain.ToString("F4");
+			av.Value = this.Power50HzGain.ToString("F4", CultureSettings.Culture);
 			retValue.Add(av.KeyValue, av);
 			return retValue;
 		}

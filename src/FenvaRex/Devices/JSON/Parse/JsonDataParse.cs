@@ -63,6 +63,12 @@ namespace FenvaRex.Devices.JSON.Parse
                     Sensor serverInfo = new Sensor("Server Information", "-1", -1);
                     sensors.Add(serverInfo);
 
+                    // A reply with no "data" key, such as an error reply, is no unit data.
+                    if (document["data"] == null)
+                    {
+                        throw new JsonException("No data in the response.");
+                    }
+
                     // Some responses put the system data straight under "data" with no "sys"
                     // child. Wrapping it as data.sys lets the handlers below read both layouts the
                     // same way. After the wrap, "conf" and "dev" no longer exist, so only

@@ -151,10 +151,16 @@ namespace FenvaRex.Devices.Xml.Parse
 
         /// <summary>
         /// Reads consecutive device elements. The loop ends at the first node that is not an
-        /// element, which is normally the closing devices tag.
+        /// element, which is normally the closing devices tag. A self-closing devices element has
+        /// none, so the element after it is left to the caller.
         /// </summary>
         private static void HandleDevices(XmlReader reader, IList<Sensor> sensors)
         {
+            if (reader.IsEmptyElement)
+            {
+                return;
+            }
+
 			while (reader.Read() && reader.NodeType == XmlNodeType.Element) 
             {
                 Logger.Debug("Handling {0}", reader.Name);
@@ -191,6 +197,13 @@ namespace FenvaRex.Devices.Xml.Parse
         	var outletsList = new SortedDictionary<int, Outlet>();
         	outletsList.Clear();
         	
+            // A self-closing outlets element has no outlets; reading on would take the next
+            // sibling element.
+            if (reader.IsEmptyElement)
+            {
+                return;
+            }
+
             // The loop stops at the first node that is not an outlet element.
             while (reader.Read() && reader.NodeType == XmlNodeType.Element && reader.Name == "outlet") 
             {
@@ -224,6 +237,11 @@ namespace FenvaRex.Devices.Xml.Parse
             var relaysList = new SortedDictionary<int, Relay>();
         	relaysList.Clear();
         	
+            if (reader.IsEmptyElement)
+            {
+                return;
+            }
+
             while (reader.Read() && reader.NodeType == XmlNodeType.Element && reader.Name == "relay") 
             {
                 Logger.Debug("Handling relay");
@@ -263,8 +281,10 @@ namespace FenvaRex.Devices.Xml.Parse
             }
 
 			// Fields, outlets and relays are read until the first node that is not an element. The
-			// device is added only after all of its children have been read.
-			while (reader.Read() && reader.NodeType == XmlNodeType.Element) 
+			// device is added only after all of its children have been read. A self-closing device
+			// has no children, and the next device stays for HandleDevices.
+			bool hasChildren = !reader.IsEmptyElement;
+			while (hasChildren && reader.Read() && reader.NodeType == XmlNodeType.Element) 
             {
                 Logger.Debug("Handling {0}", reader.Name);
 
