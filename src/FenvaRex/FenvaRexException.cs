@@ -67,8 +67,10 @@ namespace FenvaRex {
 			set {
 				_address = value;
 				// Setting Address also overwrites PortNumber with the location's port, so set
-				// PortNumber after Address if they must differ.
-				_portNumber = value.Port;
+				// PortNumber after Address if they must differ. A null Address leaves it as it is.
+				if ( value != null ) {
+					_portNumber = value.Port;
+				}
 			}
 		}
 		#endregion

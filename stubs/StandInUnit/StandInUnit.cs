@@ -5,10 +5,13 @@
 //         {"retCode":0,"data":{"sys":{"platform":<console-id>,"oem":..,"name":..,"version":..,"build":..}}};
 //         POST /api/auth/<user> gives a token; POST /transfer/firmware takes the multipart firmware
 //         upload, after which the unit reports the version from the package's header line.
+//         GET /misc/appCfg.json answers in the later format, without "meastypes", and
+//         GET /misc/meastypes.json holds the measurement types.
 //   other a data.xml family: GET /data.xml answers <server console-id=.. oem=.. name=.. version=..>,
 //         and GET / names the OEM in the Server header ("<oem> Embedded Web Server").
 // Start: mono StandInUnit.exe <port> <console-id> [oem] [version]
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Security;
@@ -44,6 +47,11 @@ namespace StandIn
         public string Oem { get; private set; }
         public string Version { get; private set; }
         public string Build { get; private set; }
+
+        /// <summary>
+        /// retCodes that the next API reads answer with instead of data, as a restarting unit does.
+        /// </summary>
+        public Queue<int> BusyRetCodes { get; } = new Queue<int>();
 
         private bool IsJson
         {
@@ -86,6 +94,10 @@ namespace StandIn
                         Send(response, 200, "text/xml", DataXml());
                     else if (post && IsJson && (path == "/api/sys" || path == "/api"))
                         Send(response, 200, "application/json", ApiGet(body));
+                    else if (!post && IsJson && path == "/misc/appCfg.json")
+                        Send(response, 200, "application/json", "{\"version\":2}");
+                    else if (!post && IsJson && path == "/misc/meastypes.json")
+                        Send(response, 200, "application/json", "{\"temp\":{\"name\":\"Temperature\",\"units\":\"C\",\"min\":-40,\"max\":125}}");
                     else if (post && IsJson && path.StartsWith("/api/auth/"))
                         Send(response, 200, "application/json", Login());
                     else if (post && IsJson && path == "/transfer/firmware")
@@ -125,6 +137,8 @@ namespace StandIn
             }
             if ((string)command["cmd"] != "get")
                 return Reply(4000, "Invalid Input", null);
+            if (BusyRetCodes.Count > 0)
+                return Reply(BusyRetCodes.Dequeue(), "Busy", null);
             var sys = new JObject(new JProperty("platform", ConsoleId), new JProperty("oem", Oem), new JProperty("name", "stand-in"),
                                   new JProperty("version", Version), new JProperty("build", Build));
             return Reply(0, null, new JObject(new JProperty("sys", sys)));

@@ -71,6 +71,29 @@ namespace MiviVex.Tests
             Assert.Equal("TAT", unit.OEM);
             Assert.Equal("release", unit.SwType);
             Assert.Equal("v5.1.0", unit.Version.ToString());
+
+            // appCfg.json is of the later format, so the types come from meastypes.json.
+            Assert.True(unit.UpdateUnitData(false));
+            Assert.Equal("Temperature", unit.MeasurementTypes["temp"].Name);
+        }
+
+        /// <summary>
+        /// A restarting unit answers its first reads with API code 5000, or with other error codes,
+        /// before it gives data again.
+        /// </summary>
+        [Theory]
+        [InlineData(5000, 1)]
+        [InlineData(2000, 3)]
+        public void WaitForDevicePresenceWaitsOutApiErrorsOfARestartingUnit(int retCode, int replies)
+        {
+            GDevice unit = Detect("rq", "TAT", "5.1.0");
+            for (var i = 0; i < replies; i++)
+            {
+                _unit.BusyRetCodes.Enqueue(retCode);
+            }
+
+            Assert.True(unit.WaitForDevicePresence(-1, 2, 2));
+            Assert.Empty(_unit.BusyRetCodes);
         }
 
         [Fact]

@@ -458,14 +458,16 @@ namespace FenvaRex.Devices {
             if (fsResponse.Code == HttpStatusCode.OK) {
                 Dictionary<string, Dictionary<string, string>> dict =
                     JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(fsResponse.Response);
+                string manufacturer = null;
                 try {
                     // Manufacturer names missing from MfgToOemDictionary, or a missing "info" or
-                    // "manufacturer" key, end up as the wrapped exception. The message lookup
-                    // itself can then throw again.
-                    fs_OEM = MfgToOemDictionary[dict["info"]["manufacturer"]];
+                    // "manufacturer" key, end up as the wrapped exception. The message shows the
+                    // name only if it was read.
+                    manufacturer = dict["info"]["manufacturer"];
+                    fs_OEM = MfgToOemDictionary[manufacturer];
                 } catch (Exception e) {
                     throw new FenvaRexException(
-                        string.Format("Could not match OEM \"{0}\" in MfgToOemDictionary.", dict["info"]["manufacturer"]),
+                        string.Format("Could not match OEM \"{0}\" in MfgToOemDictionary.", manufacturer),
                         e);
                 }
             }

@@ -658,6 +658,7 @@ namespace FenvaRex.Devices
                             try
                             {
                                 verificationFtp.Open(this.Address, passwords[0].UserName, passwords[0].Password, this.UnitAllowPassiveMode);
+                                migrationComplete = true;
                             }
                             catch (FTP.FTPException ex)
                             {

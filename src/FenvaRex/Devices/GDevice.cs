@@ -649,12 +649,12 @@ namespace FenvaRex.Devices
                                     JToken retobj;
                                     try
                                     {
-                                        // The NullReferenceException catch below covers an empty
+                                        // The JsonReaderException catch below covers an empty
                                         // body on a 200 response, which can happen while the unit
                                         // is starting up.
                                         retobj = JToken.Parse(response.Response);
                                     }
-                                    catch (NullReferenceException)
+                                    catch (JsonReaderException)
                                     {
                                         //Retry the post after 3 seconds.
                                         i++;
@@ -666,8 +666,8 @@ namespace FenvaRex.Devices
                                             continue;
                                         }
                                         // After the third try the exception escapes both loops,
-                                        // because only JsonException and HTTPException are caught
-                                        // further out.
+                                        // as the JsonException catch below finds the tries used
+                                        // up and rethrows it.
                                         throw;
                                     }
                                     JToken retCode = retobj["retCode"];
@@ -890,11 +890,14 @@ namespace FenvaRex.Devices
             if (response.Code == HttpStatusCode.OK)
             {
                 var octLines = JObject.Parse(response.Response);
-                // If appCfg.json returns 200 but has no "meastypes" key, this throws instead of
-                // falling back to meastypes.json.
-                Dictionary<string, MeasType> measTypes = octLines["meastypes"].ToObject<Dictionary<String, MeasType>>();
-                MeasurementTypes = measTypes;
-                return; 
+                // An appCfg.json without a "meastypes" key is of the later format, which keeps
+                // them in meastypes.json.
+                if (octLines["meastypes"] != null)
+                {
+                    Dictionary<string, MeasType> measTypes = octLines["meastypes"].ToObject<Dictionary<String, MeasType>>();
+                    MeasurementTypes = measTypes;
+                    return; 
+                }
             }
 
             // might be late version of appCfg.json
@@ -1028,6 +1031,11 @@ namespace FenvaRex.Devices
                     // returns without any countdown.
                     UpdateUnitData(apiSysOnly);
                 }
+                catch (FenvaRexException)
+                {
+                    // Thrown for API code 5000 while the unit is still restarting.
+                    needUpdate = true;
+                }
                 catch (HTTPException e)
                 {
                     // Known, timeout and 404 codes are read as "still coming up". Any other code
@@ -1042,6 +1050,10 @@ namespace FenvaRex.Devices
                     }
                 }
                 catch (XmlException)
+                {
+                    needUpdate = true;
+                }
+                catch (Newtonsoft.Json.JsonException)
                 {
                     needUpdate = true;
                 }
@@ -1111,7 +1123,7 @@ namespace FenvaRex.Devices
         /// <returns></returns>
         protected Boolean WaitForDeviceDropout(Int32 deviceNumber, Int32 totalWaitTime, Int32 attempts, Boolean updateUnitData = true)
         {
-            // endTime is computed from the raw totalWaitTime before the defaulting below.
+            // endTime is computed again if totalWaitTime is defaulted below.
             DateTime startTime = DateTime.UtcNow;
             DateTime endTime = startTime.AddSeconds(totalWaitTime);
             AnimationMode oldMode = ActivePrinter.Mode;
@@ -1127,6 +1139,7 @@ namespace FenvaRex.Devices
             if (totalWaitTime <= 0)
             {
                 totalWaitTime = 30; // some safe default
+                endTime = startTime.AddSeconds(totalWaitTime);
             }
 
             if (updateUnitData)

@@ -637,6 +637,7 @@ namespace FenvaRex.Devices
 						ping = HttpCheckUnit();
 						if(!ping) Thread.Sleep(250);
 					}
+					ret = ret || ping;
 				}
 			}
 			catch

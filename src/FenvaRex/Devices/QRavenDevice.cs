@@ -47,10 +47,9 @@ namespace FenvaRex.Devices
         public QRavenDevice(NetworkLocation address, IndexedList<int, Sensor> xmlData, GuiUpdater printer, bool httpAlive, IEnumerable<NetworkCredential> credentials, GDevice.UnitDataFormat dataFormat)
             : base(address, xmlData, printer, httpAlive, credentials, dataFormat)
         {
-            // The waits are longer only when the executing assembly's full name equals "ASU"
-            // exactly. Assembly.ToString() returns the full display name, including version and
-            // culture, so check this comparison before relying on the longer network timings.
-            _networkEnvironment = Assembly.GetExecutingAssembly().ToString() == "ASU";
+            // The waits are longer only when the executing assembly is named "ASU". The simple
+            // name is compared, as the full display name also holds version and culture.
+            _networkEnvironment = Assembly.GetExecutingAssembly().GetName().Name == "ASU";
         }
 
         ~QRavenDevice()

@@ -117,7 +117,7 @@ namespace FenvaRex.Devices
         {
             // This flag selects between the short test timings and the longer network timings for
             // all reboot and presence waits.
-            _networkEnvironment = System.Reflection.Assembly.GetExecutingAssembly().ToString() == "ASU";
+            _networkEnvironment = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name == "ASU";
 
             if (!_networkEnvironment)
                 AllowStreamingMode = true;

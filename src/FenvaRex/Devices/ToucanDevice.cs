@@ -48,6 +48,11 @@ namespace FenvaRex.Devices
         /// Seconds to wait after the bootloader reports "ok" before data is read again.
         /// </summary>
         private const int RebootReinitWaitTime = 20;
+        /// <summary>
+        /// Seconds a unit may stay in its bootloader before the wait gives up, as long as the
+        /// firmware upload waits for it to drop out.
+        /// </summary>
+        private const int BootloaderWaitTime = 600;
 
         private string _apiToken;
 
@@ -167,10 +172,12 @@ namespace FenvaRex.Devices
                     ActivePrinter.Mode = AnimationMode.Spinner;
 
                     // Polls every 250 ms with sys-only reads and no nested bootloader check, which
-                    // avoids recursing into this method; there is no timeout, so a state other
-                    // than "ok" blocks here.
+                    // avoids recursing into this method, until the state is "ok" or the wait ends.
+                    DateTime endTime = DateTime.UtcNow.AddSeconds(BootloaderWaitTime);
                     do
                     {
+                        if (DateTime.UtcNow > endTime)
+                            throw new FenvaRexException(string.Format("Unit {0} stayed in its bootloader: {1}", Address.Host, bootMsg), Address);
                         ActivePrinter.Text = bootMsg;
                         Thread.Sleep(250);      // wait to watch device config and bootloader time
                         UpdateUnitData(token, false, true);
