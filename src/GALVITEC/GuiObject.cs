@@ -146,7 +146,7 @@ namespace GALVITEC {
 
     [DebuggerStepThrough]
     internal static GuiObject GetInstance(System.Windows.Forms.Control c, string m, AnimationMode md, bool spinnerOnly = false) {
-      return new GuiControl(c, m, md);
+      return new GuiControl(c, m, spinnerOnly ? AnimationMode.SpinnerOnly : md);
     }
 
     [DebuggerStepThrough]

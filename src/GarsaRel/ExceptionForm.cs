@@ -226,7 +226,9 @@ namespace GarsaRel
             int borderWidth = 0;
             // MeasureString returns floating point sizes, which are rounded before they are used
             // in the integer layout.
-            var labelSize = CreateGraphics().MeasureString(ExcTextLabel.Text, this.Font);
+            SizeF labelSize;
+            using (var graphics = CreateGraphics())
+                labelSize = graphics.MeasureString(ExcTextLabel.Text, this.Font);
 
             /* Add manual calcs due to Anchors making designer code calcs useless.  */
             var clientRec = RectangleToScreen(this.ClientRectangle);

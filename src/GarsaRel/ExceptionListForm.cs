@@ -49,13 +49,14 @@ namespace GarsaRel
             // Automatically switch to the exception window
             if (_nextMouseUpIsDouble)
             {
-                // The port name would be in this slot
-                string portName = item.SubItems[1].Text;
-                // An empty port name means the row is not an error entry, so it is ignored.
-                if (0 < portName.Length)
+                // The item ID is in the hidden first column
+                string idText = item.SubItems[0].Text;
+                // An empty ID means the row is not an error entry, so it is ignored; an error
+                // added without a port name has an ID too.
+                if (0 < idText.Length)
                 {
                     // Lookup the item ID
-                    var id = Int32.Parse(item.SubItems[0].Text);
+                    var id = Int32.Parse(idText);
 
                     // Attempt to show the exception form associated with this entry
                     if (_exceptionForms.ContainsKey(id))

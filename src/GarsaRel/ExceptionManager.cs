@@ -135,7 +135,7 @@ namespace GarsaRel {
     /// </summary>
     public static void Reset() {
       CheckParent();
-      if (_parent.InvokeRequired) {
+      if (_parent != null && _parent.InvokeRequired) {
         Action reset = Reset;
         _parent.BeginInvoke(reset);
       }
@@ -177,8 +177,11 @@ namespace GarsaRel {
       }
     }
 
-    // Overrides to allow for no excDetail string (error Detail = string.Empty)
-    public static void Show(DisplayType dType, ErrorType errType, string excText, string portName = null) {
+    // Overrides to allow for no excDetail string (error Detail = string.Empty) and no port name;
+    // a port name alone goes to the overload above with an empty detail, so that a detail passed
+    // after the text is not taken for a port name.
+    public static void Show(DisplayType dType, ErrorType errType, string excText) {
+      string portName = null;
       switch (dType) {
       case DisplayType.List:
         AddExceptionToListForm(portName, errType, excText, string.Empty);
@@ -196,7 +199,7 @@ namespace GarsaRel {
     /// </summary>
     private static void ShowSingleException(string title, ErrorType errType, string excText, string excDetail) {
       CheckParent();
-      if (_parent.InvokeRequired) {
+      if (_parent != null && _parent.InvokeRequired) {
         Action<string, ErrorType, string, string> caller = ShowSingleException;
         _parent.BeginInvoke(caller, title, errType, excText, excDetail);
         return;
@@ -213,14 +216,15 @@ namespace GarsaRel {
     /// </summary>
     private static void AddExceptionToListForm(string portName, ErrorType errType, string excText, string excDetail) {
       CheckParent();
-      if (_parent.InvokeRequired) {
+      if (_parent != null && _parent.InvokeRequired) {
         Action<string, ErrorType, string, string> caller = AddExceptionToListForm;
         // We don't need to wait for completion since we don't want to block the calling thread
         _parent.BeginInvoke(caller, new object[] { portName, errType, excText, excDetail });
         return;
       }
       lock (_addItemLock) {
-        if (_listForm == null) {
+        // A list form that the user closed with its close box is disposed, so a new one is built.
+        if (_listForm == null || _listForm.IsDisposed) {
           _listForm = new ExceptionListForm();
           _listForm.Show();
         }
@@ -256,11 +260,11 @@ namespace GarsaRel {
     }
 
     /// <summary>
-    /// Returns false when no list error has occurred since the last Reset; otherwise it shows the
-    /// existing list form.
+    /// Returns false when no list error has occurred since the last Reset or since the user closed
+    /// the list form; otherwise it shows the existing list form.
     /// </summary>
     public static bool DisplayExceptionList() {
-      if (_listForm == null) {
+      if (_listForm == null || _listForm.IsDisposed) {
         return false;
       }
       _listForm.Show();
@@ -320,7 +324,7 @@ namespace GarsaRel {
     /// <exception cref="Exception">Exceptions of this type should NEVER be ignored</exception>
     private static void CheckParent() {
       // Passes when either Init or InitGlobal has run. After InitGlobal alone, _parent is still
-      // null, so callers that then read _parent.InvokeRequired will throw.
+      // null, so callers run on the calling thread.
       if (_parent == null && !_globalInit) {
         throw new InvalidOperationException("Attempt to use ExceptionManager class before calling Init().");
       }
@@ -354,10 +358,16 @@ namespace GarsaRel {
           LogException(errorType, e.Message, e.ToString());
         }
         // A modal dialog must run on the parent's thread, so other threads post this call there
-        // and return without waiting.
-        if (_parent.InvokeRequired) {
+        // and return without waiting, except for a Fatal error, which waits for its dialog to
+        // close because the finally below exits the application.
+        if (_parent != null && _parent.InvokeRequired) {
           Action<Exception, ErrorType, bool> caller = GenericExceptionHandler;
-          _parent.BeginInvoke(caller, e, errorType, true);
+          if (errorType == ErrorType.Fatal) {
+            _parent.Invoke(caller, e, errorType, true);
+          }
+          else {
+            _parent.BeginInvoke(caller, e, errorType, true);
+          }
           return;
         }
         using (var ef = new ExceptionForm(AssemblyInfo.AssemblyTitle + " Error", errorType, e)) {
@@ -372,8 +382,8 @@ namespace GarsaRel {
       }
       finally {
         // Runs in finally, so a Fatal error exits even when no dialog could be shown. When the
-        // call was posted to the GUI thread, this still runs on the calling thread, so Exit may
-        // come before the dialog appears.
+        // call was passed to the GUI thread, this runs on the calling thread after the dialog
+        // has closed.
         if (errorType == ErrorType.Fatal) {
           //
           // Remove the exception handlers as a precaution in case we somehow

@@ -460,8 +460,8 @@ namespace Updater
                         if(dr == DialogResult.No)
                             return;
 
-                        var f = new MultiCredentialsForm(devsWithMultiCreds, _config);
-                        f.ShowDialog();
+                        using(var f = new MultiCredentialsForm(devsWithMultiCreds, _config))
+                            f.ShowDialog();
                     }
                 }
             }

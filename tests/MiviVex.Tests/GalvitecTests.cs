@@ -52,6 +52,26 @@ namespace MiviVex.Tests
         }
 
         [Fact]
+        public void TaskAndStatusColumnsOfTheTwoColumnLayouts()
+        {
+            using (var form = new Form())
+            {
+                DbListView sw = ThreeColumnList(form, 0);
+                // A task row that InsertTask added takes its later updates.
+                sw.ChangeLayout(DbListView.StatusWindowLayout.TwoColumn, new[] { "Task", "Status" });
+                int row = sw.InsertTask("Copying");
+                sw.UpdateTask("Verifying", row);
+                Assert.Equal("Verifying", sw.Items[row].SubItems[1].Text);
+
+                // The port and error list has three columns, so its status is the third.
+                sw.ChangeLayout(DbListView.StatusWindowLayout.TwoColumnFixed, new[] { "Port Name", "Exception Text" });
+                sw.InsertException("0", "COM3", "Timed out");
+                sw.SetStatus(0, "Retried");
+                Assert.Equal("Retried", sw.Items[0].SubItems[2].Text);
+            }
+        }
+
+        [Fact]
         public void ProgressBarSetupAndPerformStepFromWorkerThreads()
         {
             using (var form = new Form())

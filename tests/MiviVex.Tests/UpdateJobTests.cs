@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -87,6 +88,50 @@ namespace MiviVex.Tests
                 var bar = (ProgressBar)typeof(UpdaterMainWindow).GetField("updateProgressBar", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window);
                 Assert.Equal(6, bar.Maximum);
                 Assert.Equal(6, bar.Value);
+            }
+        }
+
+        [Fact]
+        public void DeclinedCloseThenCancelKeepsTheWindowOpen()
+        {
+            var address = Unit("GEI", "5.0.0");
+            using (var window = new UpdaterMainWindow(new UpdaterConfig("MiviVex", "MiviVex", null, null)))
+            {
+                window.Show();
+                for (int i = 0; i < 200 && window.CurrWindowState == UpdaterMainWindow.ButtonState.LoadingFirmware; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(50);
+                }
+                window.AddMultipleIPs(new List<SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>>
+                                          { new SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>(address, new List<NetworkCredential>()) },
+                                      new ProgressBar(), NotCancelled);
+                MethodInfo startButton = typeof(UpdaterMainWindow).GetMethod("StartButton_Click", BindingFlags.Instance | BindingFlags.NonPublic);
+                startButton.Invoke(window, new object[] { null, EventArgs.Empty });
+
+                // The user closes during the run, answers Cancel to "really close?", then presses Cancel.
+                var answer = new System.Windows.Forms.Timer { Interval = 50 };
+                answer.Tick += (s, e) =>
+                    {
+                        Form alert = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == "Updater Alert");
+                        if (alert != null)
+                            alert.Controls.OfType<Button>().OrderBy(b => b.Text != "Cancel").First().PerformClick();
+                    };
+                answer.Start();
+                window.Close();
+                startButton.Invoke(window, new object[] { null, EventArgs.Empty });
+                // A few spinner ticks more after the run ends, in which a wrong close would come.
+                for (int i = 0, after = 0; i < 200 && !window.IsDisposed && after < 10; i++)
+                {
+                    if (window.CurrWindowState == UpdaterMainWindow.ButtonState.UpdateComplete)
+                        after++;
+                    Application.DoEvents();
+                    Thread.Sleep(50);
+                }
+                answer.Dispose();
+
+                Assert.False(window.IsDisposed);
+                Assert.Equal(UpdaterMainWindow.ButtonState.UpdateComplete, window.CurrWindowState);
             }
         }
 

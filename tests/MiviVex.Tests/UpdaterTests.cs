@@ -92,6 +92,88 @@ namespace MiviVex.Tests
         }
 
         [Fact]
+        public void ErrorListOpensAnErrorsDetailAndIsBuiltAgainAfterItsCloseBox()
+        {
+            using(var owner = new Form())
+            {
+                owner.Show();
+                ExceptionManager.Init(owner);
+                ExceptionManager.Show(ExceptionManager.DisplayType.List, ExceptionManager.ErrorType.Error, "Timed out", "at step 3");
+                ExceptionListForm list = Application.OpenForms.OfType<ExceptionListForm>().Single();
+                ListViewItem row = Find<DbListView>(list, "ExceptionListWindow").Items[0];
+                Assert.Equal(new[] {"", "Timed out"}, new[] {row.SubItems[1].Text, row.SubItems[2].Text});
+
+                // A double click on the row opens the error's own window with its detail.
+                var click = new MouseEventArgs(MouseButtons.Left, 2, row.Bounds.X + row.Bounds.Width / 2, row.Bounds.Y + row.Bounds.Height / 2, 0);
+                foreach(string handler in new[] {"ExceptionListWindow_MouseDown", "ExceptionListWindow_MouseUp"})
+                    typeof(ExceptionListForm).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(list, new object[] {row.ListView, click});
+                ExceptionForm detail = Application.OpenForms.OfType<ExceptionForm>().Single(f => f.Visible);
+                Assert.Contains("at step 3", Find<TextBox>(detail, "ExcDetailTextBox").Text);
+
+                // The close box disposes the list; the next error is listed in a new one.
+                list.Close();
+                ExceptionManager.Show(ExceptionManager.DisplayType.List, ExceptionManager.ErrorType.Error, "Refused", "at step 1");
+                Assert.True(ExceptionManager.DisplayExceptionList());
+                list = Application.OpenForms.OfType<ExceptionListForm>().Single();
+                Assert.Equal("Refused", Find<DbListView>(list, "ExceptionListWindow").Items[0].SubItems[2].Text);
+                ExceptionManager.Reset();
+            }
+        }
+
+        [Fact]
+        public void ErrorShowsWithGlobalHandlersAloneAndFatalErrorOfAWorkerWaitsForItsDialog()
+        {
+            // Each runs in an application domain of its own, so that the global handlers and the
+            // exit that a fatal error makes stay there.
+            Assert.Equal("Firmware folder missing", InNewDomain(ShowWithGlobalInitOnly));
+            Assert.Equal("Disk full, owner open", InNewDomain(FatalErrorOfAWorker));
+        }
+
+        private static string InNewDomain(CrossAppDomainDelegate act)
+        {
+            AppDomain domain = AppDomain.CreateDomain("ExceptionManager", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(act);
+                return (string)domain.GetData("shown");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void ShowWithGlobalInitOnly()
+        {
+            ExceptionManager.InitGlobal();
+            ExceptionManager.Show(ExceptionManager.DisplayType.Form, ExceptionManager.ErrorType.Error, "Firmware folder missing");
+            ExceptionForm shown = Application.OpenForms.OfType<ExceptionForm>().Single();
+            AppDomain.CurrentDomain.SetData("shown", Find<Label>(shown, "ExcTextLabel").Text);
+            ExceptionManager.Reset();
+        }
+
+        private static void FatalErrorOfAWorker()
+        {
+            using(var owner = new Form())
+            {
+                owner.Show();
+                ExceptionManager.Init(owner);
+                WhenShown<ExceptionForm>(ef =>
+                {
+                    AppDomain.CurrentDomain.SetData("shown", Find<Label>(ef, "ExcTextLabel").Text + (owner.Visible ? ", owner open" : ", owner closed"));
+                    Find<Button>(ef, "_closeButton").PerformClick();
+                });
+                var worker = new Thread(() => ExceptionManager.FatalExceptionHandler(new IOException("Disk full")));
+                worker.Start();
+                for(int i = 0; i < 100 && (worker.IsAlive || AppDomain.CurrentDomain.GetData("shown") == null); i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(20);
+                }
+            }
+        }
+
+        [Fact]
         public void SavedIPsFileReadsBackTheSameUnitsAndCredentials()
         {
             var units = new List<GDevice>

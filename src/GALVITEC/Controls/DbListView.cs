@@ -110,7 +110,7 @@ namespace GALVITEC.Controls
             InsertNewRow(new ListViewItem(new[] { string.Empty, portName, string.Empty, string.Empty }));
         }
 
-        private delegate int InsertIpsCallBack(List<String> ips, ProgressBar p, ManualResetEvent cancel);
+        private delegate int InsertIpsCallBack(IList<String> ips, ProgressBar p, ManualResetEvent cancel);
 
         [DebuggerStepThrough]
         public int InsertIps(IList<String> ips, ProgressBar p, ManualResetEvent cancel)
@@ -152,7 +152,7 @@ namespace GALVITEC.Controls
             return count;
         }
 
-        private delegate int InsertIpHostsCallBack(List<IPHostEntry> ips, ProgressBar p,
+        private delegate int InsertIpHostsCallBack(IEnumerable<IPHostEntry> ips, ProgressBar p,
                                                    ManualResetEvent cancel);
 
         [DebuggerStepThrough]
@@ -177,9 +177,8 @@ namespace GALVITEC.Controls
                 var unitList = new List<String>();
                 foreach (var ip in ips)
                 {
-                    // This overload dereferences cancel without a null check, unlike the string
-                    // overload.
-                    if (!cancel.WaitOne(0, false))
+                    // As in the string overload, a null cancel event means no cancelling.
+                    if (cancel == null || !cancel.WaitOne(0, false))
                     {
                         unitList.Add(ip.HostName);
                     } else
@@ -262,9 +261,9 @@ namespace GALVITEC.Controls
         [DebuggerStepThrough]
         public void SetStatus(int index, string message)
         {
-            // Writes to the last column of the current layout, for example index 3 in ThreeColumn;
-            // in None the index is -1.
-            UpdateColumnText(message, (int) SwLayout - 1, index);
+            // Writes to the last column of the current layout, for example index 3 in ThreeColumn
+            // and 2 in TwoColumnFixed; in None the index is -1.
+            UpdateColumnText(message, SwLayout == StatusWindowLayout.TwoColumnFixed ? 2 : (int) SwLayout - 1, index);
         }
 
         [DebuggerStepThrough]
@@ -282,9 +281,8 @@ namespace GALVITEC.Controls
         [DebuggerStepThrough]
         public void UpdateTask(string newTask, int index)
         {
-            // Returns silently outside ThreeColumn, so updates made in any other layout are
-            // dropped.
-            if (SwLayout != StatusWindowLayout.ThreeColumn)
+            // Returns silently outside TwoColumn, whose rows InsertTask adds, and ThreeColumn.
+            if (SwLayout != StatusWindowLayout.TwoColumn && SwLayout != StatusWindowLayout.ThreeColumn)
             {
                 return;
             }

@@ -111,7 +111,10 @@ namespace GALVITEC.Controls
         private void UpdateFonts()
         {
             // The derived fonts keep the styles already on the control font; they are rebuilt in
-            // OnFontChanged.
+            // OnFontChanged, and the old ones disposed.
+            ItalicFont?.Dispose();
+            BoldFont?.Dispose();
+            BoldItalicFont?.Dispose();
             ItalicFont = new Font(Font, Font.Style | FontStyle.Italic);
             BoldFont = new Font(Font, Font.Style | FontStyle.Bold);
             BoldItalicFont = new Font(Font, BoldFont.Style | FontStyle.Italic);
@@ -121,6 +124,17 @@ namespace GALVITEC.Controls
         {
             UpdateFonts();
             base.OnFontChanged(e);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                ItalicFont.Dispose();
+                BoldFont.Dispose();
+                BoldItalicFont.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         protected override void OnBeforeSelect(TreeViewCancelEventArgs e)
