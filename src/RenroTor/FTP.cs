@@ -308,7 +308,15 @@ namespace RenroTor
             }
             catch (Exception e)
             {
-                Close();
+                // A QUIT that fails on a dropped connection must not hide the error that ended
+                // the open; Close has released the sockets all the same.
+                try
+                {
+                    Close();
+                }
+                catch (FTPException)
+                {
+                }
 
                 // The completed BeginConnect is never ended, so a refused connect first shows up
                 // as this system message on the first receive; the match relies on the English
@@ -328,14 +336,21 @@ namespace RenroTor
 
         public void Close(bool isEMfirmwareImage)
         {
-            Logout(isEMfirmwareImage);
-            _commSock.SocketKill();
-            _listSock.SocketKill();
-            _active = false;
-            _theAddress = null;
-            _localIpAddr = null;
-            _localPort = -1;
-            _listening = false;
+            try
+            {
+                Logout(isEMfirmwareImage);
+            }
+            finally
+            {
+                _commSock.SocketKill();
+                _listSock.SocketKill();
+                _sendSock.SocketKill();
+                _active = false;
+                _theAddress = null;
+                _localIpAddr = null;
+                _localPort = -1;
+                _listening = false;
+            }
         }
 
         /// <summary>
@@ -368,8 +383,13 @@ namespace RenroTor
             else
             {
                 // In active mode the unit connects back only after RETR, so the accept must follow
-                // the 150 reply.
-                _retrieveSocket = _listSock.Accept();
+                // the 150 reply. The data socket is kept in _sendSock as well, so that Close
+                // releases it when the read fails.
+                if (!_listSock.Poll(TimeoutStandard * 1000000, SelectMode.SelectRead))
+                {
+                    throw new FTPException(string.Format(@"FTP data connection timed out on {0}", _theAddress));
+                }
+                _retrieveSocket = _sendSock = _listSock.Accept();
             }
             _retrieveSocket.SetSocketRecvTimeout(TimeoutStandard);
 
@@ -421,7 +441,12 @@ namespace RenroTor
             }
             else
             {
-                _uploadSocket = _listSock.Accept();
+                // Kept in _sendSock as well, so that Close releases it when a send fails.
+                if (!_listSock.Poll(TimeoutStandard * 1000000, SelectMode.SelectRead))
+                {
+                    throw new FTPException(string.Format(@"FTP data connection timed out on {0}", _theAddress));
+                }
+                _uploadSocket = _sendSock = _listSock.Accept();
             }
 
             p.Text = message;
@@ -651,7 +676,10 @@ namespace RenroTor
             {
                 throw new FTPException(string.Format(@"FTP logout failed on {0}", _theAddress));
             }
-            _loggedIn = false;
+            finally
+            {
+                _loggedIn = false;
+            }
         }
 
         private void TypeI()

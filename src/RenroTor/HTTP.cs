@@ -261,8 +261,9 @@ namespace RenroTor {
                     req.Headers.Add("Accept-Encoding", "gzip, deflate");
 
                     // A header is set directly as well as a credential cache so the first request
-                    // carries Basic authorization without waiting for a challenge.
-                    if(credentialsIndex >= 0) {
+                    // carries Basic authorization without waiting for a challenge; the blank
+                    // credential that stands in for none adds no header.
+                    if(credentialsIndex >= 0 && !String.IsNullOrEmpty(credentials[credentialsIndex].UserName)) {
                         req.Headers.Add("Authorization", "Basic " + NetworkExtensions.GenerateCredentialsString(credentials[credentialsIndex]));
                         CredentialCache cc = new CredentialCache();
                         cc.Add(nlUri, "Basic", credentials[credentialsIndex]);
@@ -687,8 +688,11 @@ namespace RenroTor {
                         HttpWebResponse resp = (HttpWebResponse)ex.Response;
                         HttpStatusCode code = HttpStatusCode.BadRequest;
                         // Any failure, not only a login failure, moves on to the next credential
-                        // while one remains.
+                        // while one remains, and its error response is released first.
                         if(i < credentials.Count - 1) {
+                            if(resp != null) {
+                                resp.Close();
+                            }
                             continue;
                         }
 
@@ -905,13 +909,15 @@ namespace RenroTor {
                 // interruption here as affecting more than this thread.
                 if(waitForResponse) {
                     Thread.BeginCriticalRegion();
+                    try {
+                        // Get the response stream
+                        webResponse = (HttpWebResponse)req.GetResponse();
 
-                    // Get the response stream
-                    webResponse = (HttpWebResponse)req.GetResponse();
-
-                    result = new HttpResponseBlock(webResponse);
-
-                    Thread.EndCriticalRegion();
+                        result = new HttpResponseBlock(webResponse);
+                    }
+                    finally {
+                        Thread.EndCriticalRegion();
+                    }
                 }
                 else {
                     result = new HttpResponseBlock();

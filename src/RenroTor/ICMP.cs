@@ -94,8 +94,10 @@ namespace RenroTor
             }
             finally
             {
-                // Runs on every exit path, including cancellation, so the animation always stops.
+                // Runs on every exit path, including cancellation, so the animation always stops
+                // and the ping is released.
                 p.Mode = AnimationMode.Static;
+                ping.Dispose();
             }
 
             if (bUnitFound)

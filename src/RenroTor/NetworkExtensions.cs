@@ -134,10 +134,10 @@ namespace RenroTor
             // receive below throws.
             msg = "@#$_NO_DATA_$#@";
             byte[] tmp;
-            // Reads at most 64 bytes in a single call, and the whole buffer is decoded, so a short
-            // reply leaves trailing NUL characters in msg.
+            // Reads at most 64 bytes in a single call; the zero padding after a short reply is
+            // trimmed, so msg holds only what arrived.
             RecvData(sock, out tmp, 64);
-            msg = Encoding.ASCII.GetString(tmp);
+            msg = Encoding.ASCII.GetString(tmp).TrimEnd('\0');
         }
 
         /// <summary>
@@ -161,6 +161,9 @@ namespace RenroTor
         {
             SocketError error;
             RecvData(sock, out buffer, dataSize, out error);
+            // This overload has no error code to give back, so a failed receive throws.
+            if (error != SocketError.Success)
+                throw new SocketException((int)error);
         }
 
         /// <summary>
@@ -443,14 +446,15 @@ namespace RenroTor
             {
                 // Connecting a UDP socket sends no packet; it only makes the OS pick the route, so
                 // LocalEndPoint shows the local address that would be used.
-                var so = new UdpClient(nl.Host, nl.Port);
-
-                #region Scary cast to IPEndPoint
-                // The result is compared as text against interface addresses in NetworkStatus, so
-                // the format must stay as IPAddress.ToString gives it.
-                var ret = ((IPEndPoint)so.Client.LocalEndPoint).Address.ToString();
-                return ret;
-                #endregion Scary cast to IPEndPoint
+                using (var so = new UdpClient(nl.Host, nl.Port))
+                {
+                    #region Scary cast to IPEndPoint
+                    // The result is compared as text against interface addresses in NetworkStatus,
+                    // so the format must stay as IPAddress.ToString gives it.
+                    var ret = ((IPEndPoint)so.Client.LocalEndPoint).Address.ToString();
+                    return ret;
+                    #endregion Scary cast to IPEndPoint
+                }
             }
             catch (Exception e)
             {

@@ -416,9 +416,9 @@ namespace RenroTor
             }
             if (Port64 > int.MaxValue)
                 return string.Format("{0}:{1}", Host.ToLowerInvariant(), Port64.ToString("X16"));
-            // The default HTTP port with no extended address gives the bare lowercased host, so
-            // "Unit" at port 80 and "unit" compare equal.
-            if ((NetworkLocation.DefaultHttpPort == Port) && (ExtendedAddress == 0))
+            // The default HTTP port with no extended address, or any in lax mode, gives the bare
+            // lowercased host, so "Unit" at port 80 and "unit" compare equal.
+            if ((NetworkLocation.DefaultHttpPort == Port) && ((ExtendedAddress == 0) || !strictComparison))
                 return Host.ToLowerInvariant();
             // In lax mode the extended address is left out, so "host:502:1" and "host:502:2" both
             // become "host:502".

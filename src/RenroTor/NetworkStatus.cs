@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -27,7 +28,7 @@ namespace RenroTor
         /// <summary>
         /// The _instances.
         /// </summary>
-        private static Dictionary<string, NetworkStatus> _instances;
+        private static ConcurrentDictionary<string, NetworkStatus> _instances;
 
         /// <summary>
         /// The _endpoint.
@@ -64,7 +65,7 @@ namespace RenroTor
             // The adapter list is read once for the process; adapters added later are never
             // matched by new instances.
             _adapters = NetworkInterface.GetAllNetworkInterfaces();
-            _instances = new Dictionary<string, NetworkStatus>();
+            _instances = new ConcurrentDictionary<string, NetworkStatus>();
 
             // One static handler serves every instance through the _instances table, keyed by
             // interface Id.
@@ -116,7 +117,7 @@ namespace RenroTor
                             // Only the first instance per interface is registered; later instances
                             // on the same adapter never get change events.
                             if (!_instances.ContainsKey(_interface.Id))
-                                _instances.Add(_interface.Id, this);
+                                _instances.TryAdd(_interface.Id, this);
                             #endregion Register with static instances
 
                             // Index is the adapter's position in the static adapter array; if

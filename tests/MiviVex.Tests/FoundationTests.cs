@@ -228,6 +228,130 @@ namespace MiviVex.Tests
         }
 
         [Fact]
+        public void RecvMsgGivesOnlyTheReplyAndRecvDataThrowsWhenNothingComes()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using (var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    client.Connect((IPEndPoint)listener.LocalEndpoint);
+                    using (var peer = listener.AcceptSocket())
+                    {
+                        peer.Send(Encoding.ASCII.GetBytes("220 ready\r\n"));
+                        string msg;
+                        client.RecvMsg(out msg);
+                        Assert.Equal("220 ready\r\n", msg);
+
+                        // Nothing more comes, so the receive times out.
+                        client.SetSocketRecvTimeout(1);
+                        byte[] buffer;
+                        Assert.Throws<SocketException>(() => client.RecvData(out buffer, 64));
+                    }
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        /// <summary>
+        /// An FTP unit's control side. The client's control port is fixed at 21, so it listens
+        /// there on a loopback address of its own; it greets each connection and answers each
+        /// command with reply(command), or resets the connection where that gives null.
+        /// </summary>
+        private sealed class LoopbackFtp : IDisposable
+        {
+            private readonly TcpListener _listener;
+            public readonly string Host;
+
+            public LoopbackFtp(Func<string, string> reply)
+            {
+                var random = new Random();
+                Host = string.Format("127.{0}.{1}.{2}", random.Next(1, 255), random.Next(1, 255), random.Next(2, 255));
+                _listener = new TcpListener(IPAddress.Parse(Host), 21);
+                _listener.Start();
+                new Thread(() =>
+                {
+                    while (true)
+                    {
+                        Socket control;
+                        try { control = _listener.AcceptSocket(); }
+                        catch { return; }
+                        new Thread(() => Serve(control, reply)) { IsBackground = true }.Start();
+                    }
+                }) { IsBackground = true }.Start();
+            }
+
+            private static void Serve(Socket control, Func<string, string> reply)
+            {
+                try
+                {
+                    using (var reader = new StreamReader(new NetworkStream(control, true), Encoding.ASCII))
+                    {
+                        control.Send(Encoding.ASCII.GetBytes("220 ready\r\n"));
+                        string line;
+                        while ((line = reader.ReadLine()) != null)
+                        {
+                            string answer = reply(line);
+                            if (answer == null)
+                            {
+                                control.LingerState = new LingerOption(true, 0);
+                                return;
+                            }
+                            control.Send(Encoding.ASCII.GetBytes(answer + "\r\n"));
+                        }
+                    }
+                }
+                catch (IOException) { }
+                catch (SocketException) { }
+            }
+
+            public void Dispose()
+            {
+                _listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void FtpOpenReportsTheDroppedCommandAndEndsTheSession()
+        {
+            // The unit drops the control connection at TYPE I, just after the login.
+            using (var unit = new LoopbackFtp(command => command.StartsWith("USER") ? "331 password" :
+                                                         command.StartsWith("PASS") ? "230 in" : null))
+            {
+                var ftp = new FTP();
+                var ex = Assert.Throws<FTP.FTPException>(() => ftp.Open(unit.Host, "user", "pass", true));
+
+                Assert.Equal("FTP Type I failed on " + unit.Host, ex.Message);
+                Assert.False(ftp.Active);
+            }
+        }
+
+        [Fact]
+        public void FtpActiveModeGivesUpWhenTheUnitNeverConnectsBack()
+        {
+            using (var unit = new LoopbackFtp(command => command.StartsWith("USER") ? "331 password" :
+                                                         command.StartsWith("PASS") ? "230 in" :
+                                                         command.StartsWith("RETR") || command.StartsWith("STOR") ? "150 opening" :
+                                                         command.StartsWith("QUIT") ? "221 bye" : "200 ok"))
+            {
+                var location = new NetworkLocation(unit.Host);
+                var credentials = new List<NetworkCredential> { new NetworkCredential("user", "pass") };
+                var tag = Task.Run(() => FTP.GetBuildTag(location, credentials, false, false, GuiUpdater.DummyPrinter));
+                var upload = Task.Run(() => FTP.UploadFile(location, "webdata.bin", new byte[600], credentials, false, false, GuiUpdater.DummyPrinter));
+
+                foreach (Task job in new Task[] { tag, upload })
+                {
+                    var ex = Assert.Throws<AggregateException>(() => job.Wait(30000));
+                    Assert.Equal("FTP data connection timed out on " + unit.Host, ex.InnerException.Message);
+                }
+            }
+        }
+
+        [Fact]
         public void ThreadPoolWaitBlocksUntilBatchDoneAndServesNextBatch()
         {
             var pool = new ThreadPoolWait();
