@@ -301,7 +301,8 @@ namespace MiviVex.Tests
                     });
 
                     Invoke(window, "SettingsToolStripMenuItem_Click");
-                    for(int i = 0; i < 200 && window.Firmware.RavenFirmware.Count == 0; i++)
+                    // The reload's thread is waited out, so that it is not left invoking on a disposed window.
+                    for(int i = 0; i < 200 && (window.Firmware.RavenFirmware.Count == 0 || window.CurrWindowState == UpdaterMainWindow.ButtonState.LoadingFirmware); i++)
                     {
                         Application.DoEvents();
                         Thread.Sleep(50);
