@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using DorteVel;
 using FenvaRex;
@@ -52,6 +53,32 @@ namespace MiviVex.Tests
                     zos.CloseEntry();
                 }
             }
+            return path;
+        }
+
+        private class OneWay : MemoryStream
+        {
+            public override bool CanSeek => false;
+        }
+
+        /// <summary>
+        /// Writes a package again as a pipe would: each entry, or only the one named, gets its sizes in a
+        /// descriptor after its data; the others are stored with their sizes in front.
+        /// </summary>
+        private static string Piped(string path, string only = null)
+        {
+            var pipe = new OneWay();
+            using (var zip = new ZipFile(path))
+            using (var zos = new ZipOutputStream(pipe))
+            {
+                foreach (ZipEntry e in zip)
+                {
+                    zos.PutNextEntry(only == null || only == e.Name ? new ZipEntry(e.Name)
+                        : new ZipEntry(e.Name) { CompressionMethod = CompressionMethod.Stored, Size = e.Size, CompressedSize = e.Size, Crc = e.Crc });
+                    zip.GetInputStream(e).CopyTo(zos);
+                }
+            }
+            File.WriteAllBytes(path, pipe.ToArray());
             return path;
         }
 
@@ -123,10 +150,10 @@ namespace MiviVex.Tests
         }
 
         /// <summary>QRaven override file: one JSON header line, then the image.</summary>
-        private string QRaven(string name, string oem, string version)
+        private string QRaven(string name, string oem, string version, string platform = "quetzal")
         {
             string path = Path.Combine(_dir, name);
-            File.WriteAllBytes(path, Ascii("{\"platform\":\"quetzal\",\"type\":\"qr\",\"oem\":\"" + oem + "\",\"version\":\"" + version + "\"}\r\n").Concat(new byte[] { 9, 9 }).ToArray());
+            File.WriteAllBytes(path, Ascii("{\"platform\":\"" + platform + "\",\"type\":\"qr\",\"oem\":\"" + oem + "\",\"version\":\"" + version + "\"}\r\n").Concat(new byte[] { 9, 9 }).ToArray());
             return path;
         }
 
@@ -260,6 +287,7 @@ namespace MiviVex.Tests
             EmV1("dps.zip", "1.40", "EM8/ELMERA2");
             Quetzal("r04-old.firmware", "zalbezo", "1.0.0");
             Quetzal("r04-new.firmware", "zalbezo", "1.2.0");
+            QRaven("raven-r-override-ovm.firmware", "zalbezo", "5.1.0", "raven");
             FirmwareList fwl = Scan();
 
             List<IFirmware> em = fwl.GetAllFirmware("GT", "EM8/GT1", HardwareType.EM, new VersionNumber("2.10"));
@@ -275,6 +303,77 @@ namespace MiviVex.Tests
             string swType = fwl.QuetzalFirmware["ZAL"].Keys.Single();
             Assert.Equal(2, fwl.GetAllFirmware("ZAL", swType, HardwareType.Quetzal, null).Count);
             Assert.Equal(new VersionNumber("1.2.0", true), fwl.GetAllFirmware("ZAL", swType, HardwareType.Quetzal, new VersionNumber("1.1.0", true)).Single().Version);
+
+            // Plain Raven firmware is offered to Raven units.
+            Assert.Equal(HardwareType.Raven, fwl.GetAllFirmware("GEI", "qr", HardwareType.Raven, new VersionNumber("5.0.0", true)).Single().HwType);
+        }
+
+        [Fact]
+        public void CopiesEqualTheirSourceAndNullOrOtherObjectsDoNot()
+        {
+            var bb = new BBFirmware(BlackBird("bb.zip", "firmware.bb", "ZZQ", "1.00.7"));
+            var owl = new OwlFirmware(Owl("owl.zip", "SPO", "3.1.0"));
+            var quetzal = new QuetzalFirmware(Quetzal("r04-b.firmware", "abcd", "2.0.1"));
+            var bbCopy = new BBFirmware(bb);
+            var owlCopy = new OwlFirmware(owl);
+
+            Assert.Equal("ZZQ", bbCopy.OEM);
+            Assert.Equal(bb.GetFirmwareImage(), bbCopy.GetFirmwareImage());
+            Assert.True(bb.Equals(bbCopy));
+            Assert.Equal(("SPK", "2020-01-02"), (owlCopy.OEM, owlCopy.BuildDate));
+            foreach (object fw in new object[] { bb, owl, quetzal })
+            {
+                Assert.False(fw.Equals(null));
+                Assert.False(fw.Equals("SPK"));
+            }
+        }
+
+        [Fact]
+        public void EntriesWithSizesAfterTheirDataAreReadAndShortOnesRejected()
+        {
+            // A pipe-written package: the readme's size is known only after its data.
+            Assert.Equal(new VersionNumber("3.1.0"), new OwlFirmware(Piped(Owl("owl.zip", "SPO", "3.1.0"))).Version);
+            Assert.Equal("BBR", new BBFirmware(Piped(BlackBird("bb.zip", "firmware.bb", "BBR", "1.00.2"), "readme.txt")).OEM);
+
+            // The first entry declares 100 bytes but holds fewer: the load ends with an error.
+            foreach (string path in new[] { Zip("readme-first.zip", ("readme.txt", Ascii("Version 1.00.1\r\n")), ("firmware.bb", Ascii(";BBS 1\r\n:00000001FF\r\n"))),
+                                            BlackBird("image-first.zip", "firmware.bb", "BBS", "1.00.1") })
+            {
+                byte[] zip = File.ReadAllBytes(Piped(path));
+                zip[22] = 100;
+                File.WriteAllBytes(path, zip);
+                var load = Task.Run(() => Record.Exception(() => new BBFirmware(path)));
+                Assert.True(load.Wait(10000), path);
+                Assert.IsType<IOException>(load.Result);
+            }
+        }
+
+        [Fact]
+        public void ZipWrappedPackagesAreClosedOnceRead()
+        {
+            string quetzal = Zip("r04-q.zip", ("r04-q.firmware", File.ReadAllBytes(Quetzal("q.tgz", "zalbezo", "1.0.0"))));
+            string raven = Zip("r05-r.zip", ("r05-r.firmware", File.ReadAllBytes(QRaven("r.bin", "zalbezo", "5.0.0"))));
+            string none = Zip("r04-none.zip", ("readme.txt", Ascii("no image")));
+
+            Assert.Equal("ZAL", new QuetzalFirmware(quetzal).OEM);
+            Assert.Equal("GEI", new RavenFirmware(raven).OEM);
+            Assert.Throws<FileNotFoundException>(() => new QuetzalFirmware(none));
+            Assert.Throws<FileNotFoundException>(() => new RavenFirmware(none));
+            foreach (string path in new[] { quetzal, raven, none })
+                File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        }
+
+        [Fact]
+        public void PicFileListsEachTypeOnce()
+        {
+            // The first line's type comes again below, and DM48 and DM16 share the alias DM.
+            string file = Path.Combine(_dir, "dm.hex");
+            File.WriteAllText(file, ";DM48 0\r\n;DM48 1.00\r\n;DM16 1.00\r\n");
+
+            var pics = PicFirmware.LoadFromFile(file);
+
+            Assert.Equal(new[] { "DM", "DM16", "DM48" }, pics.Keys.OrderBy(k => k));
+            Assert.Equal(new VersionNumber("1.00", true), FirmwareList.GetNewestPicFirmware("DM", new VersionNumber("1.00", true), false, pics).Version);
         }
     }
 }

@@ -68,9 +68,11 @@ namespace FenvaRex.Firmware
     internal BBFirmware(BBFirmware fw)
     {
       SwType = fw.SwType;
+      OEM = fw.OEM;
       CreateDate = fw.CreateDate;
       Version = new VersionNumber(fw.Version);
       FirmwarePackageFile = fw.FirmwarePackageFile;
+      _format = fw._format;
       _firmwareFileEntry = fw._firmwareFileEntry;
       _firmwareFileBytes = null;
       _firmwareFileLength = fw._firmwareFileLength;
@@ -208,6 +210,13 @@ namespace FenvaRex.Firmware
     private static ZipEntry LoadFile(ZipInputStream zis, ZipEntry ze, out string readmeText)
     {
       int offset = 0;
+      // An entry written with its sizes in a descriptor after its data has no size here (-1), so
+      // it is read to its end.
+      if (ze.Size < 0)
+      {
+        readmeText = new StreamReader(zis, System.Text.Encoding.ASCII, false).ReadToEnd();
+        return ze;
+      }
       var data = new byte[ze.Size];
       readmeText = null;
       while (offset < data.Length)
@@ -215,7 +224,7 @@ namespace FenvaRex.Firmware
         int bytesRead = zis.Read(data, offset, data.Length - offset);
         // Read returns 0 at the end of the stream, not a negative value. A short entry is caught
         // by the length check that follows.
-        if (bytesRead < 0)
+        if (bytesRead <= 0)
           break;
         offset += bytesRead;
       }
@@ -237,7 +246,7 @@ namespace FenvaRex.Firmware
       while (offset < binData.Length)
       {
         int bytesRead = zis.Read(binData, offset, binData.Length - offset);
-        if (bytesRead < 0)
+        if (bytesRead <= 0)
           break;
         offset += bytesRead;
       }
@@ -655,12 +664,11 @@ namespace FenvaRex.Firmware
 
     public override bool Equals(object obj)
     {
-      // Unlike the usual Equals contract, null and foreign types throw here instead of returning
-      // false.
+      // Null and foreign types are not equal to this firmware.
       if (obj == null)
-        throw new NullReferenceException(String.Format("Cannot compare null object to {0}", GetType()));
+        return false;
       if (!(obj is BBFirmware))
-        throw new InvalidCastException(String.Format("Cannot compare {0} to {1}", obj.GetType(), GetType()));
+        return false;
       return this.Equals((BBFirmware)obj);
     }
 

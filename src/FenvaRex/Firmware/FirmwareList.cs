@@ -735,8 +735,7 @@ namespace FenvaRex.Firmware
         public List<IFirmware> GetAllFirmware(string oem, string swType, HardwareType hwType,
                                               VersionNumber currentVersion)
         {
-            // "QRaven" routes to Raven. A plain "Raven" type falls to the partner lookup here,
-            // although Add stores both in RavenFirmware.
+            // "QRaven" and "Raven" both go to the Raven lookup, where Add stores both.
             switch (hwType.HwType)
             {
                 case "EM":
@@ -748,6 +747,7 @@ namespace FenvaRex.Firmware
                 case "Quetzal":
                     return GetQuetzalFirmwareList(oem, swType, hwType, currentVersion);
                 case "QRaven":
+                case "Raven":
                     return GetRavenFirmwareList(oem, swType, hwType, currentVersion);
                 case "BlackBird":
                     return GetBlackBirdFirmwareList(oem, swType, hwType, currentVersion);

@@ -77,7 +77,9 @@ namespace FenvaRex.Firmware
 		internal OwlFirmware(OwlFirmware fw)
 		{
 			SwType = fw.SwType;
+			OEM = fw.OEM;
 			CreateDate = fw.CreateDate;
+			BuildDate = fw.BuildDate;
 			Version = new DorteVel.VersionNumber(fw.Version);
 			FirmwarePackageFile = fw.FirmwarePackageFile;
 			_firmwareFileEntry = fw._firmwareFileEntry;
@@ -355,13 +357,12 @@ namespace FenvaRex.Firmware
 		}
 
 		/// <summary>
-		/// Any object that is not an OwlFirmware throws rather than returning false, and a null
-		/// argument throws as well.
+		/// Null and any object that is not an OwlFirmware are not equal to this firmware.
 		/// </summary>
 		public override bool Equals(Object obj)
 		{
 			if (!(obj is OwlFirmware))
-				throw new InvalidCastException(String.Format("Cannot compare {0} to {1}", obj.GetType(), GetType()));
+				return false;
 			return Equals((OwlFirmware)obj);
 		}
 
@@ -531,6 +532,13 @@ namespace FenvaRex.Firmware
 		private static ZipEntry LoadFile(ZipInputStream zis, ZipEntry ze, out string readmeText)
 		{
 			int totBytesRead = 0;
+			// An entry written with its sizes in a descriptor after its data has no size here (-1),
+			// so it is read to its end.
+			if (ze.Size < 0)
+			{
+				readmeText = new StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
+				return ze;
+			}
 			byte[] readBuf = new byte[ze.Size];
 			readmeText = null;
 			while (totBytesRead < readBuf.Length)

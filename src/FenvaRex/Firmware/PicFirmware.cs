@@ -265,7 +265,7 @@ namespace FenvaRex.Firmware
             {
 				// The type named in the first header line is also listed, using the first found
 				// version. If the same name appears again among the found headers, the loop below
-				// throws on Add.
+				// keeps this first entry.
 				picList.Add(hardwareType, new SortedList<DorteVel.VersionNumber, PicFirmware>());
                 // Filling in the min/max versions wrong here, but the version numbers are really bad for the Bootloaders of RS gen (3.0.1.0, etc.).
                 // Traditionally, the bootloaders are 0.3.x and 0.4.x (and always have been)
@@ -276,6 +276,11 @@ namespace FenvaRex.Firmware
 
 			foreach (SettableKeyValuePair<string, DorteVel.VersionNumber> pair in fwList)
             {
+				 // A type listed already, twice or through a shared alias, keeps its first entry.
+				 if (picList.ContainsKey(pair.Key.ToUpperInvariant()))
+				 {
+					 continue;
+				 }
 				 picList.Add(pair.Key.ToUpperInvariant(), new SortedList<DorteVel.VersionNumber, PicFirmware>(1));
 				 picList[pair.Key.ToUpperInvariant()].Add(FirmwareList.BootloaderVersion,
 														  new PicFirmware(pair.Key.ToUpperInvariant(), pair.Value, FirmwareList.BootloaderVersion,

@@ -123,14 +123,15 @@ namespace FenvaRex.Firmware
 			{
 				_signingKey = SigningKey.Unknown;
 				Stream fileData = null;
+				ZipFile zipFile = null;
 				try
 				{
 					if (firmwarePackageName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
 					{
 						_isWrappedInZipFile = true;
-						// The zip file does not own the stream, so closing fileData in the finally
-						// block is what releases it.
-						var zipFile = new ZipFile(firmwarePackageName) { IsStreamOwner = false };
+						// The zip file owns the package file, so closing it in the finally block is
+						// what releases the file.
+						zipFile = new ZipFile(firmwarePackageName) { IsStreamOwner = true };
 						foreach (ZipEntry entry in zipFile)
 						{
 							// The first entry whose name contains ".firmware" is used, and later
@@ -206,6 +207,10 @@ namespace FenvaRex.Firmware
 					{
 						fileData.Close();
 						fileData.Dispose();
+					}
+					if (zipFile != null)
+					{
+						zipFile.Close();
 					}
 				}
 				FirmwarePackageFile = firmwarePackageName;
@@ -529,7 +534,7 @@ namespace FenvaRex.Firmware
 
 		public static bool Equals(QuetzalFirmware x, QuetzalFirmware y)
 		{
-			return x.CompareTo(y) == 0;
+			return y != null && x.CompareTo(y) == 0;
 		}
 
 		public static List<IFirmware> ToListOfBase(List<QuetzalFirmware> list)
@@ -544,7 +549,7 @@ namespace FenvaRex.Firmware
 		{
 			if (!(obj is QuetzalFirmware))
 			{
-				throw new InvalidCastException(string.Format("Cannot compare {0} to {1}", obj.GetType(), GetType()));
+				return false;
 			}
 			return Equals((QuetzalFirmware)obj);
 		}

@@ -21,12 +21,13 @@ namespace FenvaRex.Firmware
                 FirmwarePackageFile = firmwarePackageName;
 
                 Stream firmwareStream = null;
+                ZipFile zipFile = null;
                 try
                 {
                     //Get a Stream on the firmware image
                     if (firmwarePackageName.EndsWith(ZipFileExt, StringComparison.OrdinalIgnoreCase))
                     {
-                        firmwareStream = GetFirmwareImageAsIoStream(firmwarePackageName);
+                        firmwareStream = GetFirmwareImageAsIoStream(firmwarePackageName, out zipFile);
                     }
                     else if (firmwarePackageName.EndsWith(FirmwareFileExt, StringComparison.OrdinalIgnoreCase))
                     {
@@ -51,6 +52,7 @@ namespace FenvaRex.Firmware
                         firmwareStream.Close();
                     }
                     firmwareStream?.Dispose();
+                    zipFile?.Close();
                 }
             }
             else
@@ -81,7 +83,7 @@ namespace FenvaRex.Firmware
             while (!foundEot)
             {
                 char c = (char)fileStream.ReadByte();
-                if (c == 255 || ++count >= MaxHeaderSize)
+                if (c == 255 || c == char.MaxValue || ++count >= MaxHeaderSize)
                 {
                     throw new InvalidDataException(String.Format("Unable to extract header info from {0}", this.FirmwarePackageFile));
                 }
@@ -166,10 +168,10 @@ namespace FenvaRex.Firmware
             }
         }
            
-        private Stream GetFirmwareImageAsIoStream(string firmwarePackageName)
+        private Stream GetFirmwareImageAsIoStream(string firmwarePackageName, out ZipFile zipInFile)
         {
-            var zipInFile = new ZipFile(firmwarePackageName);
-            zipInFile.IsStreamOwner = false;
+            zipInFile = new ZipFile(firmwarePackageName);
+            zipInFile.IsStreamOwner = true;
             foreach (ZipEntry zipEntry in zipInFile)
             {
                 if (zipEntry.Name.ToLowerInvariant().Contains(RavenFirmware.FirmwareFileExt))
@@ -252,7 +254,8 @@ namespace FenvaRex.Firmware
 
         public int CompareTo(object that)
         {
-            return CompareTo(that as RavenFirmware);
+            if (that == null) { return 1; }
+            return CompareTo((IFirmware)that);
         }
 
         public int CompareTo(IFirmware that)
