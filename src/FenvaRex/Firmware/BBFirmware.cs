@@ -516,12 +516,15 @@ namespace FenvaRex.Firmware
 
     public int CompareTo(object other)
     {
+      // Null sorts first, as in the other firmware types.
+      if (other == null)
+        return 1;
       return CompareTo((BBFirmware) other);
     }
 
     public static bool Equals(BBFirmware x, BBFirmware y)
     {
-      return x.CompareTo(y) == 0;
+      return y != null && x.CompareTo(y) == 0;
     }
 
     private static string FirmwareFileExtension = ".firmware";

@@ -286,12 +286,15 @@ namespace FenvaRex.Firmware
 
 		public int CompareTo(Object other)
 		{
+			// Null sorts first, as in the other firmware types.
+			if (other == null)
+				return 1;
 			return CompareTo((OwlFirmware)other);
 		}
 
 		public static bool Equals(OwlFirmware x, OwlFirmware y)
 		{
-			return x.CompareTo(y) == 0;
+			return y != null && x.CompareTo(y) == 0;
 		}
 
 		/// <summary>

@@ -529,6 +529,8 @@ namespace FenvaRex.Firmware
 
 		public int CompareTo(object other)
 		{
+			// Null sorts first, as in the other firmware types.
+			if (other == null) { return 1; }
 			return CompareTo((QuetzalFirmware)other);
 		}
 
