@@ -181,14 +181,13 @@ namespace GarsaRel {
     // a port name alone goes to the overload above with an empty detail, so that a detail passed
     // after the text is not taken for a port name.
     public static void Show(DisplayType dType, ErrorType errType, string excText) {
-      string portName = null;
       switch (dType) {
       case DisplayType.List:
-        AddExceptionToListForm(portName, errType, excText, string.Empty);
+        AddExceptionToListForm(null, errType, excText, string.Empty);
         break;
       case DisplayType.Form:
-        string title = string.IsNullOrEmpty(portName) ? string.Empty : string.Format("{0} Error", portName);
-        ShowSingleException(title, errType, excText, string.Empty);
+        // With no port name the title is empty, as in the overload above.
+        ShowSingleException(string.Empty, errType, excText, string.Empty);
         break;
       }
     }
