@@ -34,9 +34,9 @@ namespace DorteVel
         [DebuggerStepThrough]
         public static IList<TValue> Values<TKey, TValue>(this IEnumerable<SettableKeyValuePair<TKey, TValue>> items)
         {
-            IList<TValue> keys = new List<TValue>();
-            keys.AddRange(items.Select(pair => pair.Value));
-            return keys;
+            IList<TValue> values = new List<TValue>();
+            values.AddRange(items.Select(pair => pair.Value));
+            return values;
         }
 
         /// <summary>
