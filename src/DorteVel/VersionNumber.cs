@@ -110,13 +110,13 @@ namespace DorteVel {
          }
          // The three-part pattern must be tried first; "2.18.1" also matches here and would lose
          // its revision.
-         Match majorOnly = Regex.Match(version, @"(\d+)\.(\d+)(\w*)");
-         if(majorOnly.Success) {
-            Major = Convert.ToInt32(majorOnly.Groups[1].Value);
-            Minor = Convert.ToInt32(majorOnly.Groups[2].Value);
-            BetaRev = majorOnly.Groups[3].Value;            
+         Match majorMinor = Regex.Match(version, @"(\d+)\.(\d+)(\w*)");
+         if(majorMinor.Success) {
+            Major = Convert.ToInt32(majorMinor.Groups[1].Value);
+            Minor = Convert.ToInt32(majorMinor.Groups[2].Value);
+            BetaRev = majorMinor.Groups[3].Value;            
             Rev = -1;
-            ZeroPad = (Minor < 10 && majorOnly.Groups[2].Length > 1);
+            ZeroPad = (Minor < 10 && majorMinor.Groups[2].Length > 1);
             return;
          } 
          // Reached only when the part after the dot does not start with a digit, for example
@@ -168,7 +168,7 @@ namespace DorteVel {
             if(ZeroPad) {
                sb.AppendFormat("v{0:D}.{1:D2}.{2:D2}{3}", Major, Minor, Rev, BetaRev);
             }
-            else if(ReleaseCandidate != 0) {
+            else if(ReleaseCandidate != NotReleaseCandidate) {
                sb.AppendFormat("v{0:D}.{1:D}.{2:D}-rc{3:D}", Major, Minor, Rev, ReleaseCandidate);
             }
             else {
