@@ -82,8 +82,7 @@ namespace DorteVel
         var entryStream = new MemoryStream();
         zipInputStream.CopyTo(entryStream);
         entryStream.Position = 0;
-        var buffer = ReadData(entryStream, byteLimit, startPosition);
-        return buffer;
+        return ReadData(entryStream, byteLimit, startPosition);
       }
       finally
       {

@@ -20,7 +20,7 @@ namespace DorteVel
     public IndexedList(IEnumerable<TValue> items)
       : this()
     {
-      ((IList<TValue>)this).AddRange(items);
+      this.AddRange(items);
     }
 
     [DebuggerStepThrough]

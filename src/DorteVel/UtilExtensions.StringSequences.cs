@@ -30,9 +30,8 @@ namespace DorteVel
 
                 // Only ASCII letters and digits are kept, so "a-b é1" becomes "ab1".
                 Regex rgx = new Regex("[^a-zA-Z0-9]");
-                string output = rgx.Replace(s, "");
 
-                yield return output;
+                yield return rgx.Replace(s, "");
             }
         }
     }

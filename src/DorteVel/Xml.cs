@@ -23,7 +23,7 @@ namespace DorteVel {
       /// </summary>
       private static void ValidationError(object sender, ValidationEventArgs arguments) {
          Logger.Error("Validation error at line {0}, position {1}: {2}", arguments.Exception.LineNumber, arguments.Exception.LinePosition, arguments.Message);
-         throw new XmlException(string.Format("Validation error at:"), arguments.Exception, arguments.Exception.LineNumber, arguments.Exception.LinePosition);
+         throw new XmlException("Validation error at:", arguments.Exception, arguments.Exception.LineNumber, arguments.Exception.LinePosition);
       }
 
       private static XmlReaderSettings ConfigureXmlValidatorSettings() {
