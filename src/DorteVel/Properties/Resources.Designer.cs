@@ -48,7 +48,7 @@ namespace DorteVel.Properties {
       }
       
       /// <summary>
-      ///   Looks up a localized string similar to {0} Group.
+      ///   Looks up a localized string similar to applicationSettings.
       /// </summary>
       internal static string AppGroup {
          get {
@@ -57,7 +57,7 @@ namespace DorteVel.Properties {
       }
       
       /// <summary>
-      ///   Looks up a localized string similar to {0} Settings Section.
+      ///   Looks up a localized string similar to .Properties.Settings.
       /// </summary>
       internal static string SettingsSection {
          get {
@@ -66,7 +66,7 @@ namespace DorteVel.Properties {
       }
       
       /// <summary>
-      ///   Looks up a localized string similar to {0} User Group.
+      ///   Looks up a localized string similar to userSettings.
       /// </summary>
       internal static string UserGroup {
          get {
