@@ -37,14 +37,14 @@ namespace DorteVel
       var config =
         ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
       ConfigurationSectionGroup sectionGroup = config.GetSectionGroup(Resources.UserGroup);
-      var userSectionName = new StringBuilder(appName);
-      userSectionName.Append(Resources.SettingsSection);
-      User = (ClientSettingsSection)(sectionGroup.Sections.Get(userSectionName.ToString()));
+      var sectionName = new StringBuilder(appName);
+      sectionName.Append(Resources.SettingsSection);
+      User = (ClientSettingsSection)(sectionGroup.Sections.Get(sectionName.ToString()));
 
       sectionGroup = config.GetSectionGroup(Resources.AppGroup);
-      userSectionName = new StringBuilder(appName);
-      userSectionName.Append(Resources.SettingsSection);
-      App = (ClientSettingsSection)(sectionGroup.Sections.Get(userSectionName.ToString()));
+      sectionName = new StringBuilder(appName);
+      sectionName.Append(Resources.SettingsSection);
+      App = (ClientSettingsSection)(sectionGroup.Sections.Get(sectionName.ToString()));
     }
   }
 }
