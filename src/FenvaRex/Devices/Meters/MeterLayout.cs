@@ -760,8 +760,8 @@ namespace FenvaRex.Devices.Meters
 			}
 		}
 
-		// The tree holds no per-product layout data, so every layout is a blank placeholder: the
-		// field initialisers give empty members of the widths the binaries write.
+		// Every layout is blank: the field initialisers give empty members of the widths the
+		// binaries write.
 		private static MeterLayout GenerateLayout1() => new MeterLayout();
 		private static MeterLayout GenerateLayout1_120() => new MeterLayout();
 		private static MeterLayout GenerateLayout1R() => new MeterLayout();
@@ -953,7 +953,7 @@ namespace FenvaRex.Devices.Meters
 				ary[num + i] = familyBytes[i];
 			}
 
-			num += (byte)familyBytes.Length;
+			num += familyBytes.Length;
 
 			//Empty the rest.
 			while (num < ary.Length)
