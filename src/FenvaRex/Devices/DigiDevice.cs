@@ -22,8 +22,8 @@ namespace FenvaRex.Devices
     {
         #region Constructors, GDevice members
 
-        public DigiDevice(NetworkLocation address, IndexedList<int, Sensor> xmlData, GuiUpdater p, bool ha, IEnumerable<NetworkCredential> c, UnitDataFormat df)
-            : base (address, xmlData, p, ha, c, df)
+        public DigiDevice(NetworkLocation address, IndexedList<int, Sensor> xmlData, GuiUpdater printer, bool httpAlive, IEnumerable<NetworkCredential> credentials, UnitDataFormat dataFormat)
+            : base (address, xmlData, printer, httpAlive, credentials, dataFormat)
         { }
         public override HardwareType HwType { get { return HardwareType.Digi; } }
 

@@ -57,26 +57,26 @@ namespace FenvaRex.Devices
         /// <param name="xmlData">
         /// The sensor data.
         /// </param>
-        /// <param name="p">
+        /// <param name="printer">
         /// The progress printer.
         /// </param>
-        /// <param name="ha">
+        /// <param name="httpAlive">
         /// Whether HTTP is alive.
         /// </param>
-        /// <param name="c">
+        /// <param name="credentials">
         /// The credentials.
         /// </param>
-        /// <param name="df">
+        /// <param name="dataFormat">
         /// The data format.
         /// </param>
         public EMDevice(
             NetworkLocation address,
             IndexedList<int, Xml.Sensor> xmlData,
-            GuiUpdater p,
-            bool ha,
-            IEnumerable<NetworkCredential> c,
-            UnitDataFormat df)
-            : base(address, xmlData, p, ha, c, df)
+            GuiUpdater printer,
+            bool httpAlive,
+            IEnumerable<NetworkCredential> credentials,
+            UnitDataFormat dataFormat)
+            : base(address, xmlData, printer, httpAlive, credentials, dataFormat)
         {
             if (this._address != null)
             {

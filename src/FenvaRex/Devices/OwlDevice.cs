@@ -57,12 +57,12 @@ namespace FenvaRex.Devices
 		/// </summary>
 		/// <param name="address">Network location of the device</param>
 		/// <param name="xmlData">Xml data for the device</param>
-		/// <param name="p">Progress bar</param>
-		/// <param name="ha">Indicates whether device is alive at this time</param>
-		/// <param name="c">Credentials that unlock this device for all HTTP reads</param>
-		/// <param name="df">Format in which this device will send data</param>
-		public OwlDevice(NetworkLocation address, IndexedList<int, Xml.Sensor> xmlData, GuiUpdater p, bool ha,
-			IEnumerable<NetworkCredential> c, UnitDataFormat df) : base(address, xmlData, p, ha, c, df) {}
+		/// <param name="printer">Progress bar</param>
+		/// <param name="httpAlive">Indicates whether device is alive at this time</param>
+		/// <param name="credentials">Credentials that unlock this device for all HTTP reads</param>
+		/// <param name="dataFormat">Format in which this device will send data</param>
+		public OwlDevice(NetworkLocation address, IndexedList<int, Xml.Sensor> xmlData, GuiUpdater printer, bool httpAlive,
+			IEnumerable<NetworkCredential> credentials, UnitDataFormat dataFormat) : base(address, xmlData, printer, httpAlive, credentials, dataFormat) {}
 
 		/// <summary>
 		/// Gets the Hardware type of the device
