@@ -37,8 +37,7 @@ namespace FenvaRex.Devices
 		private static readonly VersionNumber MinECSlavePicUpdateVersion = new VersionNumber("3.6.10");
 		private static IList<string> InitUploadPages()
 		{
-			var ret = new List<string>(1) {"merlin.html"};
-			return ret;
+			return new List<string>(1) {"merlin.html"};
 		}	// Initializates the MerlinUploadPages readonly field
 
 		private const string BootloaderHeader = "ITW EMBEDDED WEB SERVER (V1.0)";
@@ -506,7 +505,7 @@ namespace FenvaRex.Devices
 		/// <summary>
 		/// Determines the device type and software version from the unit
 		/// website and sets <see cref="GDevice.SwType"/>,
-		/// <see cref="ADevice.DeviceType"/> and <see cref="ADevice.Version"/>
+		/// <see cref="GDevice.DeviceType"/> and <see cref="GDevice.Version"/>
 		/// accordingly
 		/// </summary>
 		protected internal override void DetermineSoftwareType()
@@ -517,7 +516,7 @@ namespace FenvaRex.Devices
 		/// <summary>
 		/// Determines the device type and software version from the unit
 		/// website and sets <see cref="GDevice.SwType"/>,
-		/// <see cref="ADevice.DeviceType"/> and <see cref="ADevice.Version"/>
+		/// <see cref="GDevice.DeviceType"/> and <see cref="GDevice.Version"/>
 		/// accordingly
 		/// </summary>
 		protected internal void DetermineSoftwareType(bool oemChanged)
@@ -607,7 +606,7 @@ namespace FenvaRex.Devices
 
 			var ret = true;
 			
-			var tryMinutes = GetRebootTime();
+			var rebootSeconds = GetRebootTime();
 			
 			try
 			{
@@ -620,7 +619,7 @@ namespace FenvaRex.Devices
 
 				// We waited since if we killed first, there would be no reboot wait an there might be
 				// residual firmware to kill before we can even ping.
-				if(!skipWait) ActivePrinter.PrintWaitCountDown(tryMinutes, "Waiting for reboot");
+				if(!skipWait) ActivePrinter.PrintWaitCountDown(rebootSeconds, "Waiting for reboot");
 
 				ActivePrinter.Text = "Waiting for reboot";
 				ActivePrinter.Mode = AnimationMode.Spinner;
@@ -630,8 +629,7 @@ namespace FenvaRex.Devices
 
 				if(!ret || !ping)
 				{
-					var endTime = DateTime.UtcNow;
-					var endWait = endTime.AddSeconds(30);
+					var endWait = DateTime.UtcNow.AddSeconds(30);
 					while(!ping && DateTime.UtcNow < endWait)
 					{
 						ping = HttpCheckUnit();
