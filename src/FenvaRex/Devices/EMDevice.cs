@@ -561,13 +561,13 @@ namespace FenvaRex.Devices
 
         public override void WaitForData(ManualResetEvent cancel)
         {
-            var o = MeterLayout.GetEMOEMData(this);
+            var layout = MeterLayout.GetEMOEMData(this);
             // The wait grows with the larger channel count at 3.15 s each, rounded up. For
             // example, 12 main and 4 aux channels give ceil(37.8) = 38 s, and 16 or more aux
             // channels add 5 s.
-            int delayInSeconds = (int)Math.Ceiling(Math.Max(o.MainCount, o.AuxCount) * 3.15);
+            int delayInSeconds = (int)Math.Ceiling(Math.Max(layout.MainCount, layout.AuxCount) * 3.15);
 
-            if (o.AuxCount >= 16)
+            if (layout.AuxCount >= 16)
             {
                 delayInSeconds += 5;
             }
@@ -838,8 +838,8 @@ namespace FenvaRex.Devices
 
                     try
                     {
-                        MeterLayout l = MeterLayout.GetEMOEMData(fw);
-                        response = HTTPWrapper.UploadFile(this, l.GetEMBinary(binaryFormat), "oemdata.bin", "oemup.htm");
+                        MeterLayout layout = MeterLayout.GetEMOEMData(fw);
+                        response = HTTPWrapper.UploadFile(this, layout.GetEMBinary(binaryFormat), "oemdata.bin", "oemup.htm");
                         // An OEM upload has to echo the target software type and must not report
                         // "Firmware Update Error".
                         if (!response.Response.Contains(fw.SwType))
