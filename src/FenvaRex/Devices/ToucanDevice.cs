@@ -88,16 +88,16 @@ namespace FenvaRex.Devices
 
             // Each credential is tried in order and the first token returned is kept; a non-200
             // reply, a non-success code or a missing "token" key moves on to the next one.
-            foreach (NetworkCredential card in Credentials)
+            foreach (NetworkCredential credential in Credentials)
             {
-                JsonCommand loginCommand = new JsonCommand("", LoginCommand, new Dictionary<string, string>() {{PasswordParameter, card.Password}});
+                JsonCommand loginCommand = new JsonCommand("", LoginCommand, new Dictionary<string, string>() {{PasswordParameter, credential.Password}});
                 // The user name is part of the URL path, not the JSON body.
-                string path = string.Format("{0}/{1}", LoginPath, card.UserName);
+                string path = string.Format("{0}/{1}", LoginPath, credential.UserName);
                 HttpResponseBlock response = HTTPWrapper.SendPost(this, path, loginCommand.ToString(), "application/json", false);
                 if (response.Code == HttpStatusCode.OK)
                 {
                     JsonResponse<Dictionary<string, string>> loginResult = JsonResponse<Dictionary<string, string>>.Deserialize(response.Response, null);
-                    if ((ApiResponseCode) loginResult.ParsedRetCode == ApiResponseCode.Success)
+                    if (loginResult.ParsedRetCode == ApiResponseCode.Success)
                     {
                         if (loginResult.Data.ContainsKey("token"))
                         {
@@ -167,8 +167,8 @@ namespace FenvaRex.Devices
                 string bootMsg = bootloaderState.Value;
                 if (!string.Equals(BootloaderNotRunning, bootMsg, StringComparison.OrdinalIgnoreCase))
                 {
-                    string oldPrinter = ActivePrinter.Text;
-                    AnimationMode old = ActivePrinter.Mode;
+                    string oldText = ActivePrinter.Text;
+                    AnimationMode oldMode = ActivePrinter.Mode;
                     ActivePrinter.Mode = AnimationMode.Spinner;
 
                     // Polls every 250 ms with sys-only reads and no nested bootloader check, which
@@ -190,8 +190,8 @@ namespace FenvaRex.Devices
                     // reinitialised unit replaces what was read during the bootloader run.
                     UpdateUnitData(token, false);
                     // The caller's progress text and animation are restored after the wait.
-                    ActivePrinter.Text = oldPrinter;
-                    ActivePrinter.Mode = old;
+                    ActivePrinter.Text = oldText;
+                    ActivePrinter.Mode = oldMode;
                 }
             }
         }
@@ -230,7 +230,7 @@ namespace FenvaRex.Devices
             PerformFirmwareUpdate(cancel, firmware, waitForDropout, useTransferMethod, null);
         }
 
-        private void PerformFirmwareUpdate(ManualResetEvent cancel, IFirmware firmware, bool waitForDropout, bool useTranserMethod, byte[] alternateImage)
+        private void PerformFirmwareUpdate(ManualResetEvent cancel, IFirmware firmware, bool waitForDropout, bool useTransferMethod, byte[] alternateImage)
         {
             try
             {
@@ -244,8 +244,8 @@ namespace FenvaRex.Devices
 
                 if (cancel != null && cancel.WaitOne(0, false))
                     throw new CancelledException();
-                //HELIUM-79 allows the alternate path for some platform versions
-                string url = useTranserMethod ? TransferTarget : FirmwareTarget;
+                // Some platform versions take the upload on the transfer path instead
+                string url = useTransferMethod ? TransferTarget : FirmwareTarget;
                 // The multipart field name is "file", sent as an octet stream to either the
                 // transfer or the firmware path.
                 HttpResponseBlock result = HTTPWrapper.UploadFile(this, imageData, firmware.FirmwareFileName, url, authHeader, "file", "application/octet-stream");
