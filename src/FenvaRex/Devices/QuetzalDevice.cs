@@ -14,7 +14,6 @@ using RenroTor;
 using static RenroTor.HTTP;
 using DorteVel;
 using NLog;
-using JsonRestoreRequest = FenvaRex.Devices.JSON.JsonCommand;
 using AttributeValue = FenvaRex.Devices.Xml.Sensor.AttributeValue;
 
 namespace FenvaRex.Devices
@@ -282,8 +281,8 @@ namespace FenvaRex.Devices
                 byte[] firmware = fw.GetFirmwareImage();
                 if (firmware == null || firmware.Length == 0)
                 {
-                    var response2 = firmware == null ? "Null" : string.Format("{0} bytes", firmware.Length);
-                    throw new FenvaRexException(string.Format("{0} returned for firmware image.", response2));
+                    var imageDescription = firmware == null ? "Null" : string.Format("{0} bytes", firmware.Length);
+                    throw new FenvaRexException(string.Format("{0} returned for firmware image.", imageDescription));
                 }
 
                 Socket sock = null;
@@ -312,7 +311,7 @@ namespace FenvaRex.Devices
                         netStream.Write(firmware, bytesWritten, bytesToWrite);
                         netStream.Flush();
                         bytesWritten += bytesToWrite;
-                        ActivePrinter.Percent = Convert.ToDouble(((double)bytesWritten / firmware.Length) * 100.0);
+                        ActivePrinter.Percent = ((double)bytesWritten / firmware.Length) * 100.0;
                         Thread.Sleep(0);
                     }
                 }
@@ -505,10 +504,10 @@ namespace FenvaRex.Devices
                 // treated as release-signed.
                 if (XmlData[-1].Attributes.ContainsKey("key") && Version.Major == QuetzalFirmwareVersion)
                 {
-                    QuetzalFirmware.SigningKey fwType;
-                    if (!Enum.TryParse(XmlData[-1].Attributes["key"].Value, true, out fwType))
-                        fwType = QuetzalFirmware.SigningKey.Unknown;
-                    SwType = fwType.GetEnumDescription();
+                    QuetzalFirmware.SigningKey signingKey;
+                    if (!Enum.TryParse(XmlData[-1].Attributes["key"].Value, true, out signingKey))
+                        signingKey = QuetzalFirmware.SigningKey.Unknown;
+                    SwType = signingKey.GetEnumDescription();
                 }
                 else
                     SwType = QuetzalFirmware.SigningKey.Release.GetEnumDescription();
@@ -605,7 +604,7 @@ namespace FenvaRex.Devices
                         foreach (string sensor in device.Fields.Where(f => f.Key.EndsWith(EnergyReset)).Select(f => f.Key.Split('.')[f.Key.Split('.').Length-2]))
                         {
                             var path = "{0}/{1}/entity/{2}".FormatWith(DevPath, device.Id, sensor);
-                            var cmd = new JsonRestoreRequest(ApiToken, RestoreDefaultsCommand, new Dictionary<string, string>
+                            var cmd = new JsonCommand(ApiToken, RestoreDefaultsCommand, new Dictionary<string, string>
                             {
                                 {ResetTargetName, EnergyReset}
                             });
@@ -615,7 +614,7 @@ namespace FenvaRex.Devices
                     else
                     {
                         var path = "{0}/{1}/".FormatWith(DevPath, device.Id);
-                        var cmd = new JsonRestoreRequest(ApiToken, RestoreDefaultsCommand, new Dictionary<string, string>
+                        var cmd = new JsonCommand(ApiToken, RestoreDefaultsCommand, new Dictionary<string, string>
                         {
                             {ResetTargetName, EnergyReset}
                         });
