@@ -212,8 +212,7 @@ namespace FenvaRex.Devices
                     throw new FenvaRexException("Failed version check.", Address);
                 }
 
-                var text = string.Format("OK. New version: {0}.", newFirmware.Version);
-                ActivePrinter.Text = text;
+                ActivePrinter.Text = string.Format("OK. New version: {0}.", newFirmware.Version);
             }
             catch (Exception ex)
             {
@@ -356,13 +355,13 @@ namespace FenvaRex.Devices
                 // "breaker1".
                 if (device.Name.Equals(HorizontalDeviceName) && device.Outlets.Count == 8)
                 {
-                    foreach (var p in device.Fields.Where(f => f.Key.EndsWith(EnergyReset) && f.Key.Contains("breaker")).Select(f =>
+                    foreach (var breaker in device.Fields.Where(f => f.Key.EndsWith(EnergyReset) && f.Key.Contains("breaker")).Select(f =>
                         {
                             var split = f.Key.Split('.');
                             return split[split.Length - 2];
                         }))
                     {
-                        SendResetKWhAPICommand(string.Format("{0}/{1}", entityPath, p));
+                        SendResetKWhAPICommand(string.Format("{0}/{1}", entityPath, breaker));
                     }
                 }
                 else

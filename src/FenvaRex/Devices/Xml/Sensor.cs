@@ -35,8 +35,7 @@ namespace FenvaRex.Devices.Xml
 
         public override string ToString()
         {
-            string s = string.Format("{0} ({1}) A:{2} F:{3} O:{4} R:{5}", Name, Type, Attributes.Count, Fields.Count, Outlets.Count, Relays.Count);
-            return s;
+            return string.Format("{0} ({1}) A:{2} F:{3} O:{4} R:{5}", Name, Type, Attributes.Count, Fields.Count, Outlets.Count, Relays.Count);
         }
 
         /// <summary>
