@@ -403,10 +403,9 @@ namespace FenvaRex.Devices
             // The comparison is delegated to the firmware and then negated, because
             // other.CompareTo(this) answers from the firmware's side. For example, if the firmware
             // reports 1 (firmware newer), this returns -1 (device older).
-            Int32 outComp = other.CompareTo(this);
             // Math.Sign turns any magnitude into -1, 0 or 1 before the sign is flipped, so a large
             // positive result from the firmware still gives exactly -1.
-            return -Math.Sign(outComp);
+            return -Math.Sign(other.CompareTo(this));
         }
 
         /// <summary>
@@ -859,15 +858,14 @@ namespace FenvaRex.Devices
             {
                 // A non-JSON body on a 200 response throws a JsonException, which the caller wraps
                 // with the address.
-                var octLines = JObject.Parse(response.Response);
-                if (octLines["meas"] != null)
+                var catalog = JObject.Parse(response.Response);
+                if (catalog["meas"] != null)
                 {
-                    if (octLines["meas"]["name"] != null)
+                    if (catalog["meas"]["name"] != null)
                     {
                         // ToObject needs every value under meas.name to be a string. Duplicate
                         // keys cannot occur after prefixing, because the source keys are unique.
-                        var lookups = octLines["meas"]["name"].ToObject<Dictionary<string, string>>().ToDictionary(kvp => "meas.name." + kvp.Key, kvp => kvp.Value);
-                        MeasurementLookups = lookups;
+                        MeasurementLookups = catalog["meas"]["name"].ToObject<Dictionary<string, string>>().ToDictionary(kvp => "meas.name." + kvp.Key, kvp => kvp.Value);
                     }
                 }
             }
@@ -889,13 +887,12 @@ namespace FenvaRex.Devices
             // might be normal, early version of the appCfg.json format
             if (response.Code == HttpStatusCode.OK)
             {
-                var octLines = JObject.Parse(response.Response);
+                var appConfig = JObject.Parse(response.Response);
                 // An appCfg.json without a "meastypes" key is of the later format, which keeps
                 // them in meastypes.json.
-                if (octLines["meastypes"] != null)
+                if (appConfig["meastypes"] != null)
                 {
-                    Dictionary<string, MeasType> measTypes = octLines["meastypes"].ToObject<Dictionary<String, MeasType>>();
-                    MeasurementTypes = measTypes;
+                    MeasurementTypes = appConfig["meastypes"].ToObject<Dictionary<String, MeasType>>();
                     return; 
                 }
             }
@@ -904,8 +901,7 @@ namespace FenvaRex.Devices
             response = HTTPWrapper.SendGet(this, "/misc/meastypes.json", 1);
             if (response.Code == HttpStatusCode.OK)
             {
-                var octLines = JsonConvert.DeserializeObject<Dictionary<String, MeasType>>(response.Response);
-                MeasurementTypes = octLines;
+                MeasurementTypes = JsonConvert.DeserializeObject<Dictionary<String, MeasType>>(response.Response);
             }
         }
 
