@@ -448,13 +448,12 @@ namespace FenvaRex.Devices {
             if (!XmlData[-1].Attributes.ContainsKey("oem")) {
                 throw new FenvaRexException("No OEM data reported by API.");
             }
-            Sensor.AttributeValue api_OEM = XmlData[-1].Attributes["oem"];
-            string apiStr = api_OEM.Value.ToUpperInvariant();
+            string apiOem = XmlData[-1].Attributes["oem"].Value.ToUpperInvariant();
 
             // We want to get the actual OEM of the MPFS not just the firmware image.
             // We're getting clever and using the same JSON page that Network will update after it's finished bootstrapping
             HttpResponseBlock fsResponse = HTTPWrapper.SendGet(this, "/misc/msgStatic-oem.json", 2, null, 0, false);
-            string fs_OEM = string.Empty;
+            string fileSystemOem = string.Empty;
             if (fsResponse.Code == HttpStatusCode.OK) {
                 Dictionary<string, Dictionary<string, string>> dict =
                     JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(fsResponse.Response);
@@ -464,20 +463,20 @@ namespace FenvaRex.Devices {
                     // "manufacturer" key, end up as the wrapped exception. The message shows the
                     // name only if it was read.
                     manufacturer = dict["info"]["manufacturer"];
-                    fs_OEM = MfgToOemDictionary[manufacturer];
+                    fileSystemOem = MfgToOemDictionary[manufacturer];
                 } catch (Exception e) {
                     throw new FenvaRexException(
                         string.Format("Could not match OEM \"{0}\" in MfgToOemDictionary.", manufacturer),
                         e);
                 }
             }
-            if (apiStr != fs_OEM) {
-                throw new FenvaRexException(string.Format("OEM mismatch after firmware update. API: \"{0}\" File System: \"{1}\"", apiStr, fs_OEM));
+            if (apiOem != fileSystemOem) {
+                throw new FenvaRexException(string.Format("OEM mismatch after firmware update. API: \"{0}\" File System: \"{1}\"", apiOem, fileSystemOem));
             }
             // With an override, the API only has to agree with the file system. Otherwise it must
             // also match the OEM of the image.
-            if (!overrideOEM && fw.OEM != "ALL" && apiStr != fw.OEM.ToUpperInvariant()) {
-                throw new FenvaRexException(string.Format("OEM mismatch after firmware update. API: \"{0}\" File System: \"{1}\"", apiStr, fw.OEM));
+            if (!overrideOEM && fw.OEM != "ALL" && apiOem != fw.OEM.ToUpperInvariant()) {
+                throw new FenvaRexException(string.Format("OEM mismatch after firmware update. API: \"{0}\" File System: \"{1}\"", apiOem, fw.OEM));
             }
         }
 
