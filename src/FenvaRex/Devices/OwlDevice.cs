@@ -488,12 +488,12 @@ namespace FenvaRex.Devices
 
 		private void CheckForFlashFile(string buildDate)
 		{
-			var postResponse = HTTPWrapper.SendGet(this, "/merlin.htm");
-			if(!postResponse.Response.Contains(buildDate))
+			var response = HTTPWrapper.SendGet(this, "/merlin.htm");
+			if(!response.Response.Contains(buildDate))
 			{
 				throw new FenvaRexException("Failed flash file upload verification: Could not find build date.");
 			}
-			if(postResponse.Response.Contains("<p>0 files in the flash file system"))
+			if(response.Response.Contains("<p>0 files in the flash file system"))
 			{
 				throw new FenvaRexException("Failed flash file upload verification: No files in file system.");
 			}
@@ -525,24 +525,24 @@ namespace FenvaRex.Devices
 			{
 				if(oemChanged || string.IsNullOrEmpty(SwType) || SwType == UnknownDeviceType || SwType == UnknownOEMCode)
 				{
-					var postResponse = HTTPWrapper.SendGet(this, "/");
+					var response = HTTPWrapper.SendGet(this, "/");
 					// The bootloader is recognised by its Server header before the general vendor
 					// pattern is tried.
-					if(postResponse.Server.ToUpperInvariant().Contains(BootloaderHeader))
+					if(response.Server.ToUpperInvariant().Contains(BootloaderHeader))
 					{
 						SwType = BootloaderId;
 					}
 					else
 					{
-						var match = Regex.Match(postResponse.Server, @"(\w+) Embedded Web Server");
+						var match = Regex.Match(response.Server, @"(\w+) Embedded Web Server");
 						if(match.Success)
 						{
 							// The first three letters of the vendor word in the Server header, in
 							// upper case, are mapped through DevToFwTranslations when a mapping
 							// exists. A vendor word shorter than three letters makes Substring
 							// throw.
-							var t = match.Groups[1].Value.Substring(0, 3).ToUpper(DorteVel.CultureSettings.Culture);
-							SwType = DeviceUtils.DevToFwTranslations.ContainsKey(t) ? DeviceUtils.DevToFwTranslations[t] : t;
+							var vendorCode = match.Groups[1].Value.Substring(0, 3).ToUpper(DorteVel.CultureSettings.Culture);
+							SwType = DeviceUtils.DevToFwTranslations.ContainsKey(vendorCode) ? DeviceUtils.DevToFwTranslations[vendorCode] : vendorCode;
 						}
 						else
 						{
