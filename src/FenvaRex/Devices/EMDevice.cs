@@ -496,8 +496,8 @@ namespace FenvaRex.Devices
                     HTTPWrapper.SendPost(this, "reboot.htm", timeout: MinHttpTimeout);
                 }
 
-                // The result depends on ping alone, checked for 60 of whatever units PingCheckUnit
-                // uses; without forceReboot no reboot is sent, and this only waits for a unit that
+                // The result depends on ping alone, checked for 60 seconds by PingCheckUnit;
+                // without forceReboot no reboot is sent, and this only waits for a unit that
                 // is already restarting.
                 returnValue = this.PingCheckUnit(60);
             }
