@@ -37,8 +37,7 @@ namespace FenvaRex.Devices
 		private static readonly VersionNumber MinECSlavePicUpdateVersion = new VersionNumber("3.6.10");
 		private static IList<string> InitUploadPages()
 		{
-			var ret = new List<string>(1) {"merlin.html"};
-			return ret;
+			return new List<string>(1) {"merlin.html"};
 		}	// Initializates the MerlinUploadPages readonly field
 
 		private const string BootloaderHeader = "ITW EMBEDDED WEB SERVER (V1.0)";
@@ -57,12 +56,12 @@ namespace FenvaRex.Devices
 		/// </summary>
 		/// <param name="address">Network location of the device</param>
 		/// <param name="xmlData">Xml data for the device</param>
-		/// <param name="p">Progress bar</param>
-		/// <param name="ha">Indicates whether device is alive at this time</param>
-		/// <param name="c">Credentials that unlock this device for all HTTP reads</param>
-		/// <param name="df">Format in which this device will send data</param>
-		public OwlDevice(NetworkLocation address, IndexedList<int, Xml.Sensor> xmlData, GuiUpdater p, bool ha,
-			IEnumerable<NetworkCredential> c, UnitDataFormat df) : base(address, xmlData, p, ha, c, df) {}
+		/// <param name="printer">Progress bar</param>
+		/// <param name="httpAlive">Indicates whether device is alive at this time</param>
+		/// <param name="credentials">Credentials that unlock this device for all HTTP reads</param>
+		/// <param name="dataFormat">Format in which this device will send data</param>
+		public OwlDevice(NetworkLocation address, IndexedList<int, Xml.Sensor> xmlData, GuiUpdater printer, bool httpAlive,
+			IEnumerable<NetworkCredential> credentials, UnitDataFormat dataFormat) : base(address, xmlData, printer, httpAlive, credentials, dataFormat) {}
 
 		/// <summary>
 		/// Gets the Hardware type of the device
@@ -489,12 +488,12 @@ namespace FenvaRex.Devices
 
 		private void CheckForFlashFile(string buildDate)
 		{
-			var postResponse = HTTPWrapper.SendGet(this, "/merlin.htm");
-			if(!postResponse.Response.Contains(buildDate))
+			var response = HTTPWrapper.SendGet(this, "/merlin.htm");
+			if(!response.Response.Contains(buildDate))
 			{
 				throw new FenvaRexException("Failed flash file upload verification: Could not find build date.");
 			}
-			if(postResponse.Response.Contains("<p>0 files in the flash file system"))
+			if(response.Response.Contains("<p>0 files in the flash file system"))
 			{
 				throw new FenvaRexException("Failed flash file upload verification: No files in file system.");
 			}
@@ -506,7 +505,7 @@ namespace FenvaRex.Devices
 		/// <summary>
 		/// Determines the device type and software version from the unit
 		/// website and sets <see cref="GDevice.SwType"/>,
-		/// <see cref="ADevice.DeviceType"/> and <see cref="ADevice.Version"/>
+		/// <see cref="GDevice.DeviceType"/> and <see cref="GDevice.Version"/>
 		/// accordingly
 		/// </summary>
 		protected internal override void DetermineSoftwareType()
@@ -517,7 +516,7 @@ namespace FenvaRex.Devices
 		/// <summary>
 		/// Determines the device type and software version from the unit
 		/// website and sets <see cref="GDevice.SwType"/>,
-		/// <see cref="ADevice.DeviceType"/> and <see cref="ADevice.Version"/>
+		/// <see cref="GDevice.DeviceType"/> and <see cref="GDevice.Version"/>
 		/// accordingly
 		/// </summary>
 		protected internal void DetermineSoftwareType(bool oemChanged)
@@ -526,24 +525,24 @@ namespace FenvaRex.Devices
 			{
 				if(oemChanged || string.IsNullOrEmpty(SwType) || SwType == UnknownDeviceType || SwType == UnknownOEMCode)
 				{
-					var postResponse = HTTPWrapper.SendGet(this, "/");
+					var response = HTTPWrapper.SendGet(this, "/");
 					// The bootloader is recognised by its Server header before the general vendor
 					// pattern is tried.
-					if(postResponse.Server.ToUpperInvariant().Contains(BootloaderHeader))
+					if(response.Server.ToUpperInvariant().Contains(BootloaderHeader))
 					{
 						SwType = BootloaderId;
 					}
 					else
 					{
-						var match = Regex.Match(postResponse.Server, @"(\w+) Embedded Web Server");
+						var match = Regex.Match(response.Server, @"(\w+) Embedded Web Server");
 						if(match.Success)
 						{
 							// The first three letters of the vendor word in the Server header, in
 							// upper case, are mapped through DevToFwTranslations when a mapping
 							// exists. A vendor word shorter than three letters makes Substring
 							// throw.
-							var t = match.Groups[1].Value.Substring(0, 3).ToUpper(DorteVel.CultureSettings.Culture);
-							SwType = DeviceUtils.DevToFwTranslations.ContainsKey(t) ? DeviceUtils.DevToFwTranslations[t] : t;
+							var vendorCode = match.Groups[1].Value.Substring(0, 3).ToUpper(DorteVel.CultureSettings.Culture);
+							SwType = DeviceUtils.DevToFwTranslations.ContainsKey(vendorCode) ? DeviceUtils.DevToFwTranslations[vendorCode] : vendorCode;
 						}
 						else
 						{
@@ -607,7 +606,7 @@ namespace FenvaRex.Devices
 
 			var ret = true;
 			
-			var tryMinutes = GetRebootTime();
+			var rebootSeconds = GetRebootTime();
 			
 			try
 			{
@@ -620,7 +619,7 @@ namespace FenvaRex.Devices
 
 				// We waited since if we killed first, there would be no reboot wait an there might be
 				// residual firmware to kill before we can even ping.
-				if(!skipWait) ActivePrinter.PrintWaitCountDown(tryMinutes, "Waiting for reboot");
+				if(!skipWait) ActivePrinter.PrintWaitCountDown(rebootSeconds, "Waiting for reboot");
 
 				ActivePrinter.Text = "Waiting for reboot";
 				ActivePrinter.Mode = AnimationMode.Spinner;
@@ -630,8 +629,7 @@ namespace FenvaRex.Devices
 
 				if(!ret || !ping)
 				{
-					var endTime = DateTime.UtcNow;
-					var endWait = endTime.AddSeconds(30);
+					var endWait = DateTime.UtcNow.AddSeconds(30);
 					while(!ping && DateTime.UtcNow < endWait)
 					{
 						ping = HttpCheckUnit();
