@@ -258,7 +258,7 @@ namespace FenvaRex.Firmware
       //  There may be a sub-image for the webdata reader in
       //  the bin file buffer. The firmware file ends right
       //  before the webdata sub-image starts.
-      var x = binData.Locate(System.Text.Encoding.ASCII.GetBytes(FirmwareBoundaryMarker));
+      var markerOffsets = binData.Locate(System.Text.Encoding.ASCII.GetBytes(FirmwareBoundaryMarker));
       byte[] firmwareData = binData;
 
       //  Initialize outs to be a bit safer against random access with a random index
@@ -267,24 +267,24 @@ namespace FenvaRex.Firmware
       picFileOffset = 0;
       picFileLength = 0;
 
-      if (x.Length > 0)
+      if (markerOffsets.Length > 0)
       {
         //  Firmware files are prefixed with a "header" which needs decoding
-        firmwareFileLength = x[0];
+        firmwareFileLength = markerOffsets[0];
         // The webdata starts right after the boundary marker, which is 15 ASCII bytes long. A
         // marker found at 1000 gives a firmware length of 1000 and a webdata offset of 1015.
-        webdataFileOffset = x[0] + (Encoding.ASCII.GetByteCount(FirmwareBoundaryMarker));
+        webdataFileOffset = markerOffsets[0] + (Encoding.ASCII.GetByteCount(FirmwareBoundaryMarker));
         //  If there is a firmware image in front of a webdata image,
         //  trim off the other images so that they do not affect device driver
         //  S32 encosding results.
-        var hasPics = x.Length > 1;
+        var hasPics = markerOffsets.Length > 1;
         if (hasPics)
         {
-          // A second marker ends the webdata and starts the PIC section. With x[1] = 5000 and an
+          // A second marker ends the webdata and starts the PIC section. With it at 5000 and an
           // offset of 1015, the webdata is 3985 bytes long and the PIC data starts at 5015 and
           // runs to the end of the buffer.
-          webdataFileLength = x[1] - webdataFileOffset;
-          picFileOffset = x[1] + (Encoding.ASCII.GetByteCount(FirmwareBoundaryMarker));
+          webdataFileLength = markerOffsets[1] - webdataFileOffset;
+          picFileOffset = markerOffsets[1] + (Encoding.ASCII.GetByteCount(FirmwareBoundaryMarker));
           picFileLength = binData.Length - picFileOffset;
         }
         else
@@ -657,7 +657,7 @@ namespace FenvaRex.Firmware
     #endregion
 
 
-    #region Methods copied originally from SWU
+    #region Constants
     internal const string FirmwareBoundaryMarker = "\r\n----ROSAS--\r\n";
     private static readonly byte[] OverrideOEMEncoding = new byte[] { (byte)'[', (byte)'k', (byte)'x' };
     internal const string OverrideOEM = "ALL";
