@@ -569,7 +569,7 @@ namespace FenvaRex.Firmware
 		{
 			var checkData = new byte[] { 0xde, 0xad, 0xfa, 0xce };
 			int totBytesRead = 0;
-			var hdrBuf = new byte[32 + DateStringLength];
+			var hdrBuf = new byte[FactoryDateStringOffset + DateStringLength];
 			buildDate = null;
 			while (totBytesRead < hdrBuf.Length)
 			{
