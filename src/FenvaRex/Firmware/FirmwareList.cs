@@ -911,9 +911,9 @@ namespace FenvaRex.Firmware
 
             // "ALL" is consulted only when neither the unit's OEM nor any conversion produced
             // anything.
-            if (fws.Count == 0 && BlackBirdFirmware.ContainsKey("ALL") && BlackBirdFirmware["ALL"].ContainsKey(swType))
+            if (fws.Count == 0 && BlackBirdFirmware.ContainsKey(BBFirmware.OverrideOEM) && BlackBirdFirmware[BBFirmware.OverrideOEM].ContainsKey(swType))
             {
-                fws = BlackBirdFirmware["ALL"][swType];
+                fws = BlackBirdFirmware[BBFirmware.OverrideOEM][swType];
             }
 
             return fws;
