@@ -472,8 +472,7 @@ namespace FenvaRex.Firmware
 
         internal static byte[] DecodeFirmware(byte[] firmwareBytes, byte startByte = (byte)';')
         {
-            byte temp;
-            return DecodeFirmware(firmwareBytes, out temp, startByte);
+            return DecodeFirmware(firmwareBytes, out _, startByte);
         }
     }
 
