@@ -874,8 +874,8 @@ namespace FenvaRex.Firmware
                 {
                     fws = fws.Where(fw =>
                         {
-                            var qw = fw as RavenFirmware;
-                            if (qw == null || qw.HwType != hwType)
+                            var ravenFw = fw as RavenFirmware;
+                            if (ravenFw == null || ravenFw.HwType != hwType)
                             {
                                 return false;
                             }

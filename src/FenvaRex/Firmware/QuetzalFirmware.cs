@@ -286,14 +286,14 @@ namespace FenvaRex.Firmware
 						break;
 					case "PIC":
 						// PIC can be a list of space separated values
-						string[] temp = kvp[1].Split(' ');
+						string[] pics = kvp[1].Split(' ');
 						// The list is created once, so several PIC lines add to the same list, and
 						// values already present are skipped.
-						if (temp.Length != 0 && _picFirmware == null)
+						if (pics.Length != 0 && _picFirmware == null)
 						{
 							_picFirmware = new List<string>();
 						}
-						foreach (string pic in temp)
+						foreach (string pic in pics)
 						{
 							if (!_picFirmware.Contains(pic))
 							{
@@ -451,12 +451,12 @@ namespace FenvaRex.Firmware
 
 		public int CompareTo(IFirmware other)
 		{
-			var temp = other as QuetzalFirmware;
-			if (temp == null)
+			var castOther = other as QuetzalFirmware;
+			if (castOther == null)
 			{
 				throw new ArgumentException(string.Format("Cannot compare {0}-type firmware to {1}-type firmware.", other.HwType, HwType));
 			}
-			return CompareTo(temp);
+			return CompareTo(castOther);
 		}
 
 		#endregion
@@ -464,10 +464,10 @@ namespace FenvaRex.Firmware
 
 		public int CompareTo(GDevice other)
 		{
-			var temp = other as QuetzalDevice;
+			var castOther = other as QuetzalDevice;
 			// Devices that are not QuetzalDevice always compare as lower than this firmware.
-			if (temp == null) { return -1; }
-			return CompareTo(temp);
+			if (castOther == null) { return -1; }
+			return CompareTo(castOther);
 		}
 
 		#endregion
@@ -495,9 +495,9 @@ namespace FenvaRex.Firmware
 
 		public bool Equals(GDevice other)
 		{
-			var temp = other as QuetzalDevice;
-			if (temp == null) { return false; }
-			return Equals(temp);
+			var castOther = other as QuetzalDevice;
+			if (castOther == null) { return false; }
+			return Equals(castOther);
 		}
 
 		#endregion
@@ -541,8 +541,8 @@ namespace FenvaRex.Firmware
 
 		public static List<IFirmware> ToListOfBase(List<QuetzalFirmware> list)
 		{
-			Converter<QuetzalFirmware, IFirmware> d = ToBase;
-			return list.ConvertAll(d);
+			Converter<QuetzalFirmware, IFirmware> converter = ToBase;
+			return list.ConvertAll(converter);
 		}
 
 
