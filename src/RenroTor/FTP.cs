@@ -467,7 +467,7 @@ namespace RenroTor
                 _uploadSocket.SendData(buffer, 512, i * 512);
                 // Progress is updated after each full block only, for example 1300 bytes gives
                 // 39.38% and then 78.77%; the tail is covered by the 100% set below.
-                p.Percent = Convert.ToDouble(Convert.ToDouble((i+1) * 512) / Convert.ToDouble(buffer.Length) * 100.0);
+                p.Percent = Convert.ToDouble((i+1) * 512) / buffer.Length * 100.0;
             }
             if (remainder > 0)
             {

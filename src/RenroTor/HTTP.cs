@@ -341,7 +341,7 @@ namespace RenroTor {
                                     // with 5150 of 10300 bytes written the bar shows 50 percent;
                                     // headers count toward the total but only data and variable
                                     // chunks update it.
-                                    p.Percent = Convert.ToDouble((Convert.ToDouble(totalRead) / Convert.ToDouble(contentLength)) * 100d);
+                                    p.Percent = Convert.ToDouble(totalRead) / contentLength * 100d;
                                     Thread.Sleep(0);
                                 }
                             }
@@ -359,7 +359,7 @@ namespace RenroTor {
 
                                     totalRead += bytesToWrite;
                                     bytesWritten += bytesToWrite;
-                                    p.Percent = Convert.ToDouble((Convert.ToDouble(totalRead) / Convert.ToDouble(contentLength)) * 100d);
+                                    p.Percent = Convert.ToDouble(totalRead) / contentLength * 100d;
                                     Thread.Sleep(0);
                                 }
                             }
