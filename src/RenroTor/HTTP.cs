@@ -159,7 +159,7 @@ namespace RenroTor {
             // Port 0, a value above 65535 or IgnorePort falls back to the scheme default, 443 for
             // HTTPS and 80 for HTTP.
             if(nl.Port64 == 0 || nl.Port64 > UInt16.MaxValue || nl.IgnorePort) {
-                port = nl.UseHTTPS ? 443 : 80;
+                port = nl.UseHTTPS ? NetworkLocation.DefaultHttpsPort : NetworkLocation.DefaultHttpPort;
             }
             else {
                 port = nl.Port;     // download Port (web port)
@@ -619,7 +619,7 @@ namespace RenroTor {
 
             int port;
             if(nl.Port64 == 0 || nl.Port64 > UInt16.MaxValue || nl.IgnorePort) {
-                port = nl.UseHTTPS ? 443 : 80;
+                port = nl.UseHTTPS ? NetworkLocation.DefaultHttpsPort : NetworkLocation.DefaultHttpPort;
             }
             else {
                 port = nl.Port;
@@ -832,7 +832,7 @@ namespace RenroTor {
 
             int port;
             if(nl.Port64 == 0 || nl.Port64 > UInt16.MaxValue || nl.IgnorePort) {
-                port = nl.UseHTTPS ? 443 : 80;
+                port = nl.UseHTTPS ? NetworkLocation.DefaultHttpsPort : NetworkLocation.DefaultHttpPort;
             }
             else {
                 port = nl.Port;     // download Port (web port)

@@ -145,7 +145,7 @@ namespace RenroTor
             _host = host;
             _port = port;
             // Without an explicit protocol, port 443 implies HTTPS and any other port does not.
-            _useHttps = (_port == 443ul);
+            _useHttps = (_port == DefaultHttpsPort);
         }
 
         /// <summary>
@@ -196,7 +196,7 @@ namespace RenroTor
                 throw new OverflowException(string.Format("Port cannot be negative: {0}", port));
             _host = host;
             _port = (ulong)port;
-            _useHttps = (_port == 443ul);
+            _useHttps = (_port == DefaultHttpsPort);
         }
 
         [DebuggerStepThrough]
@@ -207,7 +207,7 @@ namespace RenroTor
             _host = host;
             _port = (ulong)port;
             _extendedAddress = extendedAddress;
-            _useHttps = (_port == 443ul);
+            _useHttps = (_port == DefaultHttpsPort);
         }
 
         [DebuggerStepThrough]
