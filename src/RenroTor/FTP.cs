@@ -375,10 +375,10 @@ namespace RenroTor
             }
             RetrAppDesc();
 
-            Socket _retrieveSocket;
+            Socket retrieveSocket;
             if (_passiveMode)
             {
-                _retrieveSocket = _sendSock;
+                retrieveSocket = _sendSock;
             }
             else
             {
@@ -389,18 +389,18 @@ namespace RenroTor
                 {
                     throw new FTPException(string.Format(@"FTP data connection timed out on {0}", _theAddress));
                 }
-                _retrieveSocket = _sendSock = _listSock.Accept();
+                retrieveSocket = _sendSock = _listSock.Accept();
             }
-            _retrieveSocket.SetSocketRecvTimeout(TimeoutStandard);
+            retrieveSocket.SetSocketRecvTimeout(TimeoutStandard);
 
             byte[] buffer;
             // The descriptor is read as exactly 128 bytes; ASCII decoding turns any byte above 127
             // into '?'.
-            _retrieveSocket.RecvData(out buffer, 128);
+            retrieveSocket.RecvData(out buffer, 128);
 
             string tag = Encoding.ASCII.GetString(buffer);
 
-            _retrieveSocket.SocketKill();
+            retrieveSocket.SocketKill();
 
             if (isDigi)
             {
@@ -434,10 +434,10 @@ namespace RenroTor
             }
             StorImage(fileName);
 
-            Socket _uploadSocket;
+            Socket uploadSocket;
             if (_passiveMode)
             {
-                _uploadSocket = _sendSock;
+                uploadSocket = _sendSock;
             }
             else
             {
@@ -446,7 +446,7 @@ namespace RenroTor
                 {
                     throw new FTPException(string.Format(@"FTP data connection timed out on {0}", _theAddress));
                 }
-                _uploadSocket = _sendSock = _listSock.Accept();
+                uploadSocket = _sendSock = _listSock.Accept();
             }
 
             p.Text = message;
@@ -461,17 +461,17 @@ namespace RenroTor
             const int NO_TIME_OUT = 0;
             // The data socket drops the standard send timeout for the length of the image
             // transfer.
-            _uploadSocket.SetSocketSendTimeout(NO_TIME_OUT);
+            uploadSocket.SetSocketSendTimeout(NO_TIME_OUT);
             for (int i = 0; i < packets; i++)
             {
-                _uploadSocket.SendData(buffer, 512, i * 512);
+                uploadSocket.SendData(buffer, 512, i * 512);
                 // Progress is updated after each full block only, for example 1300 bytes gives
                 // 39.38% and then 78.77%; the tail is covered by the 100% set below.
                 p.Percent = Convert.ToDouble((i+1) * 512) / buffer.Length * 100.0;
             }
             if (remainder > 0)
             {
-                _uploadSocket.SendData(buffer, remainder, packets * 512);
+                uploadSocket.SendData(buffer, remainder, packets * 512);
             }
 
             // 100% complete on the image transfer
@@ -481,7 +481,7 @@ namespace RenroTor
             // This allows time for the destination to save the file to flash.
             Thread.Sleep(10000);
             
-            _uploadSocket.SocketKill();
+            uploadSocket.SocketKill();
 
             // For EM firmware images the 226 transfer reply is not read, and Close also skips QUIT
             // for them.
@@ -780,12 +780,12 @@ namespace RenroTor
                 // to the control address.
                 IPEndPoint remoteEP = new IPEndPoint(IPAddress.Parse(_theAddress), _remotePort);
 
-                DateTime _connectStartTime = DateTime.UtcNow;
+                DateTime connectStartTime = DateTime.UtcNow;
                 IAsyncResult connectionResult = _sendSock.BeginConnect(remoteEP, null, null);
                 
                 while (connectionResult.IsCompleted == false)
                 {
-                    TimeSpan elapsedTime = DateTime.UtcNow - _connectStartTime;
+                    TimeSpan elapsedTime = DateTime.UtcNow - connectStartTime;
                     if (elapsedTime.TotalSeconds >= TimeoutStandard)
                     {
                         throw new FTPConnectionTimeoutException(_theAddress);

@@ -303,7 +303,7 @@ namespace RenroTor {
                             strmRequest.ReadTimeout = 30000;
 
                             // Write data
-                            int totalRead = 0;
+                            int totalWritten = 0;
                             p.Percent = 0;
 
                             // Without a response processor the bar shows upload percentage; with
@@ -320,9 +320,9 @@ namespace RenroTor {
                             for(int f = 0; f < uploads.Count; f++) {
                                 //Write the request headers for the fileupload
                                 Logger.Debug("File {0} header: Writing {1} bytes. {2} bytes already written.", f + 1, headerValues[f].Length,
-                                               totalRead);
+                                               totalWritten);
                                 strmRequest.Write(headerValues[f], 0, headerValues[f].Length);
-                                totalRead += headerValues[f].Length;
+                                totalWritten += headerValues[f].Length;
 
                                 //Write the specified upload file
                                 int bytesWritten = 0;
@@ -331,17 +331,17 @@ namespace RenroTor {
                                     // 5000-byte file goes out as 2048, 2048 and 904 bytes, each
                                     // followed by a flush and a progress update.
                                     int bytesToWrite = Math.Min(UploadChunkSize, uploads[f].UploadData.Length - bytesWritten);
-                                    Logger.Debug("File {0}: Writing {1} bytes. {2} bytes already written.", f + 1, bytesToWrite, totalRead);
+                                    Logger.Debug("File {0}: Writing {1} bytes. {2} bytes already written.", f + 1, bytesToWrite, totalWritten);
                                     strmRequest.Write(uploads[f].UploadData, bytesWritten, bytesToWrite);
                                     strmRequest.Flush();
 
-                                    totalRead += bytesToWrite;
+                                    totalWritten += bytesToWrite;
                                     bytesWritten += bytesToWrite;
                                     // Progress is measured against the full content length, so
                                     // with 5150 of 10300 bytes written the bar shows 50 percent;
                                     // headers count toward the total but only data and variable
                                     // chunks update it.
-                                    p.Percent = Convert.ToDouble(totalRead) / contentLength * 100d;
+                                    p.Percent = Convert.ToDouble(totalWritten) / contentLength * 100d;
                                     Thread.Sleep(0);
                                 }
                             }
@@ -353,13 +353,13 @@ namespace RenroTor {
                                 int bytesWritten = 0;
                                 while(bytesWritten < variableValues[f].Length) {
                                     int bytesToWrite = Math.Min(UploadChunkSize, variableValues[f].Length - bytesWritten);
-                                    Logger.Debug("Variable {0}: Writing {1} bytes. {2} bytes already written.", f + 1, bytesToWrite, totalRead);
+                                    Logger.Debug("Variable {0}: Writing {1} bytes. {2} bytes already written.", f + 1, bytesToWrite, totalWritten);
                                     strmRequest.Write(variableValues[f], bytesWritten, bytesToWrite);
                                     strmRequest.Flush();
 
-                                    totalRead += bytesToWrite;
+                                    totalWritten += bytesToWrite;
                                     bytesWritten += bytesToWrite;
-                                    p.Percent = Convert.ToDouble(totalRead) / contentLength * 100d;
+                                    p.Percent = Convert.ToDouble(totalWritten) / contentLength * 100d;
                                     Thread.Sleep(0);
                                 }
                             }
@@ -778,7 +778,7 @@ namespace RenroTor {
         /// <summary>
         /// Returns true only when there are no certificate policy errors.
         /// </summary>
-        public static bool AcceptAllCertifications(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors) {
+        public static bool AcceptValidCertificates(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors) {
             return sslPolicyErrors == SslPolicyErrors.None;
         }
 

@@ -76,8 +76,8 @@ namespace RenroTor
         {
             // With linger on, Close waits up to lingerTime seconds for unsent data; a lingerTime
             // of zero makes Close drop pending data and reset the connection.
-            var listener = new LingerOption(true, lingerTime);
-            sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, listener);
+            var lingerOption = new LingerOption(true, lingerTime);
+            sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, lingerOption);
         }
 
         /// <summary>
@@ -413,12 +413,12 @@ namespace RenroTor
             if (ipAdressBytes.Length != subnetMaskBytes.Length)
                 throw new ArgumentException(Properties.Resources.SubnetMismatchException);
 
-            var broadcastAddress = new byte[ipAdressBytes.Length];
-            for (int i = 0; i < broadcastAddress.Length; i++)
+            var networkAddress = new byte[ipAdressBytes.Length];
+            for (int i = 0; i < networkAddress.Length; i++)
             {
-                broadcastAddress[i] = (byte)(ipAdressBytes[i] & subnetMaskBytes[i]);
+                networkAddress[i] = (byte)(ipAdressBytes[i] & subnetMaskBytes[i]);
             }
-            return new IPAddress(broadcastAddress);
+            return new IPAddress(networkAddress);
         }
 
         /// <summary>

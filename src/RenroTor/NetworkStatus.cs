@@ -314,17 +314,16 @@ namespace RenroTor
             {
                 if (adapter.Supports(NetworkInterfaceComponent.IPv4) && _instances.ContainsKey(adapter.Id))
                 {
-                    var i = _instances[adapter.Id];
-                    if (i == null)
+                    var instance = _instances[adapter.Id];
+                    if (instance == null)
                         continue;
                     var stat = adapter.OperationalStatus;
                     // The event fires only on a real change in operational status; address changes
                     // that leave the status as it was raise nothing.
-                    if (i.Status != stat)
+                    if (instance.Status != stat)
                     {
-                        i.Status = stat;
-                        var ee = new EventArgs();
-                        i.OnNetworkChanged(ee);
+                        instance.Status = stat;
+                        instance.OnNetworkChanged(new EventArgs());
                     }
                 }
             }
