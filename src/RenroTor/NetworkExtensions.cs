@@ -200,8 +200,7 @@ namespace RenroTor
             // "admin:1234" becomes "YWRtaW46MTIzNA==". ASCII encoding turns non-ASCII characters
             // into '?'.
             string authInfo = $"{credentials.UserName}:{credentials.Password}";
-            authInfo = Convert.ToBase64String(Encoding.ASCII.GetBytes(authInfo));
-            return authInfo;
+            return Convert.ToBase64String(Encoding.ASCII.GetBytes(authInfo));
         }
 
         /// <summary>
@@ -451,8 +450,7 @@ namespace RenroTor
                     #region Scary cast to IPEndPoint
                     // The result is compared as text against interface addresses in NetworkStatus,
                     // so the format must stay as IPAddress.ToString gives it.
-                    var ret = ((IPEndPoint)so.Client.LocalEndPoint).Address.ToString();
-                    return ret;
+                    return ((IPEndPoint)so.Client.LocalEndPoint).Address.ToString();
                     #endregion Scary cast to IPEndPoint
                 }
             }
