@@ -477,7 +477,7 @@ namespace RenroTor
             // 100% complete on the image transfer
             p.Percent = 100;
 
-            // Added a 10 second wait before closing the socket.
+            // Wait 10 seconds before closing the socket.
             // This allows time for the destination to save the file to flash.
             Thread.Sleep(10000);
             
@@ -540,7 +540,7 @@ namespace RenroTor
                         throw new FTPConnectionTimeoutException(@"FTP service timed out.");
                 }
                 // We were able to connect to the unit, but the unit is not ready for an ftp connection.
-                // Sometimes, this happens if we continually attempt to login during boot, hence the retry functionality added.
+                // Sometimes, this happens if we continually attempt to login during boot, hence the retries.
                 catch (FTP.FTPNotReadyException)
                 {
                     i--;
