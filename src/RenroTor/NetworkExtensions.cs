@@ -76,8 +76,8 @@ namespace RenroTor
         {
             // With linger on, Close waits up to lingerTime seconds for unsent data; a lingerTime
             // of zero makes Close drop pending data and reset the connection.
-            var listener = new LingerOption(true, lingerTime);
-            sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, listener);
+            var lingerOption = new LingerOption(true, lingerTime);
+            sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, lingerOption);
         }
 
         /// <summary>
@@ -200,8 +200,7 @@ namespace RenroTor
             // "admin:1234" becomes "YWRtaW46MTIzNA==". ASCII encoding turns non-ASCII characters
             // into '?'.
             string authInfo = $"{credentials.UserName}:{credentials.Password}";
-            authInfo = Convert.ToBase64String(Encoding.ASCII.GetBytes(authInfo));
-            return authInfo;
+            return Convert.ToBase64String(Encoding.ASCII.GetBytes(authInfo));
         }
 
         /// <summary>
@@ -413,12 +412,12 @@ namespace RenroTor
             if (ipAdressBytes.Length != subnetMaskBytes.Length)
                 throw new ArgumentException(Properties.Resources.SubnetMismatchException);
 
-            var broadcastAddress = new byte[ipAdressBytes.Length];
-            for (int i = 0; i < broadcastAddress.Length; i++)
+            var networkAddress = new byte[ipAdressBytes.Length];
+            for (int i = 0; i < networkAddress.Length; i++)
             {
-                broadcastAddress[i] = (byte)(ipAdressBytes[i] & subnetMaskBytes[i]);
+                networkAddress[i] = (byte)(ipAdressBytes[i] & subnetMaskBytes[i]);
             }
-            return new IPAddress(broadcastAddress);
+            return new IPAddress(networkAddress);
         }
 
         /// <summary>
@@ -451,8 +450,7 @@ namespace RenroTor
                     #region Scary cast to IPEndPoint
                     // The result is compared as text against interface addresses in NetworkStatus,
                     // so the format must stay as IPAddress.ToString gives it.
-                    var ret = ((IPEndPoint)so.Client.LocalEndPoint).Address.ToString();
-                    return ret;
+                    return ((IPEndPoint)so.Client.LocalEndPoint).Address.ToString();
                     #endregion Scary cast to IPEndPoint
                 }
             }
