@@ -27,8 +27,8 @@ namespace GALVITEC {
 
     #region Initialization
     [DebuggerStepThrough]
-    protected GuiObject(AnimationMode pm, string message) {
-      this._mode = pm;
+    protected GuiObject(AnimationMode mode, string message) {
+      this._mode = mode;
       this._text = message;
       this._percent = 0.0;
       this.Registered = false;
@@ -194,11 +194,11 @@ namespace GALVITEC {
       }
       case AnimationMode.Percent: {
         NeedsUpdate = false;
-        var texter = ": ";
-        if (Text == "") texter = "";
+        var separator = ": ";
+        if (Text == "") separator = "";
         // For example, Text "Copy" at 42.5 gives "Copy: 42.50% Complete". Empty text drops the ":
         // ".
-        return Text + texter + Percent.ToString("F2") + "% Complete";
+        return Text + separator + Percent.ToString("F2") + "% Complete";
       }
       default: {
         NeedsUpdate = false;

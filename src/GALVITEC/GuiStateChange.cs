@@ -24,14 +24,14 @@ namespace GALVITEC {
 
   internal class GuiEnabledChange : GuiStateChange {
     private readonly bool _enabled;
-    internal GuiEnabledChange(System.Windows.Forms.Control c, bool e)
+    internal GuiEnabledChange(System.Windows.Forms.Control c, bool enabled)
       : base(c) {
-      _enabled = e;
+      _enabled = enabled;
     }
 
-    internal GuiEnabledChange(System.Windows.Forms.ToolStripItem m, bool e)
+    internal GuiEnabledChange(System.Windows.Forms.ToolStripItem m, bool enabled)
       : base(m) {
-      _enabled = e;
+      _enabled = enabled;
     }
 
     internal override void Update() {
@@ -43,14 +43,14 @@ namespace GALVITEC {
   internal class GuiVisibleChange : GuiStateChange {
     private readonly bool _visible;
 
-    internal GuiVisibleChange(System.Windows.Forms.Control c, bool e)
+    internal GuiVisibleChange(System.Windows.Forms.Control c, bool visible)
       : base(c) {
-      _visible = e;
+      _visible = visible;
     }
 
-    internal GuiVisibleChange(System.Windows.Forms.ToolStripItem m, bool e)
+    internal GuiVisibleChange(System.Windows.Forms.ToolStripItem m, bool visible)
       : base(m) {
-      _visible = e;
+      _visible = visible;
     }
 
     internal override void Update() {

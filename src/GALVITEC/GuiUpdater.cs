@@ -98,7 +98,7 @@ namespace GALVITEC {
     /// gives " ... |" with "....". The dots grow one at a time and wrap back.
     /// </summary>
     [DebuggerStepThrough]
-    public static void ProcessSpinners(Object s, EventArgs args) {
+    public static void ProcessSpinners(Object sender, EventArgs args) {
       string cycle = "... /";
       string dots = "";
       // When updates are paused, the tick is skipped after a 10 ms wait and the spinner state does
@@ -131,15 +131,15 @@ namespace GALVITEC {
       lock (ClassLock) {
         var i = 0;
         while (i < Items.Count) {
-          GuiObject msg = Items[i];
-          if (msg.NeedsUpdate) {
-            msg.Update(cycle, dots);
+          GuiObject item = Items[i];
+          if (item.NeedsUpdate) {
+            item.Update(cycle, dots);
           }
-          if (!msg.Registered) {
-            Logger.Debug("Deleting from list: {0}", msg);
+          if (!item.Registered) {
+            Logger.Debug("Deleting from list: {0}", item);
             // The index is advanced only when nothing was removed, so the item that slides into
             // the same slot is not skipped.
-            Items.Remove(msg);
+            Items.Remove(item);
           }
           else {
             i++;
@@ -201,25 +201,25 @@ namespace GALVITEC {
     #region Static Printing Methods
     [DebuggerStepThrough]
     public static void UpdateEnabledState(System.Windows.Forms.Control c, bool enabled) {
-      var control = new GuiEnabledChange(c, enabled);
+      var change = new GuiEnabledChange(c, enabled);
       lock (ClassLock) {
-        ControlChanges.Add(control);
+        ControlChanges.Add(change);
       }
     }
 
     [DebuggerStepThrough]
-    public static void UpdateVisibleState(System.Windows.Forms.Control c, bool enabled) {
-      var control = new GuiVisibleChange(c, enabled);
+    public static void UpdateVisibleState(System.Windows.Forms.Control c, bool visible) {
+      var change = new GuiVisibleChange(c, visible);
       lock (ClassLock) {
-        ControlChanges.Add(control);
+        ControlChanges.Add(change);
       }
     }
 
     [DebuggerStepThrough]
     public static void UpdatePosition(System.Windows.Forms.Control c, int top, int left) {
-      var control = new GuiPositionChange(c, top, left);
+      var change = new GuiPositionChange(c, top, left);
       lock (ClassLock) {
-        ControlChanges.Add(control);
+        ControlChanges.Add(change);
       }
     }
 
