@@ -173,25 +173,25 @@ namespace GALVITEC.Controls
 
         private bool DrawCustomNode(Font headingFont, Font dataFont, DrawTreeNodeEventArgs e)
         {
-            Size textSize1 = default(Size);
-            Size textSize2 = default(Size);
+            Size labelSize = default(Size);
+            Size valueSize = default(Size);
             var separatorIndex = e.Node.Text.IndexOf(LabelSeparator);
             // Index 0 counts as no separator, so text like ":x" is drawn as a plain value.
             if (separatorIndex > 0)
             {
                 // The label keeps the separator: for "IP: 10" the label is "IP:" and the value is
                 // " 10".
-                var s1 = e.Node.Text.Substring(0, separatorIndex + 1);
-                textSize1 = TextRenderer.MeasureText(s1, headingFont, e.Node.Bounds.Size, TextFormatFlags.NoPadding);
-                var s2 = e.Node.Text.Substring(separatorIndex + 1);
-                textSize2 = TextRenderer.MeasureText(s2, dataFont, e.Bounds.Size, TextFormatFlags.Default);
+                var labelText = e.Node.Text.Substring(0, separatorIndex + 1);
+                labelSize = TextRenderer.MeasureText(labelText, headingFont, e.Node.Bounds.Size, TextFormatFlags.NoPadding);
+                var valueText = e.Node.Text.Substring(separatorIndex + 1);
+                valueSize = TextRenderer.MeasureText(valueText, dataFont, e.Bounds.Size, TextFormatFlags.Default);
             } else
             {
-                textSize1 = new Size(0,0);
-                textSize2 = TextRenderer.MeasureText(e.Node.Text, dataFont, e.Bounds.Size, TextFormatFlags.Default);
+                labelSize = new Size(0,0);
+                valueSize = TextRenderer.MeasureText(e.Node.Text, dataFont, e.Bounds.Size, TextFormatFlags.Default);
             } 
-            var height = Math.Max(textSize1.Height, textSize2.Height);
-            var width = textSize1.Width + textSize2.Width;
+            var height = Math.Max(labelSize.Height, valueSize.Height);
+            var width = labelSize.Width + valueSize.Width;
             // The background extends 1px left and 2px wider and 4px taller than the text, so the
             // highlight surrounds it.
             var nodeBounds = new Rectangle(new Point(e.Bounds.Left - 1, e.Bounds.Top), new Size(width + 2, height + 4));
@@ -223,7 +223,7 @@ namespace GALVITEC.Controls
                 // The value starts right after the measured label width; the label is measured
                 // without padding so the two meet.
                 TextRenderer.DrawText(e.Graphics, e.Node.Text.Substring(separatorIndex + 1), dataFont,
-                                      new Point(e.Bounds.Location.X + textSize1.Width, e.Bounds.Y), nodeTextColor,
+                                      new Point(e.Bounds.Location.X + labelSize.Width, e.Bounds.Y), nodeTextColor,
                                       TextFormatFlags.Default);
             } else
             {
