@@ -196,8 +196,8 @@ namespace GALVITEC {
         NeedsUpdate = false;
         var separator = ": ";
         if (Text == "") separator = "";
-        // For example, Text "Copy" at 42.5 gives "Copy: 42.50% Complete". Empty text drops the ":
-        // ".
+        // For example, Text "Copy" at 42.5 gives "Copy: 42.50% Complete". Empty text drops the
+        // separator.
         return Text + separator + Percent.ToString("F2") + "% Complete";
       }
       default: {
