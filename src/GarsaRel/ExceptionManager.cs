@@ -43,7 +43,7 @@ namespace GarsaRel {
     /// Single-error forms opened by ShowSingleException; they are kept so Reset can close and
     /// dispose them.
     /// </summary>
-    private static readonly List<ExceptionForm> _excList = new List<ExceptionForm>();
+    private static readonly List<ExceptionForm> _exceptionForms = new List<ExceptionForm>();
 
     /// <summary>
     /// Created on first list error and reused afterwards; null means no list has been shown since
@@ -51,7 +51,7 @@ namespace GarsaRel {
     /// </summary>
     private static ExceptionListForm _listForm;
 
-    // Prevents unnecessary reinitialization of _listForm when adding a new item to excList
+    // Prevents unnecessary reinitialization of _listForm when adding a new item to its list
     private static readonly object _addItemLock = new object();
 
     #endregion Local Fields
@@ -149,12 +149,12 @@ namespace GarsaRel {
           _listForm = null;
         }
         // Then close forms if needed
-        foreach (ExceptionForm ef in _excList) {
+        foreach (ExceptionForm ef in _exceptionForms) {
           ef.Close();
           ef.Dispose();
         }
         // Clearing after the loop keeps the list unchanged while it is being enumerated.
-        _excList.Clear();
+        _exceptionForms.Clear();
       }
     }
 
@@ -205,7 +205,7 @@ namespace GarsaRel {
       }
       LogException(errType, excText, excDetail);
       ExceptionForm ef = new ExceptionForm(title, errType, excText, excDetail, false, true);
-      _excList.Add(ef);
+      _exceptionForms.Add(ef);
       ef.Show();
     }
 
