@@ -94,10 +94,10 @@ namespace GarsaRel
         private void CloseAllButton_Click(object sender, EventArgs e)
         {
             // Hide all dependent forms
-            foreach (var se in _exceptionForms)
+            foreach (var entry in _exceptionForms)
             {
                 // Error windows are only hidden, so they can still be reopened from the list.
-                se.Value.Hide();
+                entry.Value.Hide();
             }
 
             // Hide our self
@@ -107,9 +107,9 @@ namespace GarsaRel
         private void ExceptionListForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Close ALL forms
-            foreach (var se in _exceptionForms)
+            foreach (var entry in _exceptionForms)
             {
-                var form = se.Value;
+                var form = entry.Value;
 
                 // Closing the list form closes and disposes every error window it created. Their
                 // FormClosing handler does not cancel this, because the close reason is not
