@@ -51,7 +51,7 @@ namespace Updater
         private int _updatesScheduled;
         private IContainer components;
         private DbProgressBar updateProgressBar;
-        private Button loadIPFromsTxtButton;
+        private Button loadIPsFromTxtButton;
         private Button clearIPsButton;
         private ColumnHeader columnHeader1;
         private ColumnHeader ipList;
@@ -188,7 +188,7 @@ namespace Updater
                 // in Hidden and UpdatingList.
                 bool startButtonEnabled = startButton.Enabled;
                 bool clearIpsButtonEnabled = clearIPsButton.Enabled;
-                bool loadIpsButtonEnabled = loadIPFromsTxtButton.Enabled;
+                bool loadIpsButtonEnabled = loadIPsFromTxtButton.Enabled;
                 bool addIpsButtonEnabled = addIPsButton.Enabled;
                 bool saveIpsButtonEnabled = saveIPstoTxtButton.Enabled;
                 bool reloadFirmwareButtonEnabled = reloadFirmwareToolStripMenuItem.Enabled;
@@ -311,7 +311,7 @@ namespace Updater
 
                 startButton.SafeSetEnabled(startButtonEnabled);
                 clearIPsButton.SafeSetEnabled(clearIpsButtonEnabled);
-                loadIPFromsTxtButton.SafeSetEnabled(loadIpsButtonEnabled);
+                loadIPsFromTxtButton.SafeSetEnabled(loadIpsButtonEnabled);
                 addIPsButton.SafeSetEnabled(addIpsButtonEnabled);
                 saveIPstoTxtButton.SafeSetEnabled(saveIpsButtonEnabled);
                 reloadFirmwareToolStripMenuItem.SafeSetEnabled(reloadFirmwareButtonEnabled);
@@ -1169,7 +1169,7 @@ namespace Updater
             this.failedToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.allToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.AddChangeCredentialsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.loadIPFromsTxtButton = new System.Windows.Forms.Button();
+            this.loadIPsFromTxtButton = new System.Windows.Forms.Button();
             this.clearIPsButton = new System.Windows.Forms.Button();
             this.statusLabel = new System.Windows.Forms.Label();
             this.startButton = new System.Windows.Forms.Button();
@@ -1260,17 +1260,17 @@ namespace Updater
             this.AddChangeCredentialsToolStripMenuItem.Text = "Add/Change Credentials";
             this.AddChangeCredentialsToolStripMenuItem.Click += new System.EventHandler(this.AddChangeCredentialsToolStripMenuItem_Click);
             // 
-            // loadIPFromsTxtButton
+            // loadIPsFromTxtButton
             // 
-            this.loadIPFromsTxtButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
-            this.loadIPFromsTxtButton.Font = new System.Drawing.Font("Tahoma", 8.25F);
-            this.loadIPFromsTxtButton.Location = new System.Drawing.Point(12, 332);
-            this.loadIPFromsTxtButton.Name = "loadIPFromsTxtButton";
-            this.loadIPFromsTxtButton.Size = new System.Drawing.Size(75, 23);
-            this.loadIPFromsTxtButton.TabIndex = 2;
-            this.loadIPFromsTxtButton.Text = "Load IPs";
-            this.loadIPFromsTxtButton.UseVisualStyleBackColor = true;
-            this.loadIPFromsTxtButton.Click += new System.EventHandler(this.LoadIPsFromTxtButton_Click);
+            this.loadIPsFromTxtButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+            this.loadIPsFromTxtButton.Font = new System.Drawing.Font("Tahoma", 8.25F);
+            this.loadIPsFromTxtButton.Location = new System.Drawing.Point(12, 332);
+            this.loadIPsFromTxtButton.Name = "loadIPsFromTxtButton";
+            this.loadIPsFromTxtButton.Size = new System.Drawing.Size(75, 23);
+            this.loadIPsFromTxtButton.TabIndex = 2;
+            this.loadIPsFromTxtButton.Text = "Load IPs";
+            this.loadIPsFromTxtButton.UseVisualStyleBackColor = true;
+            this.loadIPsFromTxtButton.Click += new System.EventHandler(this.LoadIPsFromTxtButton_Click);
             // 
             // clearIPsButton
             // 
@@ -1490,7 +1490,7 @@ namespace Updater
             this.Controls.Add(this.startButton);
             this.Controls.Add(this.statusLabel);
             this.Controls.Add(this.clearIPsButton);
-            this.Controls.Add(this.loadIPFromsTxtButton);
+            this.Controls.Add(this.loadIPsFromTxtButton);
             this.Controls.Add(this.updateProgressBar);
             this.Controls.Add(this.sw);
             this.Controls.Add(this.MainMenu);

@@ -354,7 +354,7 @@ namespace MiviVex.Tests
                 {UpdaterMainWindow.ButtonState.LoadingFirmware, new[] {false, false, false, false, false}},
                 {UpdaterMainWindow.ButtonState.NoFirmware, new[] {false, true, true, true, true}},
             };
-            string[] buttons = {"startButton", "clearIPsButton", "loadIPFromsTxtButton", "addIPsButton", "saveIPstoTxtButton"};
+            string[] buttons = {"startButton", "clearIPsButton", "loadIPsFromTxtButton", "addIPsButton", "saveIPstoTxtButton"};
 
             using(var window = NewWindow())
             {
