@@ -54,7 +54,7 @@ namespace Updater
         private Button loadIPsFromTxtButton;
         private Button clearIPsButton;
         private ColumnHeader columnHeader1;
-        private ColumnHeader ipList;
+        private ColumnHeader unitColumn;
         private ColumnHeader unitType;
         private ColumnHeader unitStatus;
         private Label statusLabel;
@@ -1190,7 +1190,7 @@ namespace Updater
             this.updateProgressBar = new GALVITEC.Controls.DbProgressBar();
             this.sw = new GALVITEC.Controls.DbListView();
             this.columnHeader1 = new System.Windows.Forms.ColumnHeader();
-            this.ipList = new System.Windows.Forms.ColumnHeader();
+            this.unitColumn = new System.Windows.Forms.ColumnHeader();
             this.unitType = new System.Windows.Forms.ColumnHeader();
             this.unitStatus = new System.Windows.Forms.ColumnHeader();
             this.StatusWindowContextMenu.SuspendLayout();
@@ -1440,7 +1440,7 @@ namespace Updater
             | System.Windows.Forms.AnchorStyles.Right)));
             this.sw.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
             this.columnHeader1,
-            this.ipList,
+            this.unitColumn,
             this.unitType,
             this.unitStatus});
             this.sw.ContextMenuStrip = this.StatusWindowContextMenu;
@@ -1462,11 +1462,11 @@ namespace Updater
             // 
             this.columnHeader1.Width = 0;
             // 
-            // ipList
+            // unitColumn
             // 
-            this.ipList.Text = "Unit";
-            this.ipList.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-            this.ipList.Width = 131;
+            this.unitColumn.Text = "Unit";
+            this.unitColumn.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+            this.unitColumn.Width = 131;
             // 
             // unitType
             // 
