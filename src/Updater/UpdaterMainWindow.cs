@@ -615,8 +615,8 @@ namespace Updater
                 {
                     // This is a per-iteration copy, so each queued item gets its own index and not
                     // the final loop value.
-                    int threadCount = i;
-                    _processors.QueueUserWorkItem(o => ProcessUnit(threadCount, _cancel));
+                    int unitIndex = i;
+                    _processors.QueueUserWorkItem(o => ProcessUnit(unitIndex, _cancel));
                 }
                 catch(Exception ex)
                 {
