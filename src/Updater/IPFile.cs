@@ -85,7 +85,7 @@ namespace Updater
 
             if(parts.Length > 3 || !parts[0].IsValidHostName() ||
                (parts.Length > 1 && !Int32.TryParse(parts[1], out port)) ||
-               (parts.Length > 2 && !Int32.TryParse(parts[2], out extendedAddress)) || port < 0 || port > 65535)
+               (parts.Length > 2 && !Int32.TryParse(parts[2], out extendedAddress)) || port < IPEndPoint.MinPort || port > IPEndPoint.MaxPort)
                 return null;
 
             return new NetworkLocation(parts[0], port, extendedAddress, useHttps);
