@@ -51,10 +51,10 @@ namespace Updater
         private int _updatesScheduled;
         private IContainer components;
         private DbProgressBar updateProgressBar;
-        private Button loadIPFromsTxtButton;
+        private Button loadIPsFromTxtButton;
         private Button clearIPsButton;
         private ColumnHeader columnHeader1;
-        private ColumnHeader ipList;
+        private ColumnHeader unitColumn;
         private ColumnHeader unitType;
         private ColumnHeader unitStatus;
         private Label statusLabel;
@@ -188,7 +188,7 @@ namespace Updater
                 // in Hidden and UpdatingList.
                 bool startButtonEnabled = startButton.Enabled;
                 bool clearIpsButtonEnabled = clearIPsButton.Enabled;
-                bool loadIpsButtonEnabled = loadIPFromsTxtButton.Enabled;
+                bool loadIpsButtonEnabled = loadIPsFromTxtButton.Enabled;
                 bool addIpsButtonEnabled = addIPsButton.Enabled;
                 bool saveIpsButtonEnabled = saveIPstoTxtButton.Enabled;
                 bool reloadFirmwareButtonEnabled = reloadFirmwareToolStripMenuItem.Enabled;
@@ -311,7 +311,7 @@ namespace Updater
 
                 startButton.SafeSetEnabled(startButtonEnabled);
                 clearIPsButton.SafeSetEnabled(clearIpsButtonEnabled);
-                loadIPFromsTxtButton.SafeSetEnabled(loadIpsButtonEnabled);
+                loadIPsFromTxtButton.SafeSetEnabled(loadIpsButtonEnabled);
                 addIPsButton.SafeSetEnabled(addIpsButtonEnabled);
                 saveIPstoTxtButton.SafeSetEnabled(saveIpsButtonEnabled);
                 reloadFirmwareToolStripMenuItem.SafeSetEnabled(reloadFirmwareButtonEnabled);
@@ -615,8 +615,8 @@ namespace Updater
                 {
                     // This is a per-iteration copy, so each queued item gets its own index and not
                     // the final loop value.
-                    int threadCount = i;
-                    _processors.QueueUserWorkItem(o => ProcessUnit(threadCount, _cancel));
+                    int unitIndex = i;
+                    _processors.QueueUserWorkItem(o => ProcessUnit(unitIndex, _cancel));
                 }
                 catch(Exception ex)
                 {
@@ -1169,7 +1169,7 @@ namespace Updater
             this.failedToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.allToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.AddChangeCredentialsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.loadIPFromsTxtButton = new System.Windows.Forms.Button();
+            this.loadIPsFromTxtButton = new System.Windows.Forms.Button();
             this.clearIPsButton = new System.Windows.Forms.Button();
             this.statusLabel = new System.Windows.Forms.Label();
             this.startButton = new System.Windows.Forms.Button();
@@ -1190,7 +1190,7 @@ namespace Updater
             this.updateProgressBar = new GALVITEC.Controls.DbProgressBar();
             this.sw = new GALVITEC.Controls.DbListView();
             this.columnHeader1 = new System.Windows.Forms.ColumnHeader();
-            this.ipList = new System.Windows.Forms.ColumnHeader();
+            this.unitColumn = new System.Windows.Forms.ColumnHeader();
             this.unitType = new System.Windows.Forms.ColumnHeader();
             this.unitStatus = new System.Windows.Forms.ColumnHeader();
             this.StatusWindowContextMenu.SuspendLayout();
@@ -1260,17 +1260,17 @@ namespace Updater
             this.AddChangeCredentialsToolStripMenuItem.Text = "Add/Change Credentials";
             this.AddChangeCredentialsToolStripMenuItem.Click += new System.EventHandler(this.AddChangeCredentialsToolStripMenuItem_Click);
             // 
-            // loadIPFromsTxtButton
+            // loadIPsFromTxtButton
             // 
-            this.loadIPFromsTxtButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
-            this.loadIPFromsTxtButton.Font = new System.Drawing.Font("Tahoma", 8.25F);
-            this.loadIPFromsTxtButton.Location = new System.Drawing.Point(12, 332);
-            this.loadIPFromsTxtButton.Name = "loadIPFromsTxtButton";
-            this.loadIPFromsTxtButton.Size = new System.Drawing.Size(75, 23);
-            this.loadIPFromsTxtButton.TabIndex = 2;
-            this.loadIPFromsTxtButton.Text = "Load IPs";
-            this.loadIPFromsTxtButton.UseVisualStyleBackColor = true;
-            this.loadIPFromsTxtButton.Click += new System.EventHandler(this.LoadIPsFromTxtButton_Click);
+            this.loadIPsFromTxtButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+            this.loadIPsFromTxtButton.Font = new System.Drawing.Font("Tahoma", 8.25F);
+            this.loadIPsFromTxtButton.Location = new System.Drawing.Point(12, 332);
+            this.loadIPsFromTxtButton.Name = "loadIPsFromTxtButton";
+            this.loadIPsFromTxtButton.Size = new System.Drawing.Size(75, 23);
+            this.loadIPsFromTxtButton.TabIndex = 2;
+            this.loadIPsFromTxtButton.Text = "Load IPs";
+            this.loadIPsFromTxtButton.UseVisualStyleBackColor = true;
+            this.loadIPsFromTxtButton.Click += new System.EventHandler(this.LoadIPsFromTxtButton_Click);
             // 
             // clearIPsButton
             // 
@@ -1440,7 +1440,7 @@ namespace Updater
             | System.Windows.Forms.AnchorStyles.Right)));
             this.sw.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
             this.columnHeader1,
-            this.ipList,
+            this.unitColumn,
             this.unitType,
             this.unitStatus});
             this.sw.ContextMenuStrip = this.StatusWindowContextMenu;
@@ -1462,11 +1462,11 @@ namespace Updater
             // 
             this.columnHeader1.Width = 0;
             // 
-            // ipList
+            // unitColumn
             // 
-            this.ipList.Text = "Unit";
-            this.ipList.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-            this.ipList.Width = 131;
+            this.unitColumn.Text = "Unit";
+            this.unitColumn.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+            this.unitColumn.Width = 131;
             // 
             // unitType
             // 
@@ -1490,7 +1490,7 @@ namespace Updater
             this.Controls.Add(this.startButton);
             this.Controls.Add(this.statusLabel);
             this.Controls.Add(this.clearIPsButton);
-            this.Controls.Add(this.loadIPFromsTxtButton);
+            this.Controls.Add(this.loadIPsFromTxtButton);
             this.Controls.Add(this.updateProgressBar);
             this.Controls.Add(this.sw);
             this.Controls.Add(this.MainMenu);
