@@ -166,7 +166,7 @@ namespace FenvaRex.Devices {
                 }
                 // Images for "ALL" are only used by the conversion path, where the OEM is set
                 // through the override image.
-                if (fw.OEM == "ALL") {
+                if (fw.OEM == BBFirmware.OverrideOEM) {
                     throw new FenvaRexException("Unable to update using override firmware.");
                 }
                 if (fw.OEM != OEM) {
@@ -475,7 +475,7 @@ namespace FenvaRex.Devices {
             }
             // With an override, the API only has to agree with the file system. Otherwise it must
             // also match the OEM of the image.
-            if (!overrideOEM && fw.OEM != "ALL" && apiOem != fw.OEM.ToUpperInvariant()) {
+            if (!overrideOEM && fw.OEM != BBFirmware.OverrideOEM && apiOem != fw.OEM.ToUpperInvariant()) {
                 throw new FenvaRexException(string.Format("OEM mismatch after firmware update. API: \"{0}\" File System: \"{1}\"", apiOem, fw.OEM));
             }
         }

@@ -760,8 +760,8 @@ namespace FenvaRex.Devices.Meters
 			}
 		}
 
-		// Every layout is blank: the field initialisers give empty members of the widths the
-		// binaries write.
+		// Every layout is a blank placeholder: the field initialisers give empty members of the
+		// widths the binaries write.
 		private static MeterLayout GenerateLayout1() => new MeterLayout();
 		private static MeterLayout GenerateLayout1_120() => new MeterLayout();
 		private static MeterLayout GenerateLayout1R() => new MeterLayout();
